@@ -1,0 +1,5 @@
+namespace Selvario.Views;
+
+public sealed partial class RoleHome : View
+{
+}
