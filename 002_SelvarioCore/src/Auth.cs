@@ -6,7 +6,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 
 
-public enum AuthEvent { InitialSession, SignedIn, TokenRefreshed, SignedOut }
 
 public sealed class Session
 {

@@ -10,5 +10,5 @@ public sealed record HomeNeed(string Key, HomeNeed.Kinds Kind, string Title, str
     /// Kind of pending item; Assign covers an unassigned story, and the summary names only Approve,
     /// Blocked and Assign.
     /// </summary>
-    public enum Kinds { Approve, Blocked, Assign, Review, Changed, Draft, File }
+    public enum Kinds { Approve, Blocked, Assign, Review, Changed, Draft, File, Verify, Criteria }
 }

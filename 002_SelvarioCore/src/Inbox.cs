@@ -162,7 +162,7 @@ public sealed class Inbox : Observable
             // Matching on status draft leaves a version that was already decided untouched.
             await Backend.Db.From("file_versions").Eq("project_id", d.Project.Id)
                 .Eq("file_id", d.FileId).Eq("v", d.V).Eq("status", "draft")
-                .Update(new { status = "approved", decided_at = When.Today() });
+                .Update(new { status = "approved", date = When.Today() });
             await Writes.Log(d.Project.Id, account?.Me?.First ?? "", $"approved {d.Name} v{d.V}", d.FileId);
             // Removed locally so the card disappears before the delayed refresh confirms it.
             Drafts.RemoveAll(x => x.Id == d.Id);

@@ -9,8 +9,6 @@ public sealed class Overview : Observable
 {
     public static readonly Overview Shared = new();
 
-    public enum PhaseState { Done, Revising, Current, Started, Next }
-
     public sealed record Phase(string Label, PhaseState State);
 
     public sealed class Card

@@ -86,7 +86,7 @@ public sealed class ProjectCoding : Observable
                 if (c.Type == "DELETE") _ = Load();
                 else Patch(c.Record);
             }))
-            .OnChange("project_code", filter, _ => OnMain(() => _ = Load()));
+            .OnChange("project_code", filter, c => OnMain(() => _ = Load()));
         // Changes missed while disconnected are picked up by a full reload.
         channel.Reconnected = () => OnMain(() => _ = Load());
         // The load starts before subscribing, so changes that come during it are merged into the

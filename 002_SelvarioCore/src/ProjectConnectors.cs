@@ -189,7 +189,7 @@ public sealed class ProjectConnectors(string projectId) : Observable
         // channel.
         if (channel is not null || Offline) return;
         channel = Backend.Realtime.Channel("win:connectors:" + projectId)
-            .OnChange("project_connectors", $"project_id=eq.{projectId}", _ => OnMain(() => _ = Load()));
+            .OnChange("project_connectors", $"project_id=eq.{projectId}", c => OnMain(() => _ = Load()));
         // Changes missed while disconnected are picked up by reloading in full.
         channel.Reconnected = () => OnMain(() => _ = Load());
         // Loads before subscribing so the list appears without waiting for the first change.

@@ -6,7 +6,7 @@ public sealed partial class ProjectModel
 {
     /// What the classify service read an uploaded file as, and where it
     /// suggests filing it.
-    public sealed record Classified(bool Confident, string Summary, Place Suggestion, List<Place> Options)
+    public sealed record Classified(bool Confident, string Summary, Classified.Place Suggestion, List<Classified.Place> Options)
     {
         /// <summary>
         /// IsNew may be null, meaning the service didn't say. Target then checks whether the path

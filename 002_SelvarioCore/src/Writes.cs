@@ -23,7 +23,7 @@ public static partial class Writes
         // Any failure is swallowed so a lost activity line never breaks the write that logged it.
         try
         {
-            await Backend.Db.From("project_records").Insert(new { projectId, recordType = "activity", recordId = Json.Str(line, "id"), record = line, updatedAt = When.Iso(DateTimeOffset.UtcNow) }, returning: false);
+            await Backend.Db.From("project_records").Insert(new { projectId, collection = "activity", id = Json.Str(line, "id"), data = line, at = When.Iso(DateTimeOffset.UtcNow) }, returning: false);
         }
         catch { }
     }
@@ -48,7 +48,7 @@ public static partial class Writes
             if (ext is "md" or "mdx")
             {
                 await db.From("files").Insert(new { projectId, id, parentId, name, type = "file", kind = "markdown", docRole = "doc", story = Array.Empty<string>(), body = (object?)null }, returning: false);
-                await db.From("file_versions").Insert(new { projectId, fileId = id, version = 1, state = "approved", text, note = "Uploaded.", author, date = today, pulledFrom = Array.Empty<string>() }, returning: false);
+                await db.From("file_versions").Insert(new { projectId, fileId = id, v = 1, status = "approved", content = text, note = "Uploaded.", author, date = today, builtFrom = Array.Empty<string>() }, returning: false);
             }
             else
             {
@@ -111,7 +111,7 @@ public static partial class Writes
     public static async Task<List<Invited>> Invite(string workspaceId, IEnumerable<string> emails, bool admin)
     {
         var made = await Backend.Db.Rpc("invite_people",
-            new { p_workspace_id = workspaceId, p_emails = emails.ToArray(), p_role = admin ? "admin" : "member" });
+            new { ws = workspaceId, emails = emails.ToArray(), role = admin ? "admin" : "member" });
         var rows = made as JsonArray ?? [];
         // Best effort: the row is already written, so a mail that doesn't go still leaves the link here.
         var fresh = rows.Where(r => Json.Str(r, "token") != null)

@@ -29,13 +29,13 @@ namespace Selvario.Core
         Act.ApproveDoc a => Roles_.CanApprove(new SingleItem<Role>(role), a.DocRole),
         Act.EditFiles => role != Role.Stakeholder,
         Act.Upload => role != Role.Stakeholder,
-        Act.MoveStory m => role is Role.Pm or Role.Squad or Role.TechLead || m.Mine,
+        Act.MoveStory m => role is Role.Pm or Role.Developer or Role.TechLead || m.Mine,
         Act.QaVerdict => role == Role.Qa,
         Act.AssignRisk => role == Role.Pm,
         Act.Comment => true,
         Act.SeeDrafts => role != Role.Stakeholder,
         Act.ManageMembers => role == Role.Pm,
-        Act.Plan => role is Role.Pm or Role.Squad or Role.TechLead,
+        Act.Plan => role is Role.Pm or Role.Developer or Role.TechLead,
 
         _ => false,
       };
