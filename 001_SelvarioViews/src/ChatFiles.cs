@@ -9,7 +9,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Selvario.Core;
 using Windows.Storage.Pickers;
-using G = Selvario.FileGlyphs;
+using G = Selvario.Views.G;
 
 namespace Selvario.Views;
 

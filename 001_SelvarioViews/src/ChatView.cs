@@ -5,7 +5,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Selvario.Core;
 using Windows.System;
-using static Selvario.Ui;
+using static Selvario.Views.Ui;
 
 namespace Selvario.Views;
 

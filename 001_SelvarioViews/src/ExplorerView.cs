@@ -10,6 +10,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Selvario.Core;
 using Windows.System;
+using Version = Selvario.Core.Version;
 
 // The project filesystem: new files, folders, stories and epics, upload, drag-to-move,
 // rename and delete by menu or key, and the version timeline. Tree browsing doesn't fetch per

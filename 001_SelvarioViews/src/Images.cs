@@ -8,6 +8,7 @@ using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using WinRT.Interop;
 using Selvario.Core;
+using Buffer = System.Buffer;
 
 namespace Selvario.Views;
 

@@ -1,6 +1,4 @@
 using Selvario.Core;
-using Selvario.Data;
-using Selvario.Windows;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;

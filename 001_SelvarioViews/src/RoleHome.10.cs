@@ -2,7 +2,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Selvario.Core;
-using Selvario.Core.Gen;
 
 namespace Selvario.Views;
 

@@ -7,6 +7,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Selvario.Core;
 using Shapes = Microsoft.UI.Xaml.Shapes;
+using static Selvario.Views.Ui;
 
 public sealed partial class RoleHome : View
 {

@@ -4,8 +4,8 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.Foundation;
 using Selvario.Core;
-using static Selvario.Ui;
-using static Selvario.Mount;
+using static Selvario.Views.Ui;
+using static Selvario.Views.Plot;
 using UColumn = Microsoft.UI.Xaml.Controls.ColumnDefinition;
 using UGridUnit = Microsoft.UI.Xaml.GridUnitType;
 

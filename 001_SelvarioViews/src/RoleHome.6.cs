@@ -223,17 +223,6 @@ public sealed partial class RoleHome
         );
     }
 
-    // Reads the CR-14 state into crState.
-    async void LoadCrState()
-    {
-        // crState stays null when the signs have no cr14 entry. Callers compare it against
-        // "pending" only, so null reads the same as not pending.
-        crState = HomeData.ReadSigns(M, await Cli.SqlState(HomeData.Sql(_host, "cr14")))
-            .TryGetValue("cr14", out var s)
-            ? s
-            : null;
-    }
-
     // The VD-41 need shows once its story exists, or while CR-14 is pending.
     private FrameworkElement DesignNeedsPanel()
     {

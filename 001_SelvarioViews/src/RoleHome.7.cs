@@ -8,6 +8,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Selvario.Core;
+using Version = Selvario.Core.Version;
 
 namespace Selvario.Views;
 

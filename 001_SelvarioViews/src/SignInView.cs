@@ -2,7 +2,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using Selvario.Core.Backend;
+using static Selvario.Core.Backend;
 using Windows.System;
 
 namespace Selvario.Views;

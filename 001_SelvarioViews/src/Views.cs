@@ -11,6 +11,7 @@ using Selvario.Core;
 using Windows.UI.Text;
 using Microsoft.UI.Dispatching;
 using Windows.Storage.Pickers;
+using Version = Selvario.Core.Version;
 
 namespace Selvario.Views;
 
