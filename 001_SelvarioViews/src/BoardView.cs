@@ -75,7 +75,7 @@ sealed class BoardView : View
         // overrun sprint shows 0 days rather than a negative number.
         var daysLeft = sprint != null ? (sprint.End is { Length: > 0 } ? Math.Max(0, Days.Between(Days.Today, sprint.End)) : Math.Max(0, sprint.Days.Count - 1 - sprint.Today)) : 0;
         var line = sprint == null ? "No sprint is running, so the board shows every story" : $"{done} of {committed} points done · {Planner.Plural(daysLeft, "day", "days")} left";
-        var move = Permissions.Can(Model.Roles, new Act.MoveStory()) ? "Drag cards to change status" : !Roles_.CanEdit(Model.Roles) ? "Read-only" : "You can move your own stories";
+        var move = Permissions.Can(Model.Roles, new Act.MoveStory(Mine: false)) ? "Drag cards to change status" : !Roles_.CanEdit(Model.Roles) ? "Read-only" : "You can move your own stories";
         var header = Ui.Pad(Planner.Header(sprint?.Name ?? "All work", line, Ui.Text(move, 12, T.Muted)), 28, 0);
 
         // The SizeChanged handler resizes whatever is in this list, so it must hold only the

@@ -91,28 +91,28 @@ public sealed class ChatView : View
         Reconcile();
 
         // Header
-        var header = H(Pad(HStack(6,
+        var header = Ui.H(Ui.Pad(HStack(6,
             Text("Selvario", 13, T.Ink, Semibold),
             Text("· " + (FocusName ?? "whole project"), 12.5, T.Muted).Fill(),
             Buttons.Icon("\uE76C", () => host.SetChat(false), "Hide chat (Ctrl+J)")), 16, 0, 6, 0), 39);
 
         // Composer
         input.PlaceholderText = FocusName is { } n ? "Ask about " + ChatView.Short(n, 28) : "Ask anything about the project";
-        sendButton = Tip(new Press(H(W(CenterV(CenterH(Icon("\uE74A", 14, T.OnBrand))), 32), 32), Send, T.Brand, T.Faded(T.Brand, 0.85), 8), "Send");
+        sendButton = Ui.Tip(new Press(Ui.H(Ui.W(Ui.CenterV(Ui.CenterH(Icon("\uE74A", 14, T.OnBrand))), 32), 32), Send, T.Brand, T.Faded(T.Brand, 0.85), 8), "Send");
         // This local shadows the field of the same name; the field is assigned the outer bordered
         // box below.
-        Grid box = Bottom(HStack(4, ChatFiles.ComposerButtons(this).Concat([sendButton]).ToArray()));
-        this.box = Pad(Box(ZStack(
-            HStackTop(8, Fill(Keep(input)), box),
+        Grid box = Ui.Bottom(HStack(4, ChatFiles.ComposerButtons(this).Concat([sendButton]).ToArray()));
+        this.box = Ui.Pad(Box(ZStack(
+            HStackTop(8, Ui.Fill(Keep(input)), box),
             ChatFiles.Recording(this)),
             T.Bg, 12, input.FocusState != FocusState.Unfocused ? T.Muted : T.LineStrong), 12, 10, 10, 10);
         // Build replaces the send button, so its enabled state has to be set again right away.
         UpdateSend();
-        Grid composer = Pad(VStack(6, [.. ChatFiles.Pending(this), this.box]), 12);
+        Grid composer = Ui.Pad(VStack(6, [.. ChatFiles.Pending(this), this.box]), 12);
 
         // The drop overlay sits outside the scroller, over the whole pane.
-        var pane = VStack(0, header, Line(false, null), Fill(Keep(scroll)), composer);
-        return Panes(0, Line(true, null), Fill(Box(ZStack(pane, ChatFiles.DropHint(this)), T.Side, 0, null)));
+        var pane = VStack(0, header, Line(false, null), Ui.Fill(Keep(scroll)), composer);
+        return Panes(0, Line(true, null), Ui.Fill(Box(ZStack(pane, ChatFiles.DropHint(this)), T.Side, 0, null)));
     }
 
     /// <summary>
@@ -133,7 +133,7 @@ public sealed class ChatView : View
     {
         var rows = new List<UIElement?>();
         if (!Model.Loaded)
-            rows.Add(VStack(18, Right(Kit.Skeleton(190, 38, 14)), VStack(9, Kit.Skeleton(double.NaN, 11, 6), Kit.Skeleton(double.NaN, 11, 6), Kit.Skeleton(170, 11, 6))));
+            rows.Add(VStack(18, Ui.Right(Kit.Skeleton(190, 38, 14)), VStack(9, Kit.Skeleton(double.NaN, 11, 6), Kit.Skeleton(double.NaN, 11, 6), Kit.Skeleton(170, 11, 6))));
         else if (Model.Chat.Count == 0)
             rows.Add(Text($"Ask Selvario anything about {Model.Project.Name}: draft a doc, plan a sprint, check a design against the stories.", 13.5, T.Muted, null, true));
 
@@ -217,14 +217,14 @@ public sealed class ChatView : View
             var user = new List<UIElement?>(ChatFiles.Attachments(this, message));
             if (!string.IsNullOrEmpty(message.Text))
             {
-                var label = Selectable(LineHeight(Text(message.Text, 14, T.Ink, null, true), 21));
+                var label = Ui.Selectable(Ui.LineHeight(Text(message.Text, 14, T.Ink, null, true), 21));
                 user.Add(new Border { Child = label, Background = T.Active, CornerRadius = new Microsoft.UI.Xaml.CornerRadius(16, 16, 4, 16),
                     Padding = new Microsoft.UI.Xaml.Thickness(14, 10, 14, 10), HorizontalAlignment = HorizontalAlignment.Right });
             }
             if (user.All(p => p == null)) return null;
             var userPanel = VStack(6, user.ToArray());
             foreach (var child in userPanel.Children.OfType<FrameworkElement>()) child.HorizontalAlignment = HorizontalAlignment.Right;
-            return Margin(userPanel, 40, 0, 0, 0);
+            return Ui.Margin(userPanel, 40, 0, 0, 0);
         }
 
         // A live frame marked done ends the working look even if the message flag is still set.
@@ -237,12 +237,12 @@ public sealed class ChatView : View
             if (steps != null)
             {
                 rows.Add(VStack(4, steps.Select(s => (UIElement)HStackTop(6,
-                    Margin(Icon("\uE73E", 10.5, T.Muted), 0, 3, 0, 0), Text(s, 12.5, T.Muted, null, false, 2).Fill())).ToArray()));
+                    Ui.Margin(Icon("\uE73E", 10.5, T.Muted), 0, 3, 0, 0), Text(s, 12.5, T.Muted, null, false, 2).Fill())).ToArray()));
             }
             else if (text != null)
             {
                 // Trailing caret while the model is producing this text.
-                rows.Add(VStack(0, ProjectViews.ChatText(text, host), (isWorking && index == blocks.Count - 1) ? Margin(Caret(), 0, 4, 0, 0) : null));
+                rows.Add(VStack(0, ProjectViews.ChatText(text, host), (isWorking && index == blocks.Count - 1) ? Ui.Margin(Caret(), 0, 4, 0, 0) : null));
             }
         }
         // The spinner shows only while no prose is streaming yet; once text arrives, the caret
@@ -290,16 +290,16 @@ public sealed class ChatView : View
         var groups = new List<(List<string>? Steps, string? Text)>();
         foreach (var block in source)
         {
-            if (block.K == "step")
+            if (block.Kind == "step")
             {
                 // Consecutive steps join the previous step group, so "step, step, text, step"
                 // gives three groups: two steps, the text, one step.
-                if (groups.Count > 0 && groups[^1].Steps is { } steps) steps.Add(block.T);
-                else groups.Add(([block.T], null));
+                if (groups.Count > 0 && groups[^1].Steps is { } steps) steps.Add(block.Text);
+                else groups.Add(([block.Text], null));
             }
             else
             {
-                var prose = block.T.Trim();
+                var prose = block.Text.Trim();
                 // Whitespace-only prose adds no group.
                 if (prose.Length > 0) groups.Add((null, prose));
             }
@@ -309,7 +309,7 @@ public sealed class ChatView : View
 
     private static FrameworkElement Caret()
     {
-        var caret = Left(H(W(Box(null, T.Brand), 7), 15));
+        var caret = Ui.Left(Ui.H(Ui.W(Box(null, T.Brand), 7), 15));
         caret.Loaded += (_, _) =>
         {
             var visual = Microsoft.UI.Xaml.Hosting.ElementCompositionPreview.GetElementVisual(caret);
@@ -330,16 +330,16 @@ public sealed class ChatView : View
         {
             var file = Model.Files.GetValueOrDefault(d.FileId);
             var label = HStack(8, Icon(G.Of(file), 12, file?.Kind == "markdown" ? T.Blue : T.Muted), Text(d.Path, 12.5, T.Ink, null, false, 0, T.Mono));
-            var status = HStack(8, d.V is int v ? Text($"v{v} draft", 12, T.Amber, null, false, 0, T.Mono) : null,
+            var status = HStack(8, d.VersionNumber is int v ? Text($"v{v} draft", 12, T.Amber, null, false, 0, T.Mono) : null,
                 Text(file == null ? "removed" : Status(d, file), 11, T.Muted));
             var row = new PushRow(label, status) { Spacing = 6, LineSpacing = 2 };
             // A file missing from the model shows "removed", and its row cannot be pressed.
             bool removed = file == null;
-            var press = new Press(Pad(row, 8, 6), () => host.Open(d.FileId), null, T.Hover, 8);
+            var press = new Press(Ui.Pad(row, 8, 6), () => host.Open(d.FileId), null, T.Hover, 8);
             press.IsEnabled = !removed;
             return (UIElement)press;
         });
-        return Pad(Box(VStack(0, rows.ToArray()), null, 12, T.LineStrong), 4);
+        return Ui.Pad(Box(VStack(0, rows.ToArray()), null, 12, T.LineStrong), 4);
     }
 
     private string Status(ChatCard.DraftRef d, FileRow file)
@@ -350,7 +350,7 @@ public sealed class ChatView : View
         {
             // A draft waits for review: name the first reviewing member, else the approving role.
             var roles = Roles_.Approvers(file.DocRole);
-            var waiting = Model.Project.Members.Where(m => m.Reviews(roles))
+            var waiting = Model.Project.Members.Where(m => Roles_.CanApprove(m.Roles, file.DocRole))
                 .Select(m => App.Account.People.GetValueOrDefault(m.PersonId)?.First).OfType<string>();
             // Falls back to the short name of the first approving role, then to plain "approval"
             // when there are no roles.
@@ -366,7 +366,7 @@ public sealed class ChatView : View
         foreach (var option in options)
         {
             var label = Text(option, 12.5, T.Text2, null, true);
-            var pill = Pad(Box(label, null, 14, T.LineStrong), 12, 5);
+            var pill = Ui.Pad(Box(label, null, 14, T.LineStrong), 12, 5);
             // Pressing a pill sends that option as a new question with the currently open file as
             // context.
             var press = new Press(pill, () => Model.Ask(option, Focus, null, "chat", null), null, T.Hover, 14);

@@ -25,7 +25,7 @@ internal sealed class SessionPanel : View
     /// </summary>
     private CodeSession? Session => Model.Coding.SessionFor(fileId);
 
-    private readonly TextBox input = UiHelpers.Bare(13, true);
+    private readonly TextBox input = CodingKit.Bare(13, true);
     private Press? send;
     private bool busy, allSteps;
     private string? failure;
@@ -90,15 +90,15 @@ internal sealed class SessionPanel : View
         if (s is null) return new Grid();
 
         var requester = s.RequestedBy is { } rb ? App.Account.People.GetValueOrDefault(rb) : null;
-        // Only the person who asked for it or a maintainer-reviewer may answer, steer or stop it;
+        // Only the person who asked for it or the tech lead, who reviews the code, may answer, steer or stop it;
         // everyone else watches.
-        var canSteer = s.RequestedBy == Model.MeId || Model.Roles.Contains(Role.MaintainerReviewer);
+        var canSteer = s.RequestedBy == Model.MeId || Model.Roles.Contains(Role.TechLead);
         // When there is no connector list or no match, the provider is null and the PR wording and
         // host name fall back to their defaults.
         var provider = (Model.Connectors.List ?? new List<Connector>()).FirstOrDefault(c => c.Id == Model.Coding.Settings?.ConnectorId)?.Provider;
         var pr = CodeBox.PrWord(provider);
 
-        string first = UiHelpers.FirstName(s.RequestedBy);
+        string first = CodingKit.FirstName(s.RequestedBy);
 
         var head = Ui.HStack(10,
             Icon(s),
@@ -111,20 +111,20 @@ internal sealed class SessionPanel : View
             Ui.HStackTop(10, Ui.Margin(Icon(s), 0, 2, 0, 0), Ui.Fill(Title(wrap: true)), CancelButton()),
             Ui.Margin(Ui.Flow(8, Meta(), Spent()), 23, 0, 0, 0));
 
-        // Two layouts of the same parts, a single row and a wrapped stack; Adaptive picks between
+        // Two layouts of the same parts, a single row and a wrapped stack; Fits picks between
         // them, so each part is built anew for each, since an element can't have two parents.
-        var header = new Adaptive(head, subhead);
+        var header = new Fits((null, head), (null, subhead));
 
         List<UIElement> body = [
             Ui.HStack(6, Ui.Icon("\uF003", 12, T.Muted),
                 Ui.Fill(Ui.Text((s.Repo is { } r ? r + " · " : "") + s.Branch, 11.5, T.Muted, null, false, 0, T.Mono))),
         ];
         if (s.Status == "queued")
-            body.Add(UiHelpers.Para("Every slot on this project's dev box is busy. It starts by itself when one frees up."));
+            body.Add(CodingKit.Para("Every slot on this project's dev box is busy. It starts by itself when one frees up."));
         // While it's getting the repo ready the first time, that's the whole of what there is
         // to say — a step list full of progress bars would only repeat it.
         if (s.Status is "starting" or "preparing")
-            body.Add(UiHelpers.Para("The first time on a project, getting the repo ready takes a few minutes. After that it's quick."));
+            body.Add(CodingKit.Para("The first time on a project, getting the repo ready takes a few minutes. After that it's quick."));
         if (s.Steps.Count > 0)
             body.Add(Steps(s, live: s.IsLive && s.Status != "asking"));
         if (s.Status == "asking" && s.Question is { } q)
@@ -141,13 +141,13 @@ internal sealed class SessionPanel : View
                 s.PrUrl is { } url
                     ? Ui.Left(new Press(Ui.HStack(6,
                         Ui.Text("Open on " + CodeBox.HostName(provider), 13, T.BrandText, weight: Ui.Medium),
-                        Ui.Icon("\uE8A7", 12, T.BrandText)), () => UiHelpers.Open(url)))
+                        Ui.Icon("\uE8A7", 12, T.BrandText)), () => CodingKit.Open(url)))
                     : null));
         }
         if (s.Status == "failed")
-            body.Add(UiHelpers.Para((s.Error ?? "Something went wrong.") + " What it did so far is kept, and Continue picks up from there."));
+            body.Add(CodingKit.Para((s.Error ?? "Something went wrong.") + " What it did so far is kept, and Continue picks up from there."));
         if (s.Status == "stopped")
-            body.Add(UiHelpers.Para("Stopped. What it finished is kept on " + s.Branch + "; Continue picks up from there."));
+            body.Add(CodingKit.Para("Stopped. What it finished is kept on " + s.Branch + "; Continue picks up from there."));
         // Merged or closed is final, so there is nothing left to steer; failed and stopped still
         // get the composer, because that is where Continue lives.
         if (canSteer && s.Status is not ("merged" or "closed"))
@@ -210,7 +210,7 @@ internal sealed class SessionPanel : View
             var mark = last
                 ? (FrameworkElement)Ui.Margin(new Spinner(11), 0, 2, 0, 0)
                 : Ui.Margin(Ui.Icon("\uE73E", 10, T.Muted), 0, 3, 0, 0);
-            rows.Add(Ui.HStackTop(6, mark, Ui.Fill(Ui.Text(all[i].T, 12.5, T.Muted, wrap: true))));
+            rows.Add(Ui.HStackTop(6, mark, Ui.Fill(Ui.Text(all[i].Kind, 12.5, T.Muted, wrap: true))));
         }
         return Ui.VStack(4, rows.ToArray());
     }
@@ -242,7 +242,7 @@ internal sealed class SessionPanel : View
 
         // The same TextBox is reused across rebuilds, so the typed text and the focus survive a
         // redraw.
-        var box = UiHelpers.Framed(input, 8, 0, Ui.HStack(8, Ui.Fill(this.Keep(input)), send));
+        var box = CodingKit.Framed(input, 8, 0, Ui.HStack(8, Ui.Fill(this.Keep(input)), send));
         box.Padding = new Thickness(10, 3, 6, 3);
         return Ui.VStack(4, box,
             s.IsLive && !asking ? Ui.Text("It reads this after the step it's on.", 11.5, T.Muted) : null);

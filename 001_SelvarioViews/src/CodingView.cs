@@ -29,8 +29,8 @@ internal sealed class CodingSetup : View
     private List<string> repos;
     private string reposError;
     private string reposFor;
-    private readonly TextBox baseField = Ui.Input("The repository's default branch");
-    private readonly TextBox repoField = Ui.Input();
+    private readonly TextBox baseField = CodingKit.Input("The repository's default branch");
+    private readonly TextBox repoField = CodingKit.Input("");
 
     public CodingSetup(ProjectView host)
     {
@@ -65,7 +65,7 @@ internal sealed class CodingSetup : View
     /// </summary>
     private bool CanSetUp =>
         M.Project.Member(M.MeId) is { } me &&
-        (me.Admin || me.Roles.Contains(Role.Admin) || me.Roles.Contains(Role.Pm));
+        (me.Admin || me.Roles.Contains(Role.TechLead) || me.Roles.Contains(Role.Pm));
     private string Provider => Connections.FirstOrDefault(c => c.Id == connectorId)?.Provider;
 
     /// <summary>
@@ -123,7 +123,7 @@ internal sealed class CodingSetup : View
                     13, T.Text2, wrap: true)))),
             () => { enabled = !enabled; Invalidate(); });
 
-        var connection = Field("Connection", Ui.Select(
+        var connection = Field("Connection", CodingKit.Select(
             Connections.FirstOrDefault(c => c.Id == connectorId) is { } cur ? ConnectionName(cur) : "Choose a connection",
             Menus.Flyout(Connections.Select(c => Menus.Radio(ConnectionName(c), "connection",
                     c.Id == connectorId,
@@ -134,7 +134,7 @@ internal sealed class CodingSetup : View
         FrameworkElement repoPick;
         if (repos is { } listed)
         {
-            repoPick = Ui.Select(listed.Count == 0 ? "No repositories this connection can see"
+            repoPick = CodingKit.Select(listed.Count == 0 ? "No repositories this connection can see"
                 : repo.Length > 0 ? repo : "Choose a repository",
                 Menus.Flyout(listed.Select(r => Menus.Radio(r, "repo", r == repo,
                     () => { repo = r; Invalidate(); })).ToArray()));
@@ -162,14 +162,14 @@ internal sealed class CodingSetup : View
         {
             var on = size == b.Item1;
             return (FrameworkElement)new Press(Ui.Pad(Ui.Box(Ui.VStack(2,
-                Ui.HStack(8, Ui.Ring(on, 12), Ui.Text(b.Item2, 13, T.Ink, Ui.Medium)),
+                Ui.HStack(8, CodingKit.Ring(on, 12), Ui.Text(b.Item2, 13, T.Ink, Ui.Medium)),
                 Ui.Text($"{b.Item3} · {b.Item4} credits an hour while running", 12, T.Muted, wrap: true)),
                 null, 8, on ? T.Ink : T.Line), 12, 8), () => { size = b.Item1; Invalidate(); },
                 null, T.Faded(T.Hover, 0.5), 8);
         }).ToList();
         var box = Ui.VStack(6,
-            Ui.Label("Dev box"),
-            Ui.Columns(wide == 2 ? 3 : 1, 8, 8, sizes),
+            CodingKit.Label("Dev box"),
+            CodingKit.Columns(wide == 2 ? 3 : 1, 8, 8, sizes),
             Ui.Text($"One box for the project, shared by its sessions ({M.Coding.Limit} at once on your plan). It switches itself off when nothing runs, and a new size applies the next time it starts.",
                 12, T.Muted, wrap: true));
 
@@ -178,12 +178,12 @@ internal sealed class CodingSetup : View
             CodeBox.PrWord(Provider) + ": \"Implemented by Selvario for <first name> from <story key>\"",
             11.5, T.Ink, null, true, 0, T.Mono), 17);
         var author = Ui.VStack(4,
-            Ui.Label("Commits and pull requests"),
+            CodingKit.Label("Commits and pull requests"),
             Ui.Pad(Ui.Box(Ui.Selectable(pr), T.Faded(T.Hover, 0.6), 6, thick: 1), 12, 8));
 
         // Connection and repository sit side by side from band 1 up; the dev box cards need band 2
         // for three columns.
-        var whos = Ui.Columns(wide >= 1 ? 2 : 1, 12, 12, [connection, repository]);
+        var whos = CodingKit.Columns(wide >= 1 ? 2 : 1, 12, 12, [connection, repository]);
 
         // Save is blocked while saving, and when switching on without a repository; switching off
         // needs no repository.
@@ -206,7 +206,7 @@ internal sealed class CodingSetup : View
         CodeBox.HostName(c.Provider) + (c.Setting("account") is { } who ? " · " + who : "");
 
     private static FrameworkElement Field(string label, FrameworkElement content) =>
-        Ui.VStack(4, Ui.Label(label), content);
+        Ui.VStack(4, CodingKit.Label(label), content);
 
     private async void LoadRepos()
     {

@@ -98,7 +98,7 @@ public sealed class DashboardView : View
         return TopBar.Frame(crumb, search, TopBar.AccountMenu());
     }
 
-    UIElement Sidebar()
+    FrameworkElement Sidebar()
     {
         var account = App.Account;
         var rows = account.Workspaces.Select(w => Menus.WithMenu(
@@ -118,7 +118,7 @@ public sealed class DashboardView : View
         return Ui.Box(Ui.VStack(0,
             Ui.H(Ui.Pad(Ui.Box(Ui.CenterV(Ui.Spacing(Ui.Text("WORKSPACES", 11, T.Muted, Ui.Semibold), 0.8))), 16, 0), 40),
             Ui.Fill(Ui.Scroll(Ui.Pad(Ui.VStack(2, rows), 8, 0))),
-            Ui.Line(top: false),
+            Ui.Line(false),
             Ui.Pad(create, 8)),
             paint: T.Side);
     }
@@ -271,7 +271,7 @@ public sealed class DashboardView : View
                 Ui.HStack(6, Pictures.ProjectTile(n.Project, 18), Ui.Text(n.Project.Name, 12, T.Muted)),
                 200)),
             Ui.Icon("\uE72A", 12, T.Muted)), 16, 12),
-        () => App.Router.Show(n.Project, new Router.Target(File: n.FileId)),
+        () => App.Router.Show(n.Project, new Router.Target(FileId: n.FileId)),
         pressPaint: T.Faded(T.Hover, 0.6));
 
     static UIElement ActivityRow(Project p, Activity act)
@@ -283,7 +283,7 @@ public sealed class DashboardView : View
                 Pictures.ProjectTile(p, 20),
                 Ui.Fill(line),
                 Ui.Text(When.Ago(act.Date), 11.5, T.Muted)), 10, 8),
-            () => App.Router.Show(p, new Router.Target(File: act.FileId)),
+            () => App.Router.Show(p, new Router.Target(FileId: act.FileId)),
             pressPaint: T.Faded(T.Hover, 0.6), corner: 8), 4, 0, 4, 0);
     }
 
@@ -316,7 +316,7 @@ public sealed class DashboardView : View
             Progress(card),
             Ui.Spacer(),   // the flexible child, so the footer stays on the bottom edge whatever one card's description costs
             Ui.VStack(8,
-                Ui.Line(top: false),
+                Ui.Line(false),
                 new PushRow(who, footer),
                 card?.Last is { } last
                     ? Ui.Text($"{last.Who} {last.Text} · {When.Ago(last.Date)}", 11.5, T.Muted)
@@ -428,9 +428,9 @@ public sealed class DashboardView : View
     // their hands on the project is building it; an observer alone only watches
     static bool Test(Filter f, IReadOnlyList<Role> roles) => f switch
     {
-        Filter.Leading => roles.Contains(Role.Lead) || roles.Contains(Role.Editor),
-        Filter.Building => roles.Any(r => r is not Role.Lead and not Role.Editor and not Role.Observer),
-        Filter.Following => roles.All(r => r == Role.Observer),
+        Filter.Leading => roles.Contains(Role.Po) || roles.Contains(Role.Pm),
+        Filter.Building => roles.Any(r => r is not Role.Po and not Role.Pm and not Role.Stakeholder),
+        Filter.Following => roles.All(r => r == Role.Stakeholder),
         _ => true,
     };
 }

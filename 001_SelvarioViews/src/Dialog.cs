@@ -97,9 +97,9 @@ public abstract class Dialog : View
         s.Busy = busy;
         // The head and foot stay fixed while only the middle scrolls, all capped at 720 high.
         var fixedHead = Ui.MaxH(Ui.VStack(0,
-            Ui.Pad(Ui.Box(head, sizes: 1), 24, 20, 16, 0),
-            Ui.Fill(Ui.Scroll(Ui.Pad(Ui.Box(this, sizes: 1), 24, 16, 24, 20))),
-            Ui.VStack(0, Ui.Line(), Ui.Pad(Ui.Box(foot, sizes: 1), 24, 14))), 720);
+            Ui.Pad(Ui.Box(head), 24, 20, 16, 0),
+            Ui.Fill(Ui.Scroll(Ui.Pad(Ui.Box(this), 24, 16, 24, 20))),
+            Ui.VStack(0, Ui.Line(), Ui.Pad(Ui.Box(foot), 24, 14))), 720);
         return fixedHead;
     }, width);
 

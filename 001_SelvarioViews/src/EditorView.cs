@@ -181,7 +181,7 @@ sealed class EditorView : View
         // A version picked by the user wins. Otherwise the latest is shown, and current is null
         // when the file has no versions.
         var current = host.Shown.TryGetValue(file.Id, out var c) ? c
-            : latest?.V;
+            : latest?.VersionNumber;
         bool narrow = ActualWidth is > 0 and < 640;
 
         var parts = new List<string> { Model.Project.Slug };
@@ -192,22 +192,22 @@ sealed class EditorView : View
         {
             // Where you're reading, and what the line you can deliver looks like.
             Grid version = Ui.HStack(0,
-                approved is not null && approved.V != latest.V
-                    ? Segment($"v{approved.V}", current == approved.V, false,
-                        () => host.ShowVersion(file.Id, approved.V)) : null,
-                Segment(latest.IsDraft ? $"v{latest.V} draft" : $"v{latest.V}",
-                    current == latest.V, latest.IsDraft, () => host.ShowVersion(file.Id, latest.V)));
+                approved is not null && approved.VersionNumber != latest.VersionNumber
+                    ? Segment($"v{approved.VersionNumber}", current == approved.VersionNumber, false,
+                        () => host.ShowVersion(file.Id, approved.VersionNumber)) : null,
+                Segment(latest.IsDraft ? $"v{latest.VersionNumber} draft" : $"v{latest.VersionNumber}",
+                    current == latest.VersionNumber, latest.IsDraft, () => host.ShowVersion(file.Id, latest.VersionNumber)));
             ending.Add(Ui.Clipped(Ui.Box(version, null, 7, T.LineStrong)));
         }
 
-        if (file.Kind == "markdown" && versions.FirstOrDefault(v => v.V == current) is { } shownV
-            && versions.Any(v => v.V < shownV.V))
+        if (file.Kind == "markdown" && versions.FirstOrDefault(v => v.VersionNumber == current) is { } shownV
+            && versions.Any(v => v.VersionNumber < shownV.VersionNumber))
         {
             // Show or hide what changed since the version before the one shown.
             var on = DocChanges.On(shownV, versions, host.Changes.TryGetValue(file.Id, out var fv) ? fv : null);
             // prev is the nearest older version, which is not always shownV minus one. The Any
             // check above guarantees one exists, so 0 is never shown.
-            var prev = versions.LastOrDefault(v => v.V < shownV.V)?.V ?? 0;
+            var prev = versions.LastOrDefault(v => v.VersionNumber < shownV.VersionNumber)?.VersionNumber ?? 0;
             ending.Add(BarButton(narrow ? null : "Changes", "\uE8AB",
                 on ? "Hide what changed" : $"Show what changed since v{prev}",
                 on, () => host.ShowChanges(file.Id, !on)));
@@ -216,7 +216,7 @@ sealed class EditorView : View
         // What you're looking at isn't always the current version. To deliver an old one is to
         // start a new draft from its text.
         if (file.Kind == "markdown" && latest is not null && current is { } cur
-            && cur != latest.V && Roles_.CanEdit(Model.Roles))
+            && cur != latest.VersionNumber && Roles_.CanEdit(Model.Roles))
         {
             // Start again from this one.
             ending.Add(BarButton(narrow ? null : $"Restore v{cur}", "\uE81C",
@@ -240,7 +240,7 @@ sealed class EditorView : View
         if (file.Kind == "markdown" && latest is not null && latest.IsDraft
             && Roles_.CanApprove(Model.Roles, file.DocRole))
         {
-            ending.Add(Buttons.Lime($"Approve v{latest.V}", async () =>
+            ending.Add(Buttons.Lime($"Approve v{latest.VersionNumber}", async () =>
             {
                 // approving is stored on the view so the rebuilt button shows busy during the
                 // await. The reset comes after the catch, so a failure also clears it.

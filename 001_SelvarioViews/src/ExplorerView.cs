@@ -464,7 +464,7 @@ internal sealed class ExplorerView : View
                     var versions = Model.Versions.GetValueOrDefault(f.Id) ?? [];
                     // Markdown exports the version shown in the timeline, or the latest version if
                     // none is chosen, or an empty file when there are no versions.
-                    var shown = versions.FirstOrDefault(v => host.Shown.TryGetValue(f.Id, out var s) && v.V == s)
+                    var shown = versions.FirstOrDefault(v => host.Shown.TryGetValue(f.Id, out var s) && v.VersionNumber == s)
                         ?? versions.LastOrDefault();
                     await File.WriteAllBytesAsync(dest, System.Text.Encoding.UTF8.GetBytes(shown?.Text ?? ""));
                     break;
@@ -500,26 +500,26 @@ internal sealed class ExplorerView : View
     {
         // When no version is picked, the newest one counts as current. The caller only passes a
         // non-empty list, so versions[^1] is safe here.
-        int current = host.Shown.TryGetValue(fileId, out var s) ? s : versions[^1].V;
+        int current = host.Shown.TryGetValue(fileId, out var s) ? s : versions[^1].VersionNumber;
         // Only the newest non-draft version gets the solid dot. Older approved versions get a
         // plain outline.
-        int? approved = versions.LastOrDefault(v => !v.IsDraft)?.V;
+        int? approved = versions.LastOrDefault(v => !v.IsDraft)?.VersionNumber;
 
         var rows = versions.AsEnumerable().Reverse().Select<Version, UIElement>(v =>
         {
             FrameworkElement dot = v.IsDraft
                 ? new Ellipse { Width = 9, Height = 9, Stroke = T.Amber, StrokeThickness = 1.5,
                     StrokeDashArray = new() { 1.4, 1.4 } }
-                : v.V == approved
+                : v.VersionNumber == approved
                     ? Ui.Dot(9, T.Ink)
                     : new Ellipse { Width = 9, Height = 9, Stroke = T.Muted, StrokeThickness = 1.5 };
             return Ui.Tip(new Press(Ui.H(Ui.Pad(Ui.HStack(10, dot,
-                Ui.W(Ui.Text(v.IsDraft ? $"v{v.V} draft" : $"v{v.V}", 12.5,
+                Ui.W(Ui.Text(v.IsDraft ? $"v{v.VersionNumber} draft" : $"v{v.VersionNumber}", 12.5,
                     v.IsDraft ? T.Amber : T.Ink, null, false, 0, T.Mono), 70),
                 ActualWidth < 250 ? Ui.Spacer(0) : Ui.Fill(Ui.Text(v.Note ?? "", 12.5, color: T.Muted)),
                 Ui.Text(Days.Relative(v.Date), 12, color: T.Muted)), 16, 0), 28),
-                () => host.ShowVersion(fileId, v.V),
-                fill: current == v.V ? T.Active : null, hover: current == v.V ? T.Active : T.Hover),
+                () => host.ShowVersion(fileId, v.VersionNumber),
+                fill: current == v.VersionNumber ? T.Active : null, hover: current == v.VersionNumber ? T.Active : T.Hover),
                 $"{v.Note} · {v.Author}");
         });
 

@@ -84,18 +84,18 @@ public sealed partial class FileScreen : View
         var latest = versions.LastOrDefault();
         // Falls back to the latest version when nothing is picked or the picked number is no
         // longer in the list.
-        var shown = versions.FirstOrDefault(v => v.V == Shown) ?? latest;
+        var shown = versions.FirstOrDefault(v => v.VersionNumber == Shown) ?? latest;
         var body = new List<UIElement>();
         if (file.Story != null) body.Add(ProjectViews.StoryCard(host, file));
-        if (shown != null && latest != null && shown.V != latest.V)
+        if (shown != null && latest != null && shown.VersionNumber != latest.VersionNumber)
             body.Add(Ui.HStack(6, Ui.Icon("\uE81C", 12, T.Muted),
-                Ui.Fill(Ui.Text($"You're looking at v{shown.V} from {Days.Short(shown.Date)}. The latest is v{latest.V}.", 12.5, T.Muted, wrap: true))));
+                Ui.Fill(Ui.Text($"You're looking at v{shown.VersionNumber} from {Days.Short(shown.Date)}. The latest is v{latest.VersionNumber}.", 12.5, T.Muted, wrap: true))));
         // Editing is offered only on the latest version, so an older version is never written
         // over.
-        bool edit = Model.Roles.CanEdit() && shown?.V == latest?.V;
+        bool edit = Model.Roles.CanEdit() && shown?.VersionNumber == latest?.VersionNumber;
         // The version compared against is the highest-numbered one below the shown one, not its
         // list neighbour; the first version has none and is shown whole.
-        Core.Version before = shown != null && DocChanges.On(shown, versions, ChangesPick) ? versions.LastOrDefault(v => v.V < shown.V) : null;
+        Core.Version before = shown != null && DocChanges.On(shown, versions, ChangesPick) ? versions.LastOrDefault(v => v.VersionNumber < shown.VersionNumber) : null;
         if (before != null)
             body.Add(ProjectViews.Diff(Bare(file, before.Text), Bare(file, shown.Text)));
         else if (shown?.Text.Trim().Length > 0)

@@ -17,14 +17,16 @@ public static class Form
     // Restyled live when the theme changes, so an open dialog keeps up with the switch.
     static readonly List<(WeakReference<Control> t, bool bare)> fields = [];
 
-    public static FrameworkElement Labeled(string label, string? hint, UIElement content) =>
+    public static FrameworkElement Labeled(string label, string? hint = null, UIElement? content = null, UIElement? field = null) =>
         Ui.VStack(8,
             Ui.HStack(4, Ui.Text(label, 13, T.Ink, Ui.Medium), hint != null ? Ui.Text(hint, 13, T.Muted) : null),
-            content);
+            content ?? field);
 
     /// <summary>A single-line entry. The hairline border plus reduced MinHeight makes it read as a
     /// text field rather than a button.</summary>
-    public static TextBox Input(string placeholder, double size = 14, double height = 38) =>
+    public static TextBox Input(string placeholder = "", double size = 14, double height = 38, double? fontSize = null) =>
+        Input(placeholder, fontSize ?? size, height);
+    static TextBox Input(string placeholder, double size, double height) =>
         Hairline(new TextBox
         {
             PlaceholderText = placeholder,
@@ -106,8 +108,9 @@ public static class Form
             "TextControlElevationBorderFocusedBrush"]);
     }
 
-    public static TextBox Area(string placeholder, int lines = 3, int most = 6, double size = 14)
+    public static TextBox Area(string placeholder, int lines = 3, int most = 6, double size = 14, int? rows = null)
     {
+        lines = rows ?? lines;
         // Takes a line as 1.4 times the font size. At 14 pt that is 19.6, so 3 lines give a
         // MinHeight of 78.8 and 6 lines give a MaxHeight of 137.6, with 20 added for padding and
         // border.
@@ -343,7 +346,7 @@ public static class Form
     }
 
     /// <summary>Project app tile: the logo, or the colour token behind the monogram.</summary>
-    public static FrameworkElement Tile(string name, string color, Uri? logo, double size, double radius, double font)
+    public static FrameworkElement Tile(string name, string color, Uri? logo, double size = 40, double radius = 10, double font = 12.5)
     {
         if (logo != null)
             return Ui.H(Ui.W(Ui.Box(new Microsoft.UI.Xaml.Controls.Image

@@ -30,7 +30,7 @@ public sealed class InboxView : View
     protected override UIElement Build()
     {
         var inbox = Shell.Inbox;
-        var on = App.Account.Phase == Account.Phases.In;
+        var on = App.Account.Phase == Account.Phases.SignedIn;
         var waiting = inbox.Drafts.Count;
         var header = Ui.Pad(Ui.HStack(8,
             new SelvarioMark(20),

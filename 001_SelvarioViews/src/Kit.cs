@@ -186,7 +186,7 @@ public static class Kit
 
     /// <summary>A text input with its background and border cleared in every state, for a field that sits
     /// inside a frame drawn by its parent.</summary>
-    public static TextBox BareField(string placeholder, double size = 13.5)
+    public static TextBox BareField(string placeholder = "", double size = 13.5)
     {
         var field = new TextBox
         {

@@ -163,8 +163,8 @@ public sealed class WorkspaceSettingsSheet : Dialog
             if (!remove && data == null) return;
             logoBusy = true; Changed();
             await Writing.Run(Fail, () => remove
-                ? People.RemoveImage(ImageKind.Logo, w.Id, w.LogoPath)
-                : People.SetImage(ImageKind.Logo, w.Id, data, w.LogoPath, Images.SquarePng));
+                ? People.RemoveImage(ImageKind.Workspace, w.Id, w.LogoPath)
+                : People.SetImage(ImageKind.Workspace, w.Id, data, w.LogoPath, Images.SquarePng));
         }
         catch (Exception ex) { failure = ex.Message; }
         // Runs after success, failure and an early return alike, so the spinner never sticks.
@@ -197,7 +197,7 @@ public sealed class WorkspaceSettingsSheet : Dialog
 
     protected override IEnumerable<UIElement> Actions()
     {
-        yield return Buttons.Quiet("Done", Close, onDark: true);
+        yield return Buttons.Quiet("Done", Close);
     }
 }
 
@@ -246,7 +246,7 @@ public sealed class JoinView : View
         if (p == null) return Ui.VStack(20,
             Ui.CenterH(Ui.Spacing(Ui.Text("This invite link isn't valid", 26, T.Ink, Ui.Semibold), -0.8)),
             Centering.Center(Ui.Text("It may have been revoked. Ask whoever sent it for a new one.", 14.5, T.Text2, wrap: true)),
-            Ui.CenterH(Buttons.Quiet("Go to Selvario", () => App.Router.SetJoin(null), onDark: true)));
+            Ui.CenterH(Buttons.Quiet("Go to Selvario", () => App.Router.SetJoin(null))));
 
         var account = App.Account;
         FrameworkElement logo = Form.Tile(p.WorkspaceName, p.Color, p.Logo, 64, 16, 20);

@@ -45,12 +45,12 @@ internal static class Planner
 
     // lime hands over to the shared lime button.
     public static FrameworkElement SmallButton(string title, Action click, bool lime = false, bool quiet = false,
-        bool enabled = true, string? tip = null)
+        bool enabled = true, string? tip = null, bool destructive = false)
     {
         // The lime case skips the Ui.Left wrapper that the plain button gets.
         if (lime) return Ui.Tip(Buttons.Lime(title, click, true, null, enabled), tip);
         var b = new Press(Ui.H(Ui.Pad(Ui.Box(Ui.CenterV(Ui.Text(title, 12.5,
-                quiet ? T.Muted : T.Ink, Ui.Medium)), null, 7, quiet ? null : T.LineStrong), 10, 0), 28),
+                destructive ? T.Red : quiet ? T.Muted : T.Ink, Ui.Medium)), null, 7, quiet ? null : T.LineStrong), 10, 0), 28),
             click, hover: T.Hover, radius: 7) { IsEnabled = enabled };
         // Disabled buttons are dimmed by hand, matching the 0.45 used for the inline Add button.
         if (!enabled) b.Opacity = 0.45;

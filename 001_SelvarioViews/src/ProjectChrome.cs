@@ -59,7 +59,7 @@ internal sealed class ProjectTopBar : View
         // A group with no workspace is labelled "Projects", and the current project is marked with
         // a check.
         foreach ((Workspace w, List<Project> list) in account.Mine)
-            items.AddRange([Menus.Line(), Menus.Label(w?.Name ?? "Projects")]
+            items.AddRange(new MenuFlyoutItemBase[] { Menus.Line(), Menus.Label(w?.Name ?? "Projects") }
                 .Concat(list.Select(o => Menus.Item(o.Name, () => App.Router.Show(o), o.Id == project.Id ? "\uE73E" : null))));
         var menu = Menus.Flyout([.. items]);
 
@@ -123,7 +123,7 @@ internal sealed class StatusBar : View
     {
         ProjectModel model = host.Model;
         // This count drives the amber "waiting on you" notice, which is left out when it is zero.
-        int drafts = model.Drafts().Count;
+        int drafts = model.Drafts(true).Count;
         int people = model.Project.Members.Count;
         UIElement T_(string s) => Ui.Text(s, 12, T.Muted);
 

@@ -45,7 +45,7 @@ public sealed class ProjectView : View
     readonly DragHandle left, right;
     readonly KeyEventHandler keys;
 
-    public ProjectView(Project p) : this(new(p, App.Account.MeId, App.Account.Me?.First ?? "", App.Account.Me?.Name ?? "")) { }
+    public ProjectView(Project p) : this(new ProjectModel(p, App.Account.MeId, App.Account.Me?.First ?? "", App.Account.Me?.Name ?? "")) { }
 
     public ProjectView(ProjectModel model, bool live = true, string? open = null, bool chat = true)
     {
@@ -273,11 +273,11 @@ public sealed class ProjectView : View
             var roles = Model.Roles;
             // Each role sees the views listed for it; a person with none of these roles starts
             // with no view tabs.
-            if (roles.Contains(Role.ProductOwner) || roles.Contains(Role.Developer) || roles.Contains(Role.Stakeholder) || roles.Contains(Role.DeliveryLead))
+            if (roles.Contains(Role.Po) || roles.Contains(Role.Developer) || roles.Contains(Role.Stakeholder) || roles.Contains(Role.Pm))
                 Tabs.Add(Pick.ViewOf("backlog"));
-            if (roles.Contains(Role.ProductOwner) || roles.Contains(Role.DeliveryLead))
+            if (roles.Contains(Role.Po) || roles.Contains(Role.Pm))
                 Tabs.Add(Pick.ViewOf("sprints"));
-            if (roles.Contains(Role.ProductOwner) || roles.Contains(Role.Developer))
+            if (roles.Contains(Role.Po) || roles.Contains(Role.Developer))
                 Tabs.Add(Pick.ViewOf("roadmap"));
         }
         // A link that pointed into this project lands on its document; one
@@ -288,6 +288,8 @@ public sealed class ProjectView : View
         // An explicit file id wins over a path; a path resolves only when it is non-empty and
         // matches a file.
         if ((lead?.FileId ?? (lead?.Path is { Count: > 0 } p ? Tree.FileAt(Model.Files, p)?.Id : null)) is { } open) Open(open);
+        // Otherwise a landing that names a role's document (the brief of a new project) opens it.
+        else if (lead?.Tab is { } role && Model.Doc(role) is { } doc) Open(doc.Id);
         if (lead?.Chat == true) SetChat(true);
         // A pending question opens the chat and is sent, tied to the landing's file id, which may
         // be null.

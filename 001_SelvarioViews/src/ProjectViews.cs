@@ -31,7 +31,7 @@ public static class ProjectViews
     public static FrameworkElement Session(ProjectView host, string fileId) => new SessionPanel(host, fileId);
 
     /// <summary>A live document, reused per file.</summary>
-    public static FrameworkElement Doc(ProjectView host, FileRow file, string content, bool editable, bool hideStatusLine) =>
+    public static FrameworkElement Doc(ProjectView host, FileRow file, string content, bool editable, bool hideStatusLine = false) =>
         Reuse(host, "doc:" + file.Id, () => new EditableDoc(host, file.Id), d => d.Show(content, editable, hideStatusLine));
 
     /// <summary>A line diff between a product and the one it amends. Rebuilt each time.</summary>

@@ -96,7 +96,7 @@ sealed class RoadmapView : View
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollMode = ScrollMode.Auto,
             VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollMode = ScrollMode.Disabled,
         };
-        return Ui.Box(Ui.Scroll(Ui.Pad(Ui.VStack(16, head, all, empty), 0, 28), vertical: false), T.Bg);
+        return Ui.Box(Ui.Scroll(Ui.Pad(Ui.VStack(16, head, all, empty), 0, 28), false), T.Bg);
     }
 
     internal void Begin()
@@ -155,7 +155,7 @@ sealed class RoadmapView : View
         if (row.Epics.Count == 0) body.Add(Planner.Empty("No epics yet. Ask Selvario to put some in, or pick this release on an epic.", 8, 12));
         if (planner) body.Add(Ui.VStack(10, Ui.Line(), Ui.HStack(8,
             Planner.SmallButton("Mark released", () => StoryParts.Run(() => Model.UpdateRelease(rec.Name, state: "released"), "Couldn't save that"))!,
-            Planner.SmallButton("Remove", () => StoryParts.Run(() => Model.DeleteRelease(rec.Name), "Couldn't save that"), danger: true))));
+            Planner.SmallButton("Remove", () => StoryParts.Run(() => Model.DeleteRelease(rec.Name), "Couldn't save that"), destructive: true))));
         return Ui.Top(Ui.W(Ui.Pad(Ui.Box(Ui.VStack(12, body.ToArray()), T.Panel, 12, T.Line, 1), 14), column));
     }
 

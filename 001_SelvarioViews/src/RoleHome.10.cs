@@ -19,7 +19,7 @@ public sealed partial class RoleHome : View
         return Ui.Left(
             Ui.H(Ui.Pad(Ui.Box(
                 Ui.CenterV(Ui.HStack(3,
-                    severity == "high" ? Ui.Icon(Ic.Alert, 9.5, accent) : null,
+                    severity == "high" ? Ui.Icon(G.Warning, 9.5, accent) : null,
                     Ui.Text(severity is [var c, .. var rest] ? char.ToUpperInvariant(c) + rest : "", 11, accent, Ui.Medium))),
                 severity == "low" ? T.Clear : T.Faded(accent, .1), 5,
                 severity == "low" ? T.Line : T.Faded(accent, .4), 1), 6d, 0d), 19));
@@ -36,7 +36,7 @@ public sealed partial class RoleHome : View
     FrameworkElement OwnerFace(string owner, double size = 20)
     {
         if (owner == "Selvario")
-            return Ui.H(Ui.W(Ui.Box(Ui.CenterV(Ui.CenterH(Ui.Icon(Ic.Ai, size * .5, T.OnBrand))),
+            return Ui.H(Ui.W(Ui.Box(Ui.CenterV(Ui.CenterH(Ui.Icon(G.Sparkle, size * .5, T.OnBrand))),
                 T.Brand, size / 2), size), size);
 
         if (PersonFor(owner) is { } person)
@@ -106,27 +106,28 @@ public sealed partial class RoleHome : View
         var stories = M.AllStories;
         var cases = M.QaCases;
         var review = stories.Where(s => s.Meta.Status == "in_review").ToList();
-        // A story counts as verified only when its Sprint names a release. It also has to be done,
+        // A story counts as verified only when its Release names a declared release. It also has to be done,
         // or have an approved latest version. The empty default gives "no versions" without a
         // throw.
-        var verified = stories.Where(s => M.Releases.Any(r => r.Name == s.Meta.Sprint)
+        var releases = Planning.Releases(M.Facts);
+        var verified = stories.Where(s => releases.Any(r => r.Name == s.Meta.Release)
             && (s.Meta.Status == "done" || M.Versions.GetValueOrDefault(s.Id, new()).LastOrDefault()?.Status == "approved")).ToList();
         // Bugs are found by their key prefix, not by status, so a bug may also show under In
         // review.
         var bugs = stories.Where(s => s.Meta.Key.StartsWith("BUG")).ToList();
-        // The opened story wins, then the first story waiting for review, then the first verified
-        // one. A bug can appear here only when opened names it.
-        var first = stories.FirstOrDefault(s => s.Id == opened) ?? review.FirstOrDefault() ?? verified.FirstOrDefault();
+        // The picked story wins, then the first story waiting for review, then the first verified
+        // one. A bug can appear here only when qaPicked names it.
+        var first = stories.FirstOrDefault(s => s.Id == qaPicked) ?? review.FirstOrDefault() ?? verified.FirstOrDefault();
 
         var list = Ui.VStack(20,
             Panel("In review", $"{review.Count} waiting", null,
                 review.Count == 0 ? Empty("Nothing to review.") : null,
-                Ui.VStack(0, review.Select(row => StoryLine(row, selected: row == first)).ToArray())),
+                Ui.VStack(0, review.Select(row => QaStoryLine(row, cases, first)).ToArray())),
             Panel("Verified", M.Lifecycle.Next is { } n ? $"for {n.Record.Name}" : "recently", null,
                 verified.Count == 0 ? Empty("Nothing verified yet.") : null,
-                Ui.VStack(0, verified.Select(row => StoryLine(row, selected: row == first)).ToArray())),
+                Ui.VStack(0, verified.Select(row => QaStoryLine(row, cases, first)).ToArray())),
             bugs.Count == 0 ? null : Panel("Bugs", $"{bugs.Count} logged", null,
-                bugs.Select(row => StoryLine(row, right: SeverityBadge(row.Meta.Severity), pick: () => Nav.OpenBug(row.Id))).ToArray()));
+                bugs.Select(row => StoryLine(row, right: SeverityBadge(row.Meta.Severity), pick: () => Nav.Open(row.Id))).ToArray()));
 
         var detail = first is null ? Panel("Verify", null, null, Empty("Pick a story.")) : QaVerify(first, cases.GetValueOrDefault(first.Id) ?? new());
         var notice = qaNotice is (var title, var detail2, _)
@@ -146,7 +147,7 @@ public sealed partial class RoleHome : View
     }
 
     /// <summary>Tell the user what we did, then let it pass.</summary>
-    async void QaSay(string title, string detail)
+    async void QaSay(string title, string? detail = null)
     {
         // TickCount serves as a token for this notice. Two calls in the same tick share an id, so
         // the first delay would clear the second message early.
@@ -271,15 +272,15 @@ public sealed partial class RoleHome : View
     {
         if (judge && open)
         {
-            yield return DevButton("Log bug in chat", () => QaBug(row, ""), Ic.Chat);
-            yield return DevButton("Send back", () => { qaSendingBack = !qaSendingBack; Invalidate(); }, Ic.Undo);
-            yield return Ui.Tip(Buttons.Lime("Pass story", () =>
+            yield return DevButton("Log bug in chat", () => QaBug(row, ""), G.Chat);
+            yield return DevButton("Send back", () => { qaSendingBack = !qaSendingBack; Invalidate(); }, G.Undo);
+            yield return Ui.Tip(Button("Pass story", () =>
             {
                 // The notice is shown at once and does not wait for the save to finish. If the
                 // save fails, the failure appears through the key's Failure slot beside it.
                 Run(key, () => M.SetStatus(row.Id, "done", A.People), "Couldn't save it");
                 QaSay(row.Meta.Key + " passed QA", "Moved to Done. The sprint burndown updated.");
-            }, primary: true, Ic.Done, enabled: allPass), allPass ? null : "Every test case has to pass first");
+            }, primary: true, G.Check, enabled: allPass), allPass ? null : "Every test case has to pass first");
         }
         else if (!judge)
             yield return Ui.Text("Only QA can pass or fail a story.", 12, T.Muted);

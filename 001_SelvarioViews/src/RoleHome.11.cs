@@ -40,12 +40,12 @@ public sealed partial class RoleHome : View
             qaSendingBack = false;
             Invalidate();
         });
-        var cancel = new Press(Pad(CenterV(Text("Cancel", 12.5, T.Ink, Medium)), 10, 0).H(28), () => { qaSendingBack = false; Invalidate(); }, null, T.Hover, 7);
+        var cancel = new Press(Ui.Pad(Ui.CenterV(Text("Cancel", 12.5, T.Ink, Medium)), 10, 0).H(28), () => { qaSendingBack = false; Invalidate(); }, null, T.Hover, 7);
         // The handler is added every time this panel is built, because qaReason is kept and
         // reused. FocusReason removes itself so handlers don't pile up and focus isn't taken again
         // on a later load.
         qaReason.Loaded += FocusReason;   // caret goes in once, when the panel opens
-        return Holding(HStack(8, Fill(Keep(qaReason)), Bottom(VStack(6, send, cancel))), qaReason);
+        return Holding(HStack(8, Ui.Fill(Keep(qaReason)), Ui.Bottom(VStack(6, send, cancel))), qaReason);
     }
 
     private void FocusReason(object sender, RoutedEventArgs e)
@@ -64,21 +64,19 @@ public sealed partial class RoleHome : View
     FrameworkElement QaCaseRow(TestCase t, bool first, bool judge, string key)
     {
         var dot = t.Status is "pass" or "fail"
-            ? ((UIElement)Box(CenterV(CenterH(Icon(t.Status == "pass" ? "\uE73E" : "\uE711", 7, T.White))), t.Status == "pass" ? T.Green : T.Red, 8).W(16).H(16))
+            ? ((UIElement)Box(Ui.CenterV(Ui.CenterH(Icon(t.Status == "pass" ? "\uE73E" : "\uE711", 7, T.White))), t.Status == "pass" ? T.Green : T.Red, 8).W(16).H(16))
             : new Ellipse { Width = 16, Height = 16, Stroke = T.LineStrong, StrokeThickness = 1 };
-        var text = LineHeight(Text(t.Text, 13, T.Text2, wrap: true), 18);
+        var text = Ui.LineHeight(Text(t.Text, 13, T.Text2, wrap: true), 18);
         text.TextTrimming = TextTrimming.None;        // wraps instead of trimming
-        var ask = HStack(10, dot, Fill(text));
+        var ask = HStack(10, dot, Ui.Fill(text));
         FrameworkElement whether;
         if (judge)
         {
             FrameworkElement Answer(string label, bool on, SolidColorBrush tone, CornerRadius r)
             {
-                // Pressing the answer that is already chosen sends an empty status, which clears
-                // the case. Pressing the other answer sends "pass" or "fail".
-                var want = on ? "" : label.ToLowerInvariant();
-                var face = CenterV(CenterH(Text(label, 11.5, on ? T.White : T.Text2, on ? Bold : Medium))).H(20).W(44);
-                return new Border { CornerRadius = r, Background = on ? T.Faded(tone, 0.85) : null, Child = new Press(face, () => RecordCase(t, want), null, T.Hover, 0) };
+                // Pressing the answer that is already chosen resets the case to untested; a new
+                // failure files a bug against the story.
+                return CaseSegment(t, key, label, on, tone, r);
             }
             whether = Box(Panes(0,
                 Answer("Pass", t.Status == "pass", T.Green, new(5, 0, 0, 5)),
@@ -92,7 +90,7 @@ public sealed partial class RoleHome : View
             whether = Text(t.Status.Length == 0 ? "" : char.ToUpperInvariant(t.Status[0]) + t.Status[1..], 11.5, T.Muted);
         }
         var line = new Trailing(ask, whether) { Spacing = 10, MinMain = 200, Below = 6, Indent = 26 }.MinH(20);
-        var row = Pad(Box(line, t.Status == "fail" ? T.Faded(T.Red, 0.06) : null, 0, null, 1), 12, 6);
+        var row = Ui.Pad(Box(line, t.Status == "fail" ? T.Faded(T.Red, 0.06) : null, 0, null, 1), 12, 6);
         // Only rows after the first get a rule above them, so the list never starts with a line.
         return first ? row : VStack(0, Line(false), row);
     }
@@ -122,8 +120,8 @@ public sealed partial class RoleHome : View
         {
             FrameworkElement dot = m.State switch
             {
-                "done" => Box(CenterV(CenterH(Icon("\uE73E", 8.5, T.White))), T.Green, 9).W(18).H(18),
-                "current" => Box(CenterH(Dot(6, T.OnBrand)), T.Brand, 9).W(18).H(18),
+                "done" => Box(Ui.CenterV(Ui.CenterH(Icon("\uE73E", 8.5, T.White))), T.Green, 9).W(18).H(18),
+                "current" => Box(Ui.CenterH(Dot(6, T.OnBrand)), T.Brand, 9).W(18).H(18),
                 _ => new Ellipse { Width = 18, Height = 18, Fill = T.Panel, Stroke = T.LineStrong, StrokeThickness = 2 },
             };
             var title = Text(m.Title, 13.5, m.State == "next" ? T.Text2 : T.Ink,
@@ -132,7 +130,7 @@ public sealed partial class RoleHome : View
             // active sprint with a number above zero.
             var sub = Text(m.Date + (m.State == "current" && sprintNo > 0
                 ? $" · {stats.Pct}% done, {stats.DaysLeft} days left" : ""), 12, T.Muted);
-            var row = HStackTop(12, Margin(dot, 0, 2, 0, 0), Fill(VStack(0, title, sub)));
+            var row = HStackTop(12, Ui.Margin(dot, 0, 2, 0, 0), Ui.Fill(VStack(0, title, sub)));
             // The rows before it get a bottom margin of 16, which leaves room for the connector.
             if (i == ms.Count - 1) return (UIElement)row;            // the last one has nothing after it
             row.Margin = new Thickness(0, 0, 0, 16);
@@ -155,7 +153,7 @@ public sealed partial class RoleHome : View
         var high = M.Risks.Where(r => r.Severity == "high").ToList();
         return Panel("High risks", null, null,
             high.Count == 0 ? Empty("No high risks right now.") : null,
-            VStack(0, high.Select(r => Margin(VStack(4,
+            VStack(0, high.Select(r => Ui.Margin(VStack(4,
                 Text(r.Title, 13.5, T.Ink, Medium, wrap: true),
                 string.IsNullOrEmpty(r.Mitigation) ? null : Text(r.Mitigation, 12.5, T.Text2, wrap: true),
                 string.IsNullOrEmpty(r.Owner) ? null : HStack(6, OwnerFace(r.Owner, 16), Text(r.Owner + (r.Review != null ? " · review " + r.Review : ""), 12, T.Muted))), 0, 4, 0, 4)).ToArray()));
@@ -178,9 +176,9 @@ public sealed partial class RoleHome : View
                 // asterisks removed. The rest is joined back with " · ". A line without a middle
                 // dot lands entirely in the left column.
                 var parts = Regex.Split(d, @"\s*·\s*");
-                return Ruled(Margin(HStackTop(12,
-                    Margin(Text(parts[0].Replace("*", ""), 12, T.Muted).W(56), 0, 1, 0, 0),
-                    Fill(Text(string.Join(" · ", parts.Skip(1)), 13, T.Text2, wrap: true))), 0, 8, 0, 8), i > 0);
+                return Ruled(Ui.Margin(HStackTop(12,
+                    Ui.Margin(Text(parts[0].Replace("*", ""), 12, T.Muted).W(56), 0, 1, 0, 0),
+                    Ui.Fill(Text(string.Join(" · ", parts.Skip(1)), 13, T.Text2, wrap: true))), 0, 8, 0, 8), i > 0);
             }).ToArray()));
     }
 
@@ -242,13 +240,13 @@ public sealed partial class RoleHome : View
         var items = new List<UIElement>
         {
             HStack(8,
-                Bottom(Text($"v{version.V}", 22, T.Ink, Semibold, false, 0, T.Mono)),
-                draft1 == null ? null : Margin(Bottom(Text($"→ v{draft1.V} draft", 13, T.Amber, null, false, 0, T.Mono)), 0, 0, 0, 3),
-                Margin(Bottom(Fill(note)), 8, 0, 0, 3)),
+                Ui.Bottom(Text($"v{version.VersionNumber}", 22, T.Ink, Semibold, false, 0, T.Mono)),
+                draft1 == null ? null : Ui.Margin(Ui.Bottom(Text($"→ v{draft1.VersionNumber} draft", 13, T.Amber, null, false, 0, T.Mono)), 0, 0, 0, 3),
+                Ui.Margin(Ui.Bottom(Ui.Fill(note)), 8, 0, 0, 3)),
         };
         if (draft1 != null && changed.Count > 0)
-            items.Add(Margin(Pad(Box(VStack(4,
-                        [Text($"What v{draft1.V} adds", 12, T.Amber, Medium),
+            items.Add(Ui.Margin(Ui.Pad(Box(VStack(4,
+                        [Text($"What v{draft1.VersionNumber} adds", 12, T.Amber, Medium),
                          ..changed.Select(l => Text("+ " + l, 12.5, T.Text2, wrap: true))]),
                     T.Faded(T.Amber, 0.06), 8, T.Faded(T.Amber, 0.35), 1), 12, 10), 0, 12, 0, 0));
         // Sections and decisions come from the draft when there is one, so they preview what it
@@ -265,7 +263,7 @@ public sealed partial class RoleHome : View
             return (UIElement)line;
         });
         // Sections and decisions sit side by side once the page is 632 wide.
-        items.Add(Margin(new Columns(page >= 632 ? 0 : double.PositiveInfinity, [1, 1],
+        items.Add(Ui.Margin(new Columns(page >= 632 ? 0 : double.PositiveInfinity, [1, 1],
             Column("Sections", HomeData.Headings(text).Select(h => Text(h, 13, T.Text2, wrap: true))),
             Column("Architecture decisions", decisions)) { Spacing = 16, Stretch = false }, 0, 12, 0, 0));
         return Panel("Architecture", M.Path(doc.Id),

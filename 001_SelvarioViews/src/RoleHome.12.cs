@@ -26,7 +26,7 @@ public sealed partial class RoleHome : View
         && M.Versions.GetValueOrDefault(f.Id) is { Count: > 1 } vs && vs[^1].IsDraft
         && Permissions.Can(M.Roles, new Act.ApproveDoc(f.DocRole!)))
       .OrderBy(f => f.Name, StringComparer.Ordinal)
-      .Select(f => (f.Id, $"{f.Name} v{M.Versions[f.Id][^1].V}", M.Versions[f.Id][^1].Note ?? "", true));
+      .Select(f => (f.Id, $"{f.Name} v{M.Versions[f.Id][^1].VersionNumber}", M.Versions[f.Id][^1].Note ?? "", true));
     // Stories in review become "Open" rows (flag false) rather than "Approve" rows, so a review is
     // done from the story itself, never from this card.
     var review = M.SprintStats.InReview.Select(s => (s.Id, $"Code review: {s.Meta.Key}",
@@ -35,8 +35,8 @@ public sealed partial class RoleHome : View
     var rows = pend.Concat(review).ToList();
     return Panel("Pending approvals", rows.Count > 0 ? $"{rows.Count} open" : null, null,
       rows.Count == 0 ? Empty("Nothing waiting on you.") : null,
-      VStack(0, rows.Select((r, i) => Ruled(Margin(HStack(12,
-        Fill(VStack(2,
+      VStack(0, rows.Select((r, i) => Ruled(Ui.Margin(HStack(12,
+        Ui.Fill(VStack(2,
           Text(r.Item2, 13.5, T.Ink, Ui.Medium),
           Text(r.Item3, 12, T.Muted, wrap: true))),
         r.Item4
@@ -56,9 +56,9 @@ public sealed partial class RoleHome : View
       rows.Count == 0 ? Empty("No stories are flagged.") : null,
       VStack(0, rows.Select((r, i) => {
         var s = M.Files[r.StoryId!].Story;
-        return Ruled(new Press(Margin(VStack(6,
-          HStack(8, s is null ? null : Text(s.Key, 11.5, T.Muted, null, false, 0, T.Mono), Fill(Text(r.Title, 13.5, T.Ink)), SeverityBadge(r.Severity)),
-          HStack(8, s is null ? null : StatusPill(s.Status), Fill(Text(r.Mitigation ?? "No mitigation yet", 12, T.Muted)))),
+        return Ruled(new Press(Ui.Margin(VStack(6,
+          HStack(8, s is null ? null : Text(s.Key, 11.5, T.Muted, null, false, 0, T.Mono), Ui.Fill(Text(r.Title, 13.5, T.Ink)), SeverityBadge(r.Severity)),
+          HStack(8, s is null ? null : StatusPill(s.Status), Ui.Fill(Text(r.Mitigation ?? "No mitigation yet", 12, T.Muted)))),
           0, 10, 0, 10),
           () => Nav.Open(r.StoryId!)),
           i > 0);
@@ -83,9 +83,9 @@ public sealed partial class RoleHome : View
         // chose X". With no "·", the whole line is shown as the text.
         var parts = e.Split('·').Select(p => p.Trim()).ToList();
         var meta = parts.Count > 1 ? parts[1] : null;
-        return Ruled(Margin(HStackTop(12,
-          Margin(W(Text(parts[0].Replace("*", ""), 12, T.Muted), 56), 0, 1, 0, 0),
-          Fill(Text(meta ?? e, 13, meta?.Contains("ADR") == true ? T.Ink : T.Text2, wrap: true))),
+        return Ruled(Ui.Margin(HStackTop(12,
+          Ui.Margin(Ui.W(Text(parts[0].Replace("*", ""), 12, T.Muted), 56), 0, 1, 0, 0),
+          Ui.Fill(Text(meta ?? e, 13, meta?.Contains("ADR") == true ? T.Ink : T.Text2, wrap: true))),
           0, 8, 0, 8),
           i > 0);
       }).ToArray());
@@ -105,7 +105,7 @@ public sealed partial class RoleHome : View
     var me = M.Project.Member(M.MeId);
     // Only admins, product owners and project managers see "Switch on"; others get a plain
     // "Coding" link to the same page.
-    var admin = me is not null && (me.Admin || me.Roles.Contains(Role.ProductOwner) || me.Roles.Contains(Role.ProjectManager));
+    var admin = me is not null && (me.Admin || me.Roles.Contains(Role.Po) || me.Roles.Contains(Role.Pm));
     return Panel("Selvario coding",
       on ? $"{live.Count} running · {prs.Count} draft {(prs.Count == 1 ? "PR" : "PRs")} to review" : "off",
       Link(on ? "All sessions" : admin ? "Switch on" : "Coding", () => Nav.Show("coding")),
@@ -113,9 +113,9 @@ public sealed partial class RoleHome : View
         ? Empty("Switch coding on and developers can have Selvario implement a story and open a draft PR for review.")
         : attention.Count == 0
           ? Empty("Nothing running and no drafts waiting. Developers start Selvario from a story's card.")
-          : VStack(0, attention.Take(6).Select((x, i) => Ruled(new Press(Margin(HStack(12,
+          : VStack(0, attention.Take(6).Select((x, i) => Ruled(new Press(Ui.Margin(HStack(12,
               Text(x.StoryKey, 12, T.Ink, Ui.Medium, false, 0, T.Mono),
-              Fill(Text(x.Title, 13, T.Text2)),
+              Ui.Fill(Text(x.Title, 13, T.Text2)),
               Text(x.Status == "pr_open" && x.PrNumber is int n ? $"Draft PR #{n}" : x.StatusLabel, 12, x.Status == "asking" ? T.Amber : T.Muted)),
               0, 8, 0, 8),
             () => Nav.Open(x.FileId)), i > 0)).ToArray()));
@@ -138,7 +138,7 @@ public sealed partial class RoleHome : View
 
   static readonly string[] DesignImageExt = { "png", "jpg", "jpeg", "gif", "webp", "svg", "avif" };
 
-  static readonly (string, string)[] DevGroups =
+  static readonly (string key, string title)[] DevGroups =
   {
     ("ready", "Ready"),
     ("in_progress", "In progress"),
@@ -181,7 +181,7 @@ public sealed partial class RoleHome : View
 
   static FrameworkElement LegendRow(Brush color, string label, string value) =>
     HStack(6,
-      H(W(Box(null, color, 1, null, 1), 12), 2),
+      Ui.H(Ui.W(Box(null, color, 1, null, 1), 12), 2),
       Text(label, 12, T.Text2),
       Spacer(8),
       Text(value, 12, T.Ink, Ui.Medium));

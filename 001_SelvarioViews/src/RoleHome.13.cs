@@ -104,12 +104,12 @@ public sealed partial class RoleHome : View
 
             FrameworkElement status = day > today
                 ? Ui.Text("Not reached yet", 12, T.Muted, null, false, 0, null)
-                : KeyValue(T.BrandText, "Remaining", left?.ToString() ?? "");
+                : LegendRow(T.BrandText, "Remaining", left?.ToString() ?? "");
             var card = Ui.MinW(Ui.Pad(Ui.Box(Ui.VStack(4, new UIElement[]
             {
                 Ui.Text(day == today ? "Today · " + sprint.Days[day] : sprint.Days[day], 12, T.Ink, Ui.Medium, false, 0, null),
                 status,
-                KeyValue(T.Muted, "Ideal", $"{HomeData.Round(Ideal(day))}"),
+                LegendRow(T.Muted, "Ideal", $"{HomeData.Round(Ideal(day))}"),
             }), T.Panel, 8, T.LineStrong, 1), 10, 8), 132);
             // Keeps the card inside the canvas: it starts 10 past the marker, is never left of 0
             // and never starts past w - 150, since the card is at least 132 wide plus its padding.
@@ -118,10 +118,10 @@ public sealed partial class RoleHome : View
     }
 
     // Velocity: committed outline and completed fill per sprint, with the average as a dashed line.
-    sealed class VelocityPlot
+    internal sealed class VelocityPlot
     {
         public int yMax;
-        public List<Bar_> items;
+        public List<VelocityChart.Bar> items;
         public List<int> ticks;
         public double? avg;
 

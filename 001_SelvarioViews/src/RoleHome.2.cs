@@ -19,12 +19,9 @@ public sealed partial class RoleHome : View
     private FrameworkElement BaQuestionRow(Selvario.Core.Question q)
     {
         // Fresh each time: an element can only sit in one layout.
-        FrameworkElement Who() => Ui.HStack(7,
-            Ui.Text(q.Since, 11, T.Muted),
-            Ui.Fill(Ui.Text(q.Asker, 11, T.Muted, Ui.Medium)));
-        // An answered question keeps its button as Reopen with no brand colour, so open questions
-        // stand out.
-        FrameworkElement Ask() => Ui.Button(q.Answered ? "Reopen" : "Answer", () => Nav.AskBa(q.Id), q.Answered ? null : T.Brand);
+        FrameworkElement Who() => QuestionMeta(q);
+        // The button asks the person the question is for, through the chat.
+        FrameworkElement Ask() => AskButton(q);
         var inner = Ui.Text(q.Text, 13.5, T.Ink, null, true);
         // The question text is shown in full and wraps instead of being cut short.
         inner.TextTrimming = TextTrimming.None;
@@ -121,12 +118,12 @@ public sealed partial class RoleHome : View
     /// paints it faded green.
     /// </summary>
     private static Brush PhaseLine(PhaseState next) =>
-        next is PhaseState.Live or PhaseState.Queued ? T.LineStrong : T.Faded(T.Green, 0.6);
+        next is PhaseState.Started or PhaseState.Next ? T.LineStrong : T.Faded(T.Green, 0.6);
 
     // A step's name and its items; the items wrap only where asked to.
     private Press PhaseLabel(Selvario.Core.HomePhase phase, bool wrap, double spacing)
     {
-        var title = Ui.Text(phase.Label, 13, phase.State == PhaseState.Queued ? T.Muted : T.Ink, Ui.Semibold);
+        var title = Ui.Text(phase.Label, 13, phase.State == PhaseState.Next ? T.Muted : T.Ink, Ui.Semibold);
         // An item that mentions a draft is picked out in amber.
         var items = phase.Lines.Select(l => (UIElement)Ui.Text(l, 12,
             l.Contains("draft") ? T.Amber : T.Muted, null, wrap));
@@ -170,10 +167,10 @@ public sealed partial class RoleHome : View
     {
         PhaseState.Done => Ui.H(Ui.W(Ui.Box(Ui.CenterV(Ui.CenterH(Ui.Icon("\uE73E", 8.5, T.White))),
             T.Green, 9), 18), 18),
-        PhaseState.Drifting => Ui.Tip(Dot(T.Amber, T.Faded(T.Amber, 0.15)), "Revising"),
+        PhaseState.Revising => Ui.Tip(RingMarker(T.Amber, T.Faded(T.Amber, 0.15)), "Revising"),
         PhaseState.Current => Ui.H(Ui.W(Ui.Box(Ui.CenterH(Ui.Dot(6, T.OnBrand)), T.Brand, 9), 18), 18),
-        PhaseState.Live => Dot(T.BrandText, null),
-        _ => Dot(T.LineStrong, null),
+        PhaseState.Started => RingMarker(T.BrandText, null),
+        _ => RingMarker(T.LineStrong, null),
     };
 
     private FrameworkElement ReleaseHero(ReleaseRow? next, List<ReleaseRow> later, bool isLive, ReleaseRow? lastShipped)
@@ -227,8 +224,8 @@ public sealed partial class RoleHome : View
         var sides = Ui.HStackTop(20, Ui.Fill(names), Ring(next.Pct));
         var rows = new List<UIElement> { sides,
             // The ring counts only done story points, and a release can have six stories at none.
-            Cells(3, 10, 10, new(HeroStat("Stories", $"{done}/{next.Stories.Count}"), HeroStat("Points", $"{next.DonePoints}/{next.Points}"),
-                HeroStat("Left", remaining > 0 ? $"{remaining} pts" : "None"))),
+            Cells(3, 10, 10, [HeroStat("Stories", $"{done}/{next.Stories.Count}"), HeroStat("Points", $"{next.DonePoints}/{next.Points}"),
+                HeroStat("Left", remaining > 0 ? $"{remaining} pts" : "None")]),
             next.Stories.Count > 0 ? StatusBar(next.Stories) : null,
         };
         // What could still slip it, as tiles you open rather than a sentence rendered like a paragraph.

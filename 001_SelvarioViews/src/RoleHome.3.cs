@@ -234,10 +234,10 @@ public sealed partial class RoleHome : View
     // One tone per kind, used for the dot before the title.
     private static Brush NeedTone(HomeNeed.Kinds kind) => kind switch
     {
-        HomeNeed.Kinds.Answer or HomeNeed.Kinds.Review or HomeNeed.Kinds.Unreview => T.Amber,
+        HomeNeed.Kinds.Criteria or HomeNeed.Kinds.Review or HomeNeed.Kinds.Changed => T.Amber,
         HomeNeed.Kinds.Blocked => T.Red,
-        HomeNeed.Kinds.Released => T.Violet,
-        HomeNeed.Kinds.Failure => T.Blue,
+        HomeNeed.Kinds.Verify => T.Violet,
+        HomeNeed.Kinds.File => T.Blue,
         _ => T.Brand
     };
 
@@ -246,7 +246,7 @@ public sealed partial class RoleHome : View
     {
         get
         {
-            Member? d = M.Project.Members.FirstOrDefault(m => m.Roles.Contains(Role.ProductOwner));
+            Member? d = M.Project.Members.FirstOrDefault(m => m.Roles.Contains(Role.Po));
             // Falls back to "the PO" both when no member holds the product owner role and when
             // that person is not in A.People.
             return d != null && A.People.GetValueOrDefault(d.PersonId) is Person p ? p.First : "the PO";

@@ -20,22 +20,22 @@ public sealed partial class RoleHome : View
         var key = n.Title.Split(' ').FirstOrDefault() ?? "";
         switch (n.Kind)
         {
-            case HomeNeed.Kinds.Decision:
+            case HomeNeed.Kinds.Approve:
                 yield return Button("Review", () => { if (n.Open != null) Nav.Open(n.Open); });
                 yield return Button("Approve", () => { if (n.Open != null) Run("needs", () => M.Approve(n.Open), "Couldn't approve it"); }, primary: true);
                 break;
-            case HomeNeed.Kinds.Answer:
+            case HomeNeed.Kinds.Blocked:
                 // The Answer button shows only when the story's note mentions the current user's
                 // short name; otherwise the user can nudge the decider, once per session key.
                 var me = A.Me?.First ?? M.MeShort;
                 if (n.Open is { } openFile && M.Files.GetValueOrDefault(openFile)?.Story?.Note is { } n_ && n_.Contains(me))
                     yield return Button("Answer", () => { Nav.Open(openFile); Nav.Chat("Answer for " + key + ": "); });
                 else if (nudged.Contains(n.Key))
-                    yield return Tip(H(HStack(4, Icon("\uE73E", 10, T.Muted), Text("Nudged " + Decider, 12.5, T.Muted)), 28), "Selvario added it to " + Decider + "'s queue.");
+                    yield return Ui.Tip(Ui.H(HStack(4, Icon("\uE73E", 10, T.Muted), Text("Nudged " + Decider, 12.5, T.Muted)), 28), "Selvario added it to " + Decider + "'s queue.");
                 else
                     yield return Button("Nudge " + Decider, () => { M.Log("nudged " + Decider + " about " + key, n.Open); nudged.Add(n.Key); Invalidate(); });
                 break;
-            case HomeNeed.Kinds.Owner:
+            case HomeNeed.Kinds.Assign:
                 if (M.Risks.FirstOrDefault(r => r.Id == n.Key) is { } risk) yield return OwnerPicker(risk, "Assign owner");
                 break;
             case HomeNeed.Kinds.Draft:
@@ -46,8 +46,10 @@ public sealed partial class RoleHome : View
                 else
                     yield return Button("Open", () => { if (n.Open != null) Nav.Open(n.Open); });
                 break;
-            case HomeNeed.Kinds.ReviewArtifact:
-            case HomeNeed.Kinds.ReadArtifact:
+            case HomeNeed.Kinds.Review:
+            case HomeNeed.Kinds.Changed:
+            case HomeNeed.Kinds.Verify:
+            case HomeNeed.Kinds.Criteria:
                 yield return Button("Open", () => { if (n.Open != null) Nav.Open(n.Open); });
                 break;
             default:
@@ -58,17 +60,17 @@ public sealed partial class RoleHome : View
 
     FrameworkElement OwnerPicker(Risk risk, string? label = null)
     {
-        // Only members holding some role other than Viewer can own a risk, and members with no
+        // Only members holding some role other than Stakeholder can own a risk, and members with no
         // matching person record are dropped.
-        var members = M.Project.Members.Where(m => !m.Roles.All(r => r == Role.Viewer)).Select(m => A.People.GetValueOrDefault(m.PersonId)).OfType<Person>().ToList();
+        var members = M.Project.Members.Where(m => !m.Roles.All(r => r == Role.Stakeholder)).Select(m => A.People.GetValueOrDefault(m.PersonId)).OfType<Person>().ToList();
         var items = new List<MenuFlyoutItemBase> { Menus.Label("Owner, from this project") };
         items.AddRange(members.Select(p => Menus.Item(p.Name, () => Run("risks", () => M.AssignRisk(risk, p.Name), "Couldn't save it"), risk.Owner == p.Name ? "\uE73E" : null)));
         var flyout = Menus.Flyout(items.ToArray());
         Press p = risk.Owner is { Length: > 0 } owner ?
-            new Press(Pad(HStack(6, OwnerFace(owner, 20), MaxW(Text(owner, 12.5, T.Ink), 180), Icon("\uE70D", 8.5, T.Muted)), 6, 4), () => { }, null, T.Hover, 6) :
+            new Press(Ui.Pad(HStack(6, OwnerFace(owner, 20), Ui.MaxW(Text(owner, 12.5, T.Ink), 180), Icon("\uE70D", 8.5, T.Muted)), 6, 4), () => { }, null, T.Hover, 6) :
             Buttons.Quiet(label ?? "Assign", () => { }, glyph: "\uE77B");
         p.Flyout = flyout;
-        return Tip(Left(p), "Owner of “" + risk.Title + "”");
+        return Ui.Tip(Ui.Left(p), "Owner of “" + risk.Title + "”");
     }
 
     /// <summary>
@@ -82,7 +84,7 @@ public sealed partial class RoleHome : View
         var st = M.SprintStats;
         var rows = st.Stories.Where(s => s.Meta.Status is "blocked" or "in_review" || Changed(s)).Select(s => StoryLine(s, true, HStack(6, Dot(6, Changed(s) ? T.Amber : StatusColor(s.Meta.Status)), Text(Changed(s) ? "Changed" : StoryStatus.Label(s.Meta.Status), 11.5, T.Text2)))).ToArray();
         return Panel("Story board", $"{st.Stories.Count} stories", Link("Board", () => Nav.Show("board")), StatusBar(st.Stories),
-            Margin(VStack(0, rows), top: 12));
+            Ui.Margin(VStack(0, rows), top: 12));
     }
 
     FrameworkElement NextSprint()
@@ -96,15 +98,15 @@ public sealed partial class RoleHome : View
         List<UIElement> body =
         [
             string.IsNullOrEmpty(next.Record.Goal) ? null : Text(next.Record.Goal, 13, T.Text2, italic: true),
-            Margin(Left(HStack(8,
-                Bottom(Text(next.Points.ToString(), 22, T.Ink, Ui.Semibold)),
-                Margin(Bottom(Text("points in " + Plural(next.Stories.Count, "story", "stories"), 12, T.Muted)), bottom: 4))), top: 12)
+            Ui.Margin(Ui.Left(HStack(8,
+                Ui.Bottom(Text(next.Points.ToString(), 22, T.Ink, Ui.Semibold)),
+                Ui.Margin(Ui.Bottom(Text("points in " + Plural(next.Stories.Count, "story", "stories"), 12, T.Muted)), bottom: 4))), top: 12)
         ];
         // With no closed sprint yet there is no usual velocity, so the capacity bar is replaced by
         // a note. Fill is points over average, capped at 100; e.g. 24 planned against 20 usual
         // gives 100 and "4 points more than the usual 20". A zero average counts as full.
-        if (velocity is { } v) { var delta = next.Points - v; body.Add(Margin(DashboardView.Bar(v > 0 ? Math.Min(100, HomeData.Round(next.Points / v * 100)) : 100, 6), top: 8)); body.Add(Margin(Text(delta > 0 ? HomeData.Number(Math.Round(delta * 10) / 10) + " points more than the usual " + HomeData.Number(v) : "Room for about " + HomeData.Number(Math.Max(0, Math.Round((v - next.Points) * 10) / 10)) + " more points at the usual " + HomeData.Number(v), 12, delta > 0 ? T.Amber : T.Muted, italic: true), top: 6)); }
-        else body.Add(Margin(Text("Capacity shows once a sprint has closed.", 12, T.Muted), top: 8));
+        if (velocity is { } v) { var delta = next.Points - v; body.Add(Ui.Margin(DashboardView.Bar(v > 0 ? Math.Min(100, HomeData.Round(next.Points / v * 100)) : 100, 6), top: 8)); body.Add(Ui.Margin(Text(delta > 0 ? HomeData.Number(Math.Round(delta * 10) / 10) + " points more than the usual " + HomeData.Number(v) : "Room for about " + HomeData.Number(Math.Max(0, Math.Round((v - next.Points) * 10) / 10)) + " more points at the usual " + HomeData.Number(v), 12, delta > 0 ? T.Amber : T.Muted, italic: true), top: 6)); }
+        else body.Add(Ui.Margin(Text("Capacity shows once a sprint has closed.", 12, T.Muted), top: 8));
         return Panel("Next sprint", $"{next.Record.Name} · {Days.Short(next.Record.Start)} to {Days.Short(next.Record.End)}", Link("Sprints", () => Nav.Show("sprints")), body.ToArray());
     }
 
@@ -114,14 +116,14 @@ public sealed partial class RoleHome : View
         if (closed.Closed.Count == 0) return null;
         // Sprints without recorded figures draw as zero, and the active sprint is appended last,
         // marked as still running.
-        var items = closed.Closed.Select(s => new Bar_("S" + s.Number, s.Committed ?? 0, s.Completed ?? 0)).ToList();
+        var items = closed.Closed.Select(s => new VelocityChart.Bar("S" + s.Number, s.Committed ?? 0, s.Completed ?? 0)).ToList();
         var active = M.SprintRows.FirstOrDefault(r => r.Record.State == "active");
-        if (active != null) items.Add(new Bar_("S" + active.Record.Number, active.Points, active.DonePoints, true));
+        if (active != null) items.Add(new VelocityChart.Bar("S" + active.Record.Number, active.Points, active.DonePoints, true));
         var last = closed.Closed[^1];
         // The subtitle says "last 3" but uses the count when fewer sprints have closed; the
         // average part is left blank when there is none.
         var sub = $"{(closed.Avg is { } avg ? HomeData.Number(avg) : "")} points a sprint over the last {Math.Min(3, closed.Closed.Count)} · last sprint {last.Completed ?? 0} of {last.Committed ?? 0}";
-        return Panel("Velocity", sub, Link("Sprints", () => Nav.Show("sprints")), VelocityChart(items, closed.Avg));
+        return Panel("Velocity", sub, Link("Sprints", () => Nav.Show("sprints")), new VelocityChart(items, closed.Avg));
     }
 
     static FrameworkElement StatusBar(IEnumerable<StoryRow> stories)
@@ -143,16 +145,16 @@ public sealed partial class RoleHome : View
             bar.Children.Add(seg);
         }
         // The tooltip and legend list every status, including those at zero.
-        Tip(bar, string.Join(", ", StoryStatus.All.Select(s => StoryStatus.Label(s) + " " + counts.GetValueOrDefault(s))));
+        Ui.Tip(bar, string.Join(", ", StoryStatus.All.Select(s => StoryStatus.Label(s) + " " + counts.GetValueOrDefault(s))));
         var legend = new Flex(16, 4, StoryStatus.All.Select(s => (UIElement)HStack(6, Dot(7, StatusColor(s)), Text(StoryStatus.Label(s), 12.5, T.Text2), Text(counts.GetValueOrDefault(s).ToString(), 12.5, T.Ink, weight: Ui.Medium))).ToArray());
         return VStack(10, bar, legend);
     }
 
-    static UIElement LegendLine(Brush color, string text, bool dashed)
+    internal static UIElement LegendLine(Brush color, string text, bool dashed)
     {
         FrameworkElement swatch = dashed
             ? new Microsoft.UI.Xaml.Shapes.Line { X1 = 0, Y1 = 2, X2 = 16, Y2 = 2, Stroke = color, StrokeThickness = 2, StrokeDashArray = [1.5, 1.5], Width = 16, Height = 4 }
-            : H(W(Box(null, color, 1, null, 1), 16), 2);
+            : Ui.H(Ui.W(Box(null, color, 1, null, 1), 16), 2);
         return HStack(6, swatch, Text(text, 12, T.Text2));
     }
 
@@ -181,115 +183,17 @@ public sealed partial class RoleHome : View
         // The y scale rounds total up to the next ten and is never below ten; e.g. 23 points gives
         // 30 and 0 gives 10, which keeps the axis divisors nonzero.
         int yMax = Math.Max(10, (int)(Math.Ceiling(total / 10d) * 10));
-        double y(double v) => yMax > 0 ? v / yMax * 100 : 0;
         // Date labels only at first, today and last; Distinct drops repeats when today is the
         // first or last day.
         var xs = new[] { 0, today, n - 1 }.Distinct().ToList();
         const double H = 188;
         var legend = HStack(16, LegendLine(T.BrandText, "Remaining", false), LegendLine(T.Muted, "Ideal", true), Spacer());
-        var canvas = Tip(new Plot(H, (c, w, h) =>
-        {
-            for (int i = 0; i <= 2; i++)
-            {
-                var v = yMax * i / 2d;
-                var gy = h - v / yMax * h;
-                Path(c, [new Pt(0, gy), new Pt(w, gy)], stroke: T.Line);
-                AxisLabel(v.ToString("0"), T.Muted).Place(c, 0, gy - 7);
-            }
-            for (int i = 0; i < n; i++)
-            {
-                var gx = n == 1 ? 0 : (double)i / (n - 1) * w;
-                Path(c, [new Pt(gx, h), new Pt(gx, h - 4)], stroke: T.Line);
-            }
-            Path(c, Enumerable.Range(0, n).Select(i => new Pt(n == 1 ? 0 : (double)i / (n - 1) * w, h - y(ideal(i)) / 100 * h)).ToArray(), stroke: T.Muted, dashed: true);
-            var points = actual.Select(p => new Pt((double)p.Day / (n - 1) * w, h - y(p.Remaining) / 100 * h)).ToArray();
-            Path(c, points, stroke: T.BrandText, end: (end, _, _) => Dot(c, end.X, end.Y, 11, T.PinInk, T.BrandText));
-            for (int i = 0; i < xs.Count; i++)
-            {
-                var text = sprint.Days[xs[i]]?.ToString("d MMM") ?? "";
-                if (text.Length == 0) continue;
-                var label = new TextBlock { Text = text, FontSize = 10.5, Foreground = T.Muted };
-                c.Children.Add(label);
-                label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-                // The first label is left-aligned and every later one is right-aligned to the
-                // edge, so the middle label sits at the right edge too.
-                Canvas.SetLeft(label, i == 0 ? 0 : w - label.DesiredSize.Width);
-                Canvas.SetTop(label, H + 4);
-            }
-        }, (c, w, h, mouse) =>
-        {
-            if (mouse == null) return;
-            var x = Math.Max(0, Math.Min(w, mouse.Value.X));
-            // Snap the clamped pointer to the nearest day index; days without a recorded point
-            // place the hover dot on the baseline.
-            var i = n == 1 ? 0 : (int)Math.Round(x / w * (n - 1));
-            var has = byDay.TryGetValue(i, out var remaining);
-            Dot(c, (double)i / (n - 1) * w, has ? h - y(remaining) / 100 * h : h, 6, T.Ink, T.Surface);
-            var label = new TextBlock { Text = sprint.Days[i]?.ToString("d MMM") ?? "", FontSize = 10.5, Foreground = T.Muted };
-            c.Children.Add(label);
-            label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-            // Centre the hover date on the pointer but keep it inside the plot width.
-            Canvas.SetLeft(label, Math.Max(0, Math.Min(w - label.DesiredSize.Width, x - label.DesiredSize.Width / 2)));
-            Canvas.SetTop(label, H + 4);
-        }), $"Burndown: {now} of {total} points remain with {n - 1 - today} days left; ideal is {HomeData.Round(ideal(today))}.");
+        // BurndownPlot draws the gridlines, the today marker, both lines and the hover card.
+        var plot = new BurndownPlot { sprint = sprint, n = n, today = today, now = now, total = total, yMax = yMax, actual = actual, byDay = byDay, xs = xs };
+        var canvas = Ui.Tip(new Plot(H, plot.Draw, plot.DrawHover), $"Burndown: {now} of {total} points remain with {n - 1 - today} days left; ideal is {HomeData.Round(ideal(today))}.");
         // The Tip text stays as an accessible description while the hover tooltip is removed,
         // since the hover layer draws its own date label.
         Microsoft.UI.Xaml.Controls.ToolTipService.SetToolTip(canvas, null);
-        return VStack(8, legend, canvas);
-    }
-
-    static FrameworkElement VelocityChart(List<Bar_> items, double? avg)
-    {
-        // Scale covers the tallest committed or completed bar and the average line, rounded up to
-        // tens with a floor of ten.
-        double max = Math.Max(Math.Max(0, avg ?? 0), items.Count == 0 ? 0 : items.Max(i => Math.Max(i.Committed, i.Completed)));
-        var yMax = Math.Max(10, (int)(Math.Ceiling(max / 10d) * 10));
-        var ticks = Enumerable.Range(0, yMax / 10 + 1).Select(i => i * 10).ToList();
-        // More than six ticks, e.g. 0 to 70, are thinned to every other one so labels don't crowd.
-        var used = ticks.Count <= 6 ? ticks : ticks.Where((_, i) => i % 2 == 0).ToList();
-        const double gutter = 16;
-        const double bw = 4;
-        var legend = new Flex(16, 4,
-            HStack(6, H(W(Box(null, T.BrandText, 2, null, 1), 10), 10), Text("Completed", 12, T.Text2)),
-            HStack(6, H(W(Box(null, null, 2, T.LineStrong, 1), 10), 10), Text("Committed", 12, T.Text2)),
-            avg is { } a ? LegendLine(T.Muted, "Average of the last 3 · " + HomeData.Number(a) + " pts", true) : null!);
-        var canvas = new Plot(176, (c, w, h) =>
-        {
-            foreach (var t in used)
-            {
-                var y = h - (yMax > 0 ? (double)t / yMax * h : 0);
-                Path(c, [new Pt(0, y), new Pt(w, y)], stroke: T.Line);
-                AxisLabel(t.ToString(), T.Muted).Place(c, 0, y - 7);
-            }
-            if (avg is { } av)
-            {
-                var y = h - (yMax > 0 ? av / yMax * h : 0);
-                Path(c, [new Pt(0, y), new Pt(w, y)], stroke: T.Muted, dashed: true);
-            }
-            // Bar width is at most bw, shrinking when the plot is narrow.
-            var bar = Math.Min(bw, (w - gutter * 2) / 3 - 2);
-            foreach (var (i, d) in items.Index())
-            {
-                // Each sprint gets an equal slot inside the gutters; the completed bar sits left
-                // of the slot centre and the committed outline right of it.
-                var cx = gutter + (w - gutter * 2) * ((i + 0.5) / items.Count);
-                if (d.Committed > 0)
-                {
-                    // The committed outline starts 4 pixels lower than its value.
-                    var cy = h - (yMax > 0 ? (double)d.Committed / yMax * h : 0) + 4;
-                    var cr = new Microsoft.UI.Xaml.CornerRadius(bw / 2, bw / 2, 0, 0);
-                    var to = new Microsoft.UI.Xaml.Controls.Border { Width = bar, Height = Math.Max(0, h - cy), CornerRadius = cr, BorderBrush = T.LineStrong, BorderThickness = new Microsoft.UI.Xaml.Thickness(1) };
-                    Place(c, to, cx + 2, h - Math.Max(0, h - cy));
-                }
-                if (d.Completed > 0)
-                {
-                    var fy = h - (yMax > 0 ? (double)d.Completed / yMax * h : 0);
-                    var cr = new Microsoft.UI.Xaml.CornerRadius(bw / 2, bw / 2, 0, 0);
-                    var fill = new Microsoft.UI.Xaml.Controls.Border { Width = bar, Height = Math.Max(0, h - fy), CornerRadius = cr, Background = T.BrandText };
-                    Place(c, fill, cx - bar - 2, h - Math.Max(0, h - fy));
-                }
-            }
-        });
         return VStack(8, legend, canvas);
     }
 }

@@ -36,7 +36,7 @@ public sealed partial class RoleHome : View
             // Every layout's title is collected so hover underlines whichever layout is showing.
             titles.Add(name);
             var keyText = Ui.W(Ui.Text(key, keySize, T.Muted, Ui.Semibold, false, 0, T.Mono), keyWidth);
-            var progress = Ui.W(Ui.HStack(8, Ui.Fill(Bar(pct, 4, T.Text2, 0, T.Line)),
+            var progress = Ui.W(Ui.HStack(8, Ui.Fill(Meter(pct, 4, T.Text2)),
                                           Ui.W(Ui.Text($"{pct}%", 12, T.Muted, null, false, 0, T.Mono), 36)), barWidth);
             if (wide)
             {
@@ -53,7 +53,7 @@ public sealed partial class RoleHome : View
 
         // The end cell is measured with unlimited space to get its natural width before it is
         // placed in any tree.
-        double endWidth = end == null ? 0 : 12 + EndWidth(end);
+        double endWidth = end == null ? 0 : 12 + Natural(end);
         // The wide layout is only chosen when key, a minimum title of 120, progress and end cell
         // fit with their 12-pixel gaps; otherwise the stacked layout is used. Example: 64 + 12 +
         // 120 + 12 + 128 + 92 = 428 with an 80-wide end cell.
@@ -105,7 +105,7 @@ public sealed partial class RoleHome : View
         if (!fold) return Panel("Artifacts", "each one is built from the one before it", null, Artifacts(drafts, page - 32));
         if (drafts.Count == 0) return null;
 
-        int waiting = drafts.Count(d => M.DocState(d.Id) is DocState.Draft or DocState.Edited);
+        int waiting = drafts.Count(d => M.DocState(d.Id) is DocState.Draft or DocState.Revising);
         var chev = Ui.Icon(docsOpen ? "\uE70E" : "\uE70D", 11, T.Muted);
         var head = Ui.MinH(Ui.Pad(Ui.HStack(8, Ui.Text("Docs", 13, T.Ink, Ui.Semibold),
             Ui.Fill(Ui.Text(waiting > 0 ? $"{waiting} {(waiting == 1 ? "draft" : "drafts")} waiting" : $"{drafts.Count} docs, all approved", 12, waiting > 0 ? T.Amber : T.Muted)), chev),
@@ -139,20 +139,20 @@ public sealed partial class RoleHome : View
         // Only a trailing draft counts as the version being edited.
         var editing = series.LastOrDefault() is { IsDraft: true } last ? last : null;
         var cur = M.Current(d.Id);
-        bool waiting = s is DocState.Draft or DocState.Edited;
+        bool waiting = s is DocState.Draft or DocState.Revising;
         string approver = ApproverLabel(d.DocRole);
         // An edited doc shows its approved version moving to the draft version; missing versions
         // fall back to 1.
         string rev = s switch {
             DocState.Empty => "—",
-            DocState.Draft => $"v{editing?.V ?? 1}",
-            DocState.Edited => $"v{cur?.V ?? 1} → v{editing?.V ?? 1}",
-            _ => $"v{cur?.V ?? 1}",
+            DocState.Draft => $"v{editing?.VersionNumber ?? 1}",
+            DocState.Revising => $"v{cur?.VersionNumber ?? 1} → v{editing?.VersionNumber ?? 1}",
+            _ => $"v{cur?.VersionNumber ?? 1}",
         };
         string note = s switch {
             DocState.Empty => "Empty · Selvario can draft it",
             DocState.Draft => "First draft · waiting on " + approver,
-            DocState.Edited => "Draft · waiting on " + approver,
+            DocState.Revising => "Draft · waiting on " + approver,
             _ => "Approved " + HomeData.Day(cur?.Date),
         };
 
@@ -173,8 +173,8 @@ public sealed partial class RoleHome : View
     private string ApproverLabel(string? role)
     {
         var r = role switch {
-            "brief" or "epics" or "story" or "prd" => (new[] { Role.PO }, "PO"),
-            "ux" => (new[] { Role.PO, Role.UX }, "PO or designer"),
+            "brief" or "epics" or "story" or "prd" => (new[] { Role.Po }, "PO"),
+            "ux" => (new[] { Role.Po, Role.Designer }, "PO or designer"),
             "architecture" or "readiness" => (new[] { Role.TechLead }, "tech lead"),
             _ => ((Role[]?)null, (string?)null),
         };
@@ -225,7 +225,7 @@ public sealed partial class RoleHome : View
         // Someone who can assign risks is told they own the register; others see the first PM, if
         // any.
         bool own = Permissions.Can(M.Roles, new Act.AssignRisk());
-        string? pm = M.Project.Members.FirstOrDefault(m => m.Roles.Contains(Role.PM)) is { } p
+        string? pm = M.Project.Members.FirstOrDefault(m => m.Roles.Contains(Role.Pm)) is { } p
             ? A.People.GetValueOrDefault(p.PersonId)?.First : null;
         var risks = M.Risks;
         // Wide panels get the risk table from 620 pixels on, narrower ones a list.

@@ -354,8 +354,8 @@ public sealed partial class RoleHome
             Link("Open", () => Nav.Open("ux")),
             Ui.HStack(
                 8,
-                Ui.Bottom(Ui.Text($"v{current.V}", 22, T.Ink, Ui.Semibold, false, 0, T.Mono)),
-                hasDraft ? Ui.Margin(Ui.Bottom(Ui.Text($"→ v{draft!.V} draft", 13, T.Amber, null, false, 0, T.Mono)), 0, 0, 0, 3) : null,
+                Ui.Bottom(Ui.Text($"v{current.VersionNumber}", 22, T.Ink, Ui.Semibold, false, 0, T.Mono)),
+                hasDraft ? Ui.Margin(Ui.Bottom(Ui.Text($"→ v{draft!.VersionNumber} draft", 13, T.Amber, null, false, 0, T.Mono)), 0, 0, 0, 3) : null,
                 Ui.Spacer(0)
             ),
             Ui.Margin(note, 0, 8, 0, 0),
@@ -477,17 +477,9 @@ public sealed partial class RoleHome
             VerticalAlignment = VerticalAlignment.Center,
         };
 
-        // Paint the lazy thumbnail from the object store, same fetch the
-        // preview uses. A missing or failed blob keeps the watermark icon.
-        _ = Host.Content.Fetch(f.KeyOf, "bytes", (b, _) =>
-        {
-            // An empty or missing result leaves the image blank, so the icon underneath stays
-            // visible.
-            if (image is not null && b is { Length: > 0 })
-            {
-                ImagePreview.SetBytes(image, b);
-            }
-        });
+        // Paint the lazy thumbnail from the file's bytes on disk. A missing or failed download
+        // keeps the watermark icon.
+        new Thumbnail { home = this, f = f, image = image, icon = icon }.Load();
 
         // The icon goes first so that it sits beneath the image and shows until the bytes arrive.
         return Ui.ZStack(icon, image);

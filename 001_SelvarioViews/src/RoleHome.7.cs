@@ -119,7 +119,7 @@ public sealed partial class RoleHome : View
     {
         string key = "ack-" + row.Id;
         TextBlock message() => Ui.Text("A reviewer updated this story's changes — they've overwritten yours. Go through what's there.");
-        FrameworkElement ack() => Ack(key, () => Flow.Acknowledge(row.Path));
+        FrameworkElement ack() => new CrChange { row = row, home = this, key = key }.Actions();
         var icon = Ui.Icon("\uE7BA", 14, T.Amber);
         // This instance is measured unconstrained for the threshold and then placed in the wide
         // row.

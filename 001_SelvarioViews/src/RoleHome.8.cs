@@ -104,7 +104,7 @@ public sealed partial class RoleHome : View
         }
         // The activity feed appears once for the whole page, not once per role, and only when one
         // of these roles is present.
-        if (M.Roles.Any(r => r is Role.Owner or Role.ProjectManager or Role.DevOps))
+        if (M.Roles.Any(r => r is Role.Po or Role.Pm or Role.Devops))
             parts.Add(Panel("Activity", "people and Selvario agents, live", null, ActivityFeed(10, false)));
         var body = Ui.MaxW(Ui.Pad(Ui.Box(Ui.VStack(20, parts.ToArray()), null, 0, null, 1), gutter, 28, gutter, 96), 1080);
         // The offset is read before the content is swapped, because the new content resets the
@@ -136,13 +136,13 @@ public sealed partial class RoleHome : View
 
     UIElement Sections(Role lens) => lens switch
     {
-        Role.Owner or Role.ProjectManager => Delivery(),
+        Role.Po or Role.Pm => Delivery(),
         Role.Developer => Developer(),
         Role.TechLead => TechLead(),
         Role.Qa => Qa(),
         Role.Designer => Designer(),
-        Role.BusinessAnalyst => Ba(),
-        Role.DevOps => DevOps(),
+        Role.Ba => Ba(),
+        Role.Devops => DevOps(),
         _ => Stakeholder(),
     };
 
@@ -225,16 +225,16 @@ public sealed partial class RoleHome : View
         return Ui.VStack(6, Ui.Text("QA", 11.5, T.Muted, null, false), footer);
     }
 
-    /// <summary>Status, the way into the story's file and the next move: in one row when wide, stacked when narrow.</summary>
+    /// <summary>Status, the way into the story's file and its chat, and the next move: in one row when wide, stacked when narrow.</summary>
     FrameworkElement DevFooter(StoryRow row, string key)
     {
-        // A status with no entry in the table gives a null next step, and MoveBtn receives null.
+        // A status with no entry in the table gives a null next step, and DevActions receives null.
         var next = DevNext.TryGetValue(row.Meta.Status, out var n) ? n : ((string, string)?)null;
         var mayMove = Permissions.Can(M.Roles, new Act.MoveStory(M.IsMine(row.Meta.Owner, A.Me)));
-        var wide = Ui.HStack(8, statusWord(row.Meta.Status), DevButton("Open file", () => Nav.Open(key)), Ui.Spacer(8), MoveBtn(row, next, mayMove));
+        var wide = Ui.HStack(8, StatusPill(row.Meta.Status), DevButton("Open file", OpenStory(row)), ChatAbout(row), Ui.Spacer(8), DevActions(row, next, mayMove, key));
         var narrow = Ui.VStack(8,
-            Ui.HStack(8, statusWord(row.Meta.Status), DevButton("Open file", () => Nav.Open(key)), Ui.Spacer(0)),
-            MoveBtn(row, next, mayMove) is { } move ? Ui.Right(move) : null);
+            Ui.HStack(8, StatusPill(row.Meta.Status), DevButton("Open file", OpenStory(row)), ChatAbout(row), Ui.Spacer(0)),
+            DevActions(row, next, mayMove, key) is { } move ? Ui.Right(move) : null);
         // Fits tries the one-row layout first and falls back to the stacked layout when it doesn't
         // fit.
         return new Fits(new (double?, FrameworkElement)[] { (null, wide), (null, narrow) });

@@ -41,8 +41,8 @@ public sealed partial class RoleHome : View
                 Ui.Text(rel.Record.Name, 15, T.Ink, Ui.Semibold),
                 Ui.Margin(
                     new Fits(
-                        (null, ForecastPill(rel.Forecast, showSince: true)),
-                        (null, ForecastPill(rel.Forecast, showSince: false))),
+                        (null, ForecastPill(rel.Forecast, withDate: true)),
+                        (null, ForecastPill(rel.Forecast, withDate: false))),
                     0, 2, 0, 0)));
         else
         {

@@ -69,7 +69,7 @@ public sealed partial class RoleHome
         if (draft is not null)
             return Ui.HStack(8,
                 Ui.Dot(6, T.Amber),
-                Ui.Text($"v{draft.V} draft{((draft.Note ?? "").StartsWith("Acceptance criteria drafted") ? "" : " (CR-14)")} · waiting on Noor", 12, T.Muted),
+                Ui.Text($"v{draft.VersionNumber} draft{((draft.Note ?? "").StartsWith("Acceptance criteria drafted") ? "" : " (CR-14)")} · waiting on Noor", 12, T.Muted),
                 Button("Review", () => Nav.Open(row.Id), false, null, true, false));
 
         var suggestion = BaSuggested.GetValueOrDefault(row.Id);

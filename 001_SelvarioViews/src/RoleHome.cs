@@ -65,7 +65,7 @@ public sealed partial class RoleHome : View
         var byId = M.AllStories.GroupBy(s => s.Id).ToDictionary(g => g.Key, g => g.First());
 
         string header = "Requirements map";
-        string context = $"prd.md v{approved.V}{(draft == null ? "" : $" · v{draft.V} draft adds {draftOnly.Count}")}";
+        string context = $"prd.md v{approved.VersionNumber}{(draft == null ? "" : $" · v{draft.VersionNumber} draft adds {draftOnly.Count}")}";
         return Panel(header, context, null,
             frs.Count == 0 ? Empty("No requirements yet. Each FR line in prd.md shows up here, with the stories that implement it.") : null,
             frs.Count == 0 ? null : new Fits((620, BaTable(frs, trace, byId)),
@@ -200,15 +200,9 @@ public sealed partial class RoleHome : View
     {
         var row = r.Row; int count = r.Count; var draft = r.Draft;
         string key = "ba-" + row.Id;
-        FrameworkElement StoryKey() =>
-            Ui.Margin(Ui.HStack(8, Ui.Dot(6, StatusColor(row.Meta.Status)), Ui.Text(row.Meta.Key, 12, T.Text2, null, false, 0, T.Mono)), 0, 0, 12, 0);
-        FrameworkElement CriteriaCount() => Ui.Text($"{count} of {Formats.StoryCriteriaMin}", 12, T.Faded(T.Amber));
-        FrameworkElement Action() =>
-            draft == null
-                ? Ui.Text($"prd.md {draft?.Ref} has nothing under {row.Id}", 12, T.Muted)
-                : baBusy.Contains(row.Id)
-                    ? Ui.Text("Drafting from the PRD…", 12, T.Faded(T.Amber), null, false, 0, T.Mono)
-                    : Ui.Pill("Draft 2 criteria from the PRD", T.Activate(T.Amber), () => BaDraft(row, draft.Text));
+        FrameworkElement StoryKey() => CriteriaKey(row);
+        FrameworkElement CriteriaCount() => CriteriaTitle(row, count);
+        FrameworkElement Action() => CriteriaAction(row, count, draft);
         // Each layout gets its own Action element, because a XAML element can have only one
         // parent. Natural(Action()) measures yet another instance.
         var action = Action();

@@ -32,7 +32,7 @@ public sealed class RootView : View
         if (account.Phase == Account.Phases.SignedOut && App.Router.Project is not null)
             App.Router.Home();
 
-        if (account.Phase != Account.Phases.Ready)
+        if (account.Phase != Account.Phases.SignedIn)
         {
             // Views that need a ready account are dropped, so stale ones are never shown again
             // after a sign-out.
@@ -41,7 +41,7 @@ public sealed class RootView : View
 
         switch (account.Phase)
         {
-            case Account.Phases.Restoring:
+            case Account.Phases.Starting:
                 return Ui.CenterV(Ui.CenterH(new SelvarioMark(56)));
             case Account.Phases.SignedOut:
                 return new SignInView();

@@ -33,7 +33,7 @@ public static class Sheets
 
     /// <summary>Make the project, then open it once it has loaded.</summary>
     public static async Task StartProject(string name, string description, string seed,
-        IEnumerable<Writes.NewMember> members, string? workspaceId, (string said, string full)? ask)
+        IEnumerable<Writes.NewMember> members, string? workspaceId, (string full, string said)? ask)
     {
         var id = await Writes.CreateProject(name, description, seed, members, workspaceId);
         await App.Account.Load();
@@ -57,8 +57,8 @@ public static class Sheets
             {
                 // Removing reloads the account so the menu and avatar stop showing the old path.
                 // path is non-null here because the Remove item only exists when path is set.
-                if (remove) { await People.RemoveImage(ImageKind.Avatar, acc.MeId, path!); await acc.Load(); }
-                else await Images.Set(ImageKind.Avatar, acc.MeId, path);
+                if (remove) { await People.RemoveImage(ImageKind.Person, acc.MeId, path!); await acc.Load(); }
+                else await Images.Set(ImageKind.Person, acc.MeId, path);
             }
             catch (Exception e) { Form.Alert(remove ? "Couldn't remove your photo" : "Couldn't upload your photo", e.Message); }
         }
@@ -199,7 +199,7 @@ public sealed class NewProjectForm : Dialog
     private readonly TextBox name = Form.Input("e.g. Partner Portal");
     private readonly TextBox description = Form.Area("A sentence or two. Selvario reads it when drafting your docs.");
     private string seed = "starter";
-    private readonly List<Role> roles = [Role.PO, Role.Developer];
+    private readonly List<Role> roles = [Role.Po, Role.Developer];
     private readonly List<Writes.NewMember> team = [];
     private string? error;
 

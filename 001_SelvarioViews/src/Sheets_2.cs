@@ -49,7 +49,7 @@ public sealed class InviteForm : Dialog
                 Ui.Text(Note(r), 12.5, T.Muted, wrap: true))),
             r.Link is { } link ? Buttons.Quiet(IsCopied(r.Email) ? "Copied" : "Copy link",
                 () => Copy(r.Email, link.ToString()),
-                IsCopied(r.Email) ? "\uE73E" : "\uE8C8", wait: true) : null), 12, 10));
+                IsCopied(r.Email) ? "\uE73E" : "\uE8C8") : null), 12, 10));
 
         return Ui.VStack(20,
             Ui.Box(Ui.VStack(0, lines),

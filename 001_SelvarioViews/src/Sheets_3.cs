@@ -131,7 +131,7 @@ public sealed class MembersSheet : Dialog
             {
                 // The note is set before the add runs and stays until another note replaces it.
                 note = person.First + " joined " + p.Name + " as Developer. Change their roles in the list.";
-                Writing.Run(Fail, () => People.Add(p.Id, person.Id, new Role[] { Role.Dev }));
+                Writing.Run(Fail, () => People.Add(p.Id, person.Id, new Role[] { Role.Developer }));
             }, enabled: true));
         if (familiar.Count == 0) menu.Items.Add((MenuFlyoutItemBase)Menus.Label("Everyone is already here"));
         menu.Items.Add((MenuFlyoutItemBase)Menus.Line());
@@ -154,7 +154,7 @@ public sealed class MembersSheet : Dialog
         {
             // Uses Current so the invite goes to the project as last loaded, not the opening
             // snapshot.
-            var result = await People.Invite(address, Current, new Role[] { Role.Dev });
+            var result = await People.Invite(address, Current, new Role[] { Role.Developer });
             await App.Account.Load();
             // Three outcomes: added straight away, emailed an invite, or invited without email. In
             // the last case the link is the only way in, so it is shown.
@@ -263,8 +263,8 @@ public sealed class ProjectSettingsSheet : Dialog
             logoBusy = true; Changed();
             // The path captured before the picker opened is the one replaced or removed.
             await Writing.Run(Fail, () => remove
-                ? People.RemoveImage(ImageKind.ProjectLogo, p.Id, p.LogoPath)
-                : People.SetImage(ImageKind.ProjectLogo, p.Id, data, p.LogoPath, Images.SquarePng));
+                ? People.RemoveImage(ImageKind.Project, p.Id, p.LogoPath)
+                : People.SetImage(ImageKind.Project, p.Id, data, p.LogoPath, Images.SquarePng));
         }
         catch (Exception e) { failure = e.Message; }
         logoBusy = false; Changed();

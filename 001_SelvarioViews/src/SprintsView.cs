@@ -279,8 +279,8 @@ internal sealed class SprintsView : View
                 {
                     // Only one sprint may run at a time. Start is disabled, with its reason, while
                     // another is active.
-                    buttons.Add(Planner.SmallButton("Start sprint", () => Start(sprint.Number), primary: !runningExists, enabled: !runningExists,
-                        reason: runningExists ? "Complete the running sprint first" : null));
+                    buttons.Add(Planner.SmallButton("Start sprint", () => Start(sprint.Number), lime: !runningExists, enabled: !runningExists,
+                        tip: runningExists ? "Complete the running sprint first" : null));
                     buttons.Add(Planner.SmallButton("Remove", () => StoryParts.Run(
                         () => Model.DeleteSprint(sprint.Number, App.Account.People),
                         "Couldn't save that"), destructive: true));
@@ -369,7 +369,7 @@ internal sealed class SprintsView : View
                 completing = null;
                 Invalidate();
                 StoryParts.Run(() => Model.CompleteSprint(sprint.Number, toNext && next is not null, App.Account.People), "Couldn't save that");
-            }, primary: true),
+            }, lime: true),
             Planner.SmallButton("Cancel", () =>
             {
                 completing = null;

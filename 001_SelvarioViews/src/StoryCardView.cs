@@ -107,8 +107,8 @@ internal sealed class StoryCardView : View
         string Owner() => Model.OwnerName(meta.Owner, App.Account.People) is var n && n.Length > 0
             ? n : "Unassigned";
         var ownerMenu = StoryParts.SmallMenu(
-            label: Owner(),
-            editable: canEdit,
+            title: Owner(),
+            enabled: canEdit,
             items: [Menus.Item("Unassigned", () => Set(owner: "")),
                     ..people.Select(p => Menus.Item(p.Name, () => Set(owner: p.Id)))]);
 
@@ -120,8 +120,8 @@ internal sealed class StoryCardView : View
         // An epic key with no matching epic still shows the raw key rather than "No epic".
         string EpicTitle() => epic is null ? (meta.Epic ?? "No epic") : $"{epic.Key} · {epic.Title}";
         var epicMenu = StoryParts.SmallMenu(
-            label: EpicTitle(),
-            editable: canEdit,
+            title: EpicTitle(),
+            enabled: canEdit,
             items: [Menus.Item("No epic", () => Set(epic: "")),
                     ..epics.Select(e => Menus.Item($"{e.Key} · {e.Title}", () => Set(epic: e.Key)))]);
 

@@ -28,7 +28,7 @@ public static class TopBar
             },
         };
         // Leading stays in column 0 by default; only trailing and middle need their column set.
-        Grid.SetColumn(trailing, 2);
+        Grid.SetColumn((FrameworkElement)trailing, 2);
         grid.Children.Add(leading);
         // A null or non-framework middle is skipped, leaving the star column empty so trailing
         // still sits at the right edge.

@@ -38,7 +38,7 @@ public sealed record Marks(string Letter, SolidColorBrush Color, string Title)
         // A lone draft version means the file has never been approved, so it reads as new rather
         // than changed.
         if (latest.IsDraft && vs.Count == 1) return new Marks("U", T.Green, "New file, not approved yet");
-        if (latest.IsDraft) return new Marks("M", T.Amber, $"v{latest.V} draft waiting for approval");
+        if (latest.IsDraft) return new Marks("M", T.Amber, $"v{latest.VersionNumber} draft waiting for approval");
         // An approved latest version can still be badged when the story note begins with
         // "Changed"; the match is case-sensitive.
         if (f.Story?.Note is { } note && note.StartsWith("Changed")) return new Marks("M", T.Amber, note);
@@ -51,14 +51,13 @@ public static class DocChanges
 {
     /// <summary>Turns one version's diff highlights on (true) or off (false); a version with no earlier version stays off.</summary>
     public static bool On(Version v, List<Version> all, bool? pick)
-        => all.Any(x => x.V < v.V) && (pick ?? v is { IsDraft: true, V: > 1 } && v.Text.Length > 0);
+        => all.Any(x => x.VersionNumber < v.VersionNumber) && (pick ?? v is { IsDraft: true, VersionNumber: > 1 } && v.Text.Length > 0);
 }
 
 /// <summary>A one-button message.</summary>
 public static class Alert
 {
-    public static void Show(string title, string message) => Sheet.Show(s => Sheet.Frame(s, title,
-        body: Ui.Selectable(Ui.Text(message, 13.5, T.Text2)), buttons: [Buttons.Lime("OK", s.Close)]));
+    public static void Show(string title, string message) => Form.Alert(title, message);
 }
 
 /// <summary>Go to a file or a command by typing part of its name: files first, then commands.</summary>

@@ -455,7 +455,7 @@ public sealed class WelcomeView : View
 		{
 			// After this succeeds, Invite shows the results list instead of the text field, and
 			// the preview uses these emails.
-			invited = await Writes.Invite(workspaceId, list);
+			invited = await Writes.Invite(workspaceId, list, false);
 			await App.Account.Load();
 		}
 		catch (Exception error) { failure = error.Message; }

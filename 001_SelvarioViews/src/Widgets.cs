@@ -62,7 +62,7 @@ public static class Ui
                 // The spacer's Min becomes the column's MinWidth, so a star column keeps at least
                 // that gap when space runs out. All other cells get 0.
                 g.ColumnDefinitions.Add(new ColumnDefinition { Width = zone, MinWidth = (c as SpacerElement)?.Min ?? 0 });
-                Grid.SetColumn(c, i);
+                Grid.SetColumn((FrameworkElement)c, i);
                 // Only children left at the default Stretch are re-anchored, so an explicit
                 // Top/Bottom/Center set before stacking wins. Spacers keep Stretch so they span
                 // the row, and Panes leaves every child stretched.
@@ -72,7 +72,7 @@ public static class Ui
             else
             {
                 g.RowDefinitions.Add(new RowDefinition { Height = zone, MinHeight = (c as SpacerElement)?.Min ?? 0 });
-                Grid.SetRow(c, i);
+                Grid.SetRow((FrameworkElement)c, i);
             }
             g.Children.Add(c);
         }
@@ -99,8 +99,11 @@ public static class Ui
     // ---------- elements ----------
 
     // Single text block: ink by default, trimmed with an ellipsis; wraps when asked or when more than one line is allowed.
-    public static TextBlock Text(string text, double size = 13, Brush? color = null, FontWeight? weight = null, bool wrap = false, int lines = 0, FontFamily? font = null)
+    public static TextBlock Text(string text, double size = 13, Brush? color = null, FontWeight? weight = null, bool wrap = false, int lines = 0, FontFamily? font = null,
+        int? max = null, int? maxLines = null, bool Wrap = false, bool multiline = false, bool italic = false, bool ital = false, FontFamily? mono = null, FontFamily? family = null)
     {
+        // The other names callers use: max/maxLines for lines, Wrap/multiline for wrap, mono/family for font.
+        lines = max ?? maxLines ?? lines; wrap |= Wrap || multiline; font ??= mono ?? family;
         var t = new TextBlock
         {
             Text = text,
@@ -114,21 +117,26 @@ public static class Ui
         // Zero or a negative value leaves MaxLines at its default, with no line limit.
         if (lines > 0) t.MaxLines = lines;
         if (font is not null) t.FontFamily = font;
+        if (italic || ital) t.FontStyle = Windows.UI.Text.FontStyle.Italic;
         return t;
     }
+    // `lines: true` asks for as many lines as the text needs, i.e. wrapping.
+    public static TextBlock Text(string text, double size, Brush? color, bool lines) => Text(text, size, color, wrap: lines);
 
     // Glyph from the app's icon font; muted by default.
     public static FontIcon Icon(string glyph, double size = 14, Brush? color = null) =>
         new() { Glyph = glyph, FontSize = size, Foreground = color ?? T.Muted, FontFamily = T.Icons };
 
     // Rounded box around a child; the border only shows when a stroke is given.
-    public static Border Box(UIElement child, Brush? bg = null, double radius = 0, Brush? stroke = null, double strokeWidth = 1) => new()
+    // paint is bg, corner/corners radius, border/b stroke, thick/thickness strokeWidth.
+    public static Border Box(UIElement child, Brush? bg = null, double radius = 0, Brush? stroke = null, double strokeWidth = 1,
+        Brush? paint = null, double? corner = null, double? corners = null, Brush? border = null, Brush? b = null, double? thick = null, double? thickness = null) => new()
     {
         Child = child,
-        Background = bg ?? T.Clear,
-        CornerRadius = new CornerRadius(radius),
-        BorderBrush = stroke,
-        BorderThickness = new Thickness(stroke is null ? 0 : strokeWidth),
+        Background = bg ?? paint ?? T.Clear,
+        CornerRadius = new CornerRadius(corner ?? corners ?? radius),
+        BorderBrush = stroke ?? border ?? b,
+        BorderThickness = new Thickness((stroke ?? border ?? b) is null ? 0 : thick ?? thickness ?? strokeWidth),
     };
 
     // Hairline divider, horizontal by default.
@@ -145,7 +153,7 @@ public static class Ui
     // Padding for borders and controls; panels and text blocks grow their margin instead.
     public static T Pad<T>(this T e, double all) where T : FrameworkElement => e.Pad(all, all, all, all);
     public static T Pad<T>(this T e, double h, double v) where T : FrameworkElement => e.Pad(h, v, h, v);
-    public static T Pad<T>(this T e, double l, double t, double r, double b) where T : FrameworkElement
+    public static T Pad<T>(this T e, double l, double t, double r, double b = 0) where T : FrameworkElement
     {
         switch (e)
         {
@@ -164,7 +172,9 @@ public static class Ui
         }
         return e;
     }
-    public static T Margin<T>(this T e, double l, double t, double r, double b) where T : FrameworkElement { e.Margin = new Thickness(l, t, r, b); return e; }
+    public static T Margin<T>(this T e, double left = 0, double top = 0, double right = 0, double bottom = 0) where T : FrameworkElement { e.Margin = new Thickness(left, top, right, bottom); return e; }
+    public static T Margin<T>(this T e, double all) where T : FrameworkElement => Margin(e, all, all, all, all);
+    public static T Margin<T>(this T e, double h, double v) where T : FrameworkElement => Margin(e, h, v, h, v);
     public static T W<T>(this T e, double w) where T : FrameworkElement { e.Width = w; return e; }
     public static T H<T>(this T e, double h) where T : FrameworkElement { e.Height = h; return e; }
     public static T MaxW<T>(this T e, double w) where T : FrameworkElement { e.MaxWidth = w; return e; }
@@ -254,10 +264,14 @@ public static class Ui
         t.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
         return t;
     }
-    // Scroll with one axis (horizontal for chip strips).
-    public static ScrollViewer Scroll(UIElement content, bool horizontal = false) => new()
+    // Scroll with one axis (horizontal for chip strips). x/scrollX name horizontal, vertical its opposite;
+    // pad keeps a gutter for the scroll bar on the right.
+    public static ScrollViewer Scroll(UIElement content, bool horizontal = false, bool? x = null, bool? scrollX = null, bool? vertical = null, bool pad = false) =>
+        Scroll(content, x ?? scrollX ?? (vertical is { } v ? !v : horizontal), pad);
+    static ScrollViewer Scroll(UIElement content, bool horizontal, bool pad) => new()
     {
         Content = content,
+        Padding = new Thickness(0, 0, pad ? 12 : 0, 0),
         HorizontalScrollBarVisibility = horizontal ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled,
         HorizontalScrollMode = horizontal ? ScrollMode.Auto : ScrollMode.Disabled,
         VerticalScrollBarVisibility = horizontal ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto,
@@ -280,13 +294,18 @@ public static class Ui
 public sealed class Press : Button
 {
     private readonly Brush normal, hover;
-    public Press(UIElement content, Action onClick, Brush? background = null, Brush? hoverBackground = null, double radius = 0)
+    // The other names callers use: onTap for onClick, bg/fill for background, hover/pressPaint for
+    // hoverBackground, corner/corners/r for radius.
+    public Press(UIElement content, Action? onClick = null, Brush? background = null, Brush? hoverBackground = null, double radius = 0,
+        Action? onTap = null, Brush? bg = null, Brush? fill = null, Brush? hover = null, Brush? pressPaint = null, double? corner = null, double? corners = null, double? r = null)
     {
+        onClick ??= onTap ?? (() => { });
+        background ??= bg ?? fill; hoverBackground ??= hover ?? pressPaint; radius = corner ?? corners ?? r ?? radius;
         // This needs an application resource keyed "Bare"; the cast throws if it is absent.
         Style = (Style)Application.Current.Resources["Bare"];
         Content = content;
         normal = background ?? T.Clear;
-        hover = hoverBackground;
+        this.hover = hoverBackground;
         // Press-local behaviour lives here: a bare surface must keep its own colour and response.
         Background = normal;
         CornerRadius = new CornerRadius(radius);
@@ -300,7 +319,7 @@ public sealed class Press : Button
         if (!string.IsNullOrEmpty(name)) AutomationProperties.SetName(this, name);
         // The hover fill is skipped when disabled or when no hover brush was given, but the hand
         // cursor is always set.
-        PointerEntered += (_, _) => { if (hover is not null && IsEnabled) Background = hover; ProtectedCursor = Microsoft.UI.Input.InputSystemCursor.Create(Microsoft.UI.Input.InputSystemCursorShape.Hand); };
+        PointerEntered += (_, _) => { if (this.hover is not null && IsEnabled) Background = this.hover; ProtectedCursor = Microsoft.UI.Input.InputSystemCursor.Create(Microsoft.UI.Input.InputSystemCursorShape.Hand); };
         // Exit always restores the construction-time background, so any Background set on a Press
         // after construction is lost on the first hover exit.
         PointerExited += (_, _) => Background = normal;
@@ -311,8 +330,11 @@ public sealed class Press : Button
 public static class Buttons
 {
     // Primary button: lime brand fill with on-brand caption, optional icon or busy spinner; dimmed when disabled.
-    public static Press Lime(string title, Action onClick, bool small = false, string icon = null, bool enabled = true, bool busy = false)
+    // glyph is icon, pending is busy; wide stretches the button across the width it is given.
+    public static Press Lime(string title, Action onClick, bool small = false, string icon = null, bool enabled = true, bool busy = false,
+        string? glyph = null, bool pending = false, bool wide = false)
     {
+        icon ??= glyph; busy |= pending;
         var content = Ui.HStack(6,
             busy ? new Spinner(small ? 12 : 13, T.OnBrand) : icon is null ? null : Ui.Icon(icon, small ? 11 : 12, T.OnBrand),
             Ui.Text(title, small ? 12.5 : 14, T.OnBrand, weight: Ui.Semibold)
@@ -327,14 +349,16 @@ public static class Buttons
         // Busy also disables the button so a second click cannot fire, but only !enabled dims it,
         // so a busy button stays at full opacity.
         var press = new Press(box, onClick, T.Brand, T.Faded(T.Brand, .85), radius: small ? 7 : 10) { IsEnabled = enabled && !busy };
+        if (wide) press.HorizontalAlignment = HorizontalAlignment.Stretch;
         // Opacity is set on the Press itself, so the fill and the caption dim together.
         if (!enabled) press.Opacity = .45;
         return press;
     }
 
     // Quiet bordered button + its icon variant: background fill, ink caption, strong-line border, hover fill; dimmed when disabled.
-    public static Press Quiet(string title, Action onClick, string? icon = null, bool small = false, bool enabled = true)
+    public static Press Quiet(string title, Action onClick, string? icon = null, bool small = false, bool enabled = true, string? glyph = null)
     {
+        icon ??= glyph;
         var content = Ui.HStack(6,
             icon is null ? null : Ui.Icon(icon, small ? 11 : 12, T.Ink),
             Ui.Text(title, small ? 12.5 : 13.5, T.Ink, weight: Ui.Medium)
@@ -353,6 +377,8 @@ public static class Buttons
         => new(Ui.Text(title, size, color ?? T.Text2), onClick);
 
     // Icon-only button with an optional tooltip; glyph color defaults to muted.
-    public static Press Icon(string glyph, Action onClick, string? tip = null, double size = 14, double box = 30, Brush? color = null)
-        => new Press(Ui.W(Ui.H(Ui.CenterH(Ui.CenterV(Ui.Icon(glyph, size, color ?? T.Muted))), box), box), onClick, hoverBackground: T.Hover, radius: 7).Tip(tip);
+    // s/glyphSize name size, width/side name box.
+    public static Press Icon(string glyph, Action onClick, string? tip = null, double size = 14, double box = 30, Brush? color = null,
+        double? s = null, double? glyphSize = null, double? width = null, double? side = null)
+        => new Press(Ui.W(Ui.H(Ui.CenterH(Ui.CenterV(Ui.Icon(glyph, s ?? glyphSize ?? size, color ?? T.Muted))), width ?? side ?? box), width ?? side ?? box), onClick, hoverBackground: T.Hover, radius: 7).Tip(tip);
 }

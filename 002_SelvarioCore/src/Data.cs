@@ -74,6 +74,8 @@ public sealed class StoryMeta
 
     [JsonIgnore] public bool IsEpic => Type == "epic";
     public StoryMeta Copy() => (StoryMeta)MemberwiseClone();
+    /// <summary>A bug's severity: high, medium or low; stories other than bugs have none.</summary>
+    public string? Severity { get; set; }
 }
 
 /// <summary>A file version.</summary>

@@ -137,4 +137,16 @@ public static class Md
         // shrink. Example: ideals 100 and 300, floors 50 and 100, width 250 give 70 and 180.
         return ideal.Select((w, i) => low[i] + (width - needs) * (w - low[i]) / (wants - needs)).ToArray();
     }
+
+    /// <summary>The text with its task number index (counted as Tasks counts them) checked or
+    /// cleared; the rest of the text is kept as it is. An index with no task leaves it unchanged.</summary>
+    public static string ToggleTask(string text, int index, bool done)
+    {
+        var (doc, front) = Parse(text);
+        var tasks = Tasks(doc);
+        if (index < 0 || index >= tasks.Count || tasks[index].Inline?.FirstChild is not TaskList box) return text;
+        // The box's span is its "[ ]" or "[x]"; only the character between the brackets changes.
+        var at = front + box.Span.Start + 1;
+        return at < text.Length ? text[..at] + (done ? 'x' : ' ') + text[(at + 1)..] : text;
+    }
 }

@@ -69,11 +69,11 @@ public static class Planning
     public static List<ReleaseRecord> Releases(JsonObject facts)
         => Json.Read<List<ReleaseRecord>>(facts["releases"]) ?? new List<ReleaseRecord>();
 
-    /// Velocity — derived from declared sprints with dates, averaged over the last three; the
+    /// Velocity — derived from closed sprints with dates, averaged over the last three; the
     /// sprint length is the average length of the dated sprints.
     public static Velocity VelocityOf(List<SprintRecord> sprints)
     {
-        var measured = sprints.Where(s => s.Start.Length > 0 && s.End.Length > 0).ToList();
+        var measured = sprints.Where(s => s.State == "closed" && s.Start.Length > 0 && s.End.Length > 0).ToList();
         var recent = measured.TakeLast(3).ToList();
         var avg = recent.Count == 0 ? (double?)null
             : Math.Round(recent.Sum(s => s.Completed ?? 0) / (double)recent.Count * 10.0) / 10.0;

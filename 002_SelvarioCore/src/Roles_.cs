@@ -61,12 +61,12 @@ public static class Roles_
     public static IReadOnlyList<Role> Approvers(string docRole) =>
         All.Where(r => CanApprove([r], docRole)).ToList();
 
-    public static bool CanEdit(IEnumerable<Role> roles) =>
+    public static bool CanEdit(this IEnumerable<Role> roles) =>
         roles.Any(r => r != Role.Stakeholder);
 
     /// <summary>
     /// Admins can manage members whatever their roles.
     /// </summary>
-    public static bool CanManageMembers(IEnumerable<Role> roles, bool admin) =>
+    public static bool CanManageMembers(this IEnumerable<Role> roles, bool admin) =>
         admin || roles.Contains(Role.Pm);
 }

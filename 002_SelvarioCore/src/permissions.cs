@@ -9,7 +9,7 @@ namespace Selvario.Core
   /// </summary>
   public static class Permissions
   {
-    public static bool Can(IEnumerable<Role> roles, Act action)
+    public static bool Can(this IEnumerable<Role> roles, Act action)
     {
       // An admin may manage members even with no roles at all; this check runs before the role
       // scan.

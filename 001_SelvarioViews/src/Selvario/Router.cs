@@ -11,15 +11,56 @@ public sealed class Router : Observable
     public sealed record Target(string? FileId = null, IReadOnlyList<string>? Path = null, bool Chat = false,
         (string Text, string Show)? Ask = null, string? Tab = null, bool AskFirst = false);
 
-    public Project? Project => throw new NotImplementedException();
-    public Target? Landing { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-    public string? Join => throw new NotImplementedException();
-    public bool Welcoming => throw new NotImplementedException();
+    Account? account;
+    Project? project;
+    string? join;
+    bool welcoming;
 
-    public void Take(Account account) => throw new NotImplementedException();
-    public void Home() => throw new NotImplementedException();
-    public void Show(Project project, Target? target = null) => throw new NotImplementedException();
-    public void Open(Uri uri) => throw new NotImplementedException();
-    public void SetJoin(string? token) => throw new NotImplementedException();
-    public void SetWelcoming(bool on) => throw new NotImplementedException();
+    public Project? Project => project;
+    public Target? Landing { get; set; }
+    public string? Join => join;
+    public bool Welcoming => welcoming;
+
+    /// <summary>Keeps the router in step with the account: signed out, nothing stays open.</summary>
+    public void Take(Account account)
+    {
+        this.account = account;
+        var was = (project, join, welcoming);
+        if (account.Phase == Account.Phases.SignedOut) { project = null; Landing = null; join = null; welcoming = false; }
+        if (was != (project, join, welcoming)) Notify();
+    }
+
+    public void Home() { project = null; Landing = null; Notify(); }
+
+    /// <summary>Opens a project; showing one ends the welcome (its first project, or one it opened).</summary>
+    public void Show(Project project, Target? target = null)
+    {
+        Landing = target;
+        this.project = project;
+        welcoming = false;
+        Notify();
+    }
+
+    /// <summary>The app's own links open their project at the linked path, the site's
+    /// <c>join/&lt;token&gt;</c> links open the invite; anything else goes to the browser.</summary>
+    public void Open(Uri uri)
+    {
+        var ours = uri.Scheme == "selvario" || uri.Host == Backend.Site.Url().Host;
+        if (ours && ProjectLink.Parse(uri) is { } link && (account ?? App.Account).ProjectFor(link) is { } p)
+        {
+            Show(p, new Target(Path: link.Path));
+            return;
+        }
+        var joins = Backend.Site.Url("join/").AbsoluteUri;
+        var address = uri.GetLeftPart(UriPartial.Path);
+        if (address.StartsWith(joins, StringComparison.OrdinalIgnoreCase) && address[joins.Length..].Trim('/') is { Length: > 0 } token)
+        {
+            SetJoin(Uri.UnescapeDataString(token));
+            return;
+        }
+        _ = Windows.System.Launcher.LaunchUriAsync(uri);
+    }
+
+    public void SetJoin(string? token) { join = token; Notify(); }
+    public void SetWelcoming(bool on) { welcoming = on; Notify(); }
 }

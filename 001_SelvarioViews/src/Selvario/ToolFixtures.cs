@@ -141,7 +141,7 @@ public static class ToolFixtures
 		// s5 is added here because the third session points at it; the sessions card for s5 needs
 		// both the file and its version.
 		model.Files["s5"] = Row<FileRow>( """{"id":"s5","parent_id":"f-stories","name":"BO-5-saving-on-the-receipt.story","type":"file","kind":"markdown","doc_role":"story","story":{"key":"BO-5","status":"in_review","owner":"me","points":3,"sprint":1,"epic":"BO-1"}}""" );
-		model.Versions["s5"] = [ new Core.Version { FileId = "s5", V = 1, Status = "approved", Content = "# BO-5 · Saving on the receipt\n", Date = "2026-10-07" } ];
+		model.Versions["s5"] = [ new Core.Version { FileId = "s5", VersionNumber = 1, Status = "approved", Content = "# BO-5 · Saving on the receipt\n", Date = "2026-10-07" } ];
 		model.Connectors.Offline = true;
 		model.Connectors.Show( repo
 			? [ Row<Connector>( """{"id":"g1","project_id":"p1","provider":"github","name":"GitHub","server_url":"https://api.githubcopilot.com/mcp/readonly","auth":"app","status":"connected","error":null,"tools":[],"settings":{"account":"acme"},"created_by":"me","owner_id":null,"sync_enabled":false,"sync_status":"idle","sync_error":null,"synced_at":null}""" ) ]
@@ -175,12 +175,12 @@ public static class ToolFixtures
 		// Off means no settings and no sessions, so only one card is shown.
 		var model = CodingModel( enabled, true, enabled );
 		var view = new ProjectView( model, false );
-		FrameworkElement Card( string id ) => Pad( Box( VStack( 12,
+		FrameworkElement Card( string id ) => Ui.Pad( Box( VStack( 12,
 				Text( $"{model.Files[id].Story!.Key} · {Core.StoryStatus.Label( model.Files[id].Story!.Status )}", 12.5, T.Ink, Medium, false, 0, T.Mono ),
 				ProjectViews.StoryCoding( view, id ) ), T.Panel, 12, T.Line ), 16, 14 );
 		var body = enabled
-			? Pad( VStack( 20, Card( "s2" ), Card( "s3" ), Card( "s5" ) ), 28, 28, 28, 64 )
-			: Pad( VStack( 20, Card( "s2" ) ), 28, 28, 28, 64 );
+			? Ui.Pad( VStack( 20, Card( "s2" ), Card( "s3" ), Card( "s5" ) ), 28, 28, 28, 64 )
+			: Ui.Pad( VStack( 20, Card( "s2" ) ), 28, 28, 28, 64 );
 		body.MaxWidth = 760;
 		return Box( Scroll( body, false ), T.Bg );
 	}
@@ -291,9 +291,9 @@ public static class ToolFixtures
 		// char.ConvertFromUtf32 throws for surrogate code points and values past the Unicode
 		// range.
 		for( var cp = from; cp <= to; cp++ )
-			grid.Children.Add( W( Pad( Box( VStack( 4,
-					CenterH( Icon( char.ConvertFromUtf32( cp ), 20, T.Ink ) ),
-					CenterH( Text( $"{cp:X4}", 11, T.Muted, null, false, 0, T.Mono ) ) ), T.Panel, 6, T.Line ), 6 ), 64 ) );
-		return Box( Scroll( Margin( grid, 16, 16, 16, 16 ), false ), T.Bg );
+			grid.Children.Add( Ui.W( Ui.Pad( Box( VStack( 4,
+					Ui.CenterH( Icon( char.ConvertFromUtf32( cp ), 20, T.Ink ) ),
+					Ui.CenterH( Text( $"{cp:X4}", 11, T.Muted, null, false, 0, T.Mono ) ) ), T.Panel, 6, T.Line ), 6 ), 64 ) );
+		return Box( Scroll( Ui.Margin( grid, 16, 16, 16, 16 ), false ), T.Bg );
 	}
 }
