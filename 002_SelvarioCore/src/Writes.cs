@@ -47,13 +47,13 @@ public static partial class Writes
             // text formats keep the text in the row's body.
             if (ext is "md" or "mdx")
             {
-                await db.From("files").Insert(new { projectId, id, parentId, name, type = "file", kind = "markdown", docRole = "doc", story = Array.Empty<string>(), body = (object?)null }, returning: false);
+                await db.From("files").Insert(new { projectId, id, parentId, name, type = "file", kind = "markdown", docRole = "doc", story = (JsonNode?)null, body = (object?)null }, returning: false);
                 await db.From("file_versions").Insert(new { projectId, fileId = id, v = 1, status = "approved", content = text, note = "Uploaded.", author, date = today, builtFrom = Array.Empty<string>() }, returning: false);
             }
             else
             {
                 var body = new JsonObject { ["text"] = text, ["author"] = author, ["date"] = today };
-                await db.From("files").Insert(new { projectId, id, parentId, name, type = "file", kind = ext == "csv" ? "csv" : "text", docRole = (string?)null, story = Array.Empty<string>(), body }, returning: false);
+                await db.From("files").Insert(new { projectId, id, parentId, name, type = "file", kind = ext == "csv" ? "csv" : "text", docRole = (string?)null, story = (JsonNode?)null, body }, returning: false);
             }
         }
         else
@@ -65,7 +65,7 @@ public static partial class Writes
             var blobKey = $"{projectId}/{Ids.New("blob")}/{safe}";
             await Backend.Storage.Upload("project-files", blobKey, bytes, mime, "3600", upsert: false);
             var blobBody = new JsonObject { ["blobKey"] = blobKey, ["mime"] = mime, ["size"] = bytes.Length, ["author"] = author, ["date"] = today };
-            await db.From("files").Insert(new { projectId, id, parentId, name, type = "file", kind = "blob", docRole = (string?)null, story = Array.Empty<string>(), body = blobBody }, returning: false);
+            await db.From("files").Insert(new { projectId, id, parentId, name, type = "file", kind = "blob", docRole = (string?)null, story = (JsonNode?)null, body = blobBody }, returning: false);
         }
         // Reads the row back so the caller gets the stored shape; a missing row throws rather than
         // returning null.
