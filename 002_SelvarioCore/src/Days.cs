@@ -9,7 +9,7 @@ public static class Days
     static readonly CultureInfo English = CultureInfo.GetCultureInfo("en-US");
 
     /// <summary>Today on this machine's calendar.</summary>
-    public static string Today => Iso(DateTime.Now);
+    public static string Today => When.Today();
 
     public static string Iso(DateTime d) => d.ToString(Format, CultureInfo.InvariantCulture);
 
