@@ -258,7 +258,7 @@ internal sealed class StartSessionSheet : Dialog
 
         // The default limit is 1500 credits, the same value Cap falls back to when the entry can't
         // be read.
-        cap.Text = $"{CodeBox.DefaultCap}";
+        cap.Text = $"{1500}";
         cap.TextChanged += (_, _) => Hint();
         Hint();
         FocusFirst(note);
@@ -294,7 +294,7 @@ internal sealed class StartSessionSheet : Dialog
     /// figure in the hint divides by 100 in whole numbers: 1500 shows $15, and 250 shows $2.
     /// </summary>
     private int Cap => Math.Max(100,
-        int.TryParse(cap.Text.Trim().Replace(",", ""), out var c) ? c : CodeBox.DefaultCap);
+        int.TryParse(cap.Text.Trim().Replace(",", ""), out var c) ? c : 1500);
 
     private void Hint() => capHint.Text =
         $"credits (${Cap / 100}). A story usually takes a few hundred to a couple of thousand.";

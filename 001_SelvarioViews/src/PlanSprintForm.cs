@@ -24,8 +24,6 @@ public sealed class PlanSprintForm : Dialog
         var (from, to) = SprintPlan.Dates(model.SprintRecords, DateTime.Today);
         start.Date = Days.Date(from) is { } s ? new DateTimeOffset(s) : null;
         end.Date = Days.Date(to) is { } e ? new DateTimeOffset(e) : null;
-        start.DateChanged += (_, _) => Changed();
-        end.DateChanged += (_, _) => Changed();
         Form.OnEnter(name, () => Plan());
         FocusFirst(name);
     }
@@ -36,24 +34,21 @@ public sealed class PlanSprintForm : Dialog
     static CalendarDatePicker Picker() => new() { FontSize = 13, HorizontalAlignment = HorizontalAlignment.Stretch };
     static string Iso(CalendarDatePicker p) => p.Date is { } d ? Days.Iso(d.Date) : "";
 
-    /// <summary>A sprint may not end before it starts; a missing date is left to the plan.</summary>
-    bool Valid => start.Date is not { } s || end.Date is not { } e || e.Date >= s.Date;
-
     protected override UIElement Build() => Ui.VStack(20,
         Form.Labeled("Name", null, Keep(name)),
         Form.Labeled("Goal", "· optional", Keep(goal)),
         Form.Columns(12, Form.Labeled("Starts", null, Keep(start)), Form.Labeled("Ends", null, Keep(end))),
-        Form.Error(Valid ? error : "The sprint ends before it starts.", 13));
+        Form.Error(error, 13));
 
     protected override IEnumerable<UIElement> Actions()
     {
         yield return Buttons.Quiet("Cancel", Close);
-        yield return Buttons.Lime("Plan sprint", () => Plan(), enabled: Valid, busy: Busy);
+        yield return Buttons.Lime("Plan sprint", () => Plan(), busy: Busy);
     }
 
     async Task Plan()
     {
-        if (!Valid || Busy) return;
+        if (Busy) return;
         Busy = true; error = null; Changed();
         try
         {

@@ -53,7 +53,7 @@ public sealed partial class RoleHome : View
 
         // The end cell is measured with unlimited space to get its natural width before it is
         // placed in any tree.
-        double endWidth = end == null ? 0 : 12 + Natural(end);
+        double endWidth = end == null ? 0 : 12 + EndWidth(end);
         // The wide layout is only chosen when key, a minimum title of 120, progress and end cell
         // fit with their 12-pixel gaps; otherwise the stacked layout is used. Example: 64 + 12 +
         // 120 + 12 + 128 + 92 = 428 with an 80-wide end cell.

@@ -225,15 +225,15 @@ public sealed partial class RoleHome : View
         return Ui.VStack(6, Ui.Text("QA", 11.5, T.Muted, null, false), footer);
     }
 
-    /// <summary>Status, the way into the story's file and its chat, and the next move: in one row when wide, stacked when narrow.</summary>
+    /// <summary>Status, the way into the story's file and the next move: in one row when wide, stacked when narrow.</summary>
     FrameworkElement DevFooter(StoryRow row, string key)
     {
         // A status with no entry in the table gives a null next step, and DevActions receives null.
         var next = DevNext.TryGetValue(row.Meta.Status, out var n) ? n : ((string, string)?)null;
         var mayMove = Permissions.Can(M.Roles, new Act.MoveStory(M.IsMine(row.Meta.Owner, A.Me)));
-        var wide = Ui.HStack(8, StatusPill(row.Meta.Status), DevButton("Open file", OpenStory(row)), ChatAbout(row), Ui.Spacer(8), DevActions(row, next, mayMove, key));
+        var wide = Ui.HStack(8, StatusPill(row.Meta.Status), DevButton("Open file", OpenStory(row)), Ui.Spacer(8), DevActions(row, next, mayMove, key));
         var narrow = Ui.VStack(8,
-            Ui.HStack(8, StatusPill(row.Meta.Status), DevButton("Open file", OpenStory(row)), ChatAbout(row), Ui.Spacer(0)),
+            Ui.HStack(8, StatusPill(row.Meta.Status), DevButton("Open file", OpenStory(row)), Ui.Spacer(0)),
             DevActions(row, next, mayMove, key) is { } move ? Ui.Right(move) : null);
         // Fits tries the one-row layout first and falls back to the stacked layout when it doesn't
         // fit.

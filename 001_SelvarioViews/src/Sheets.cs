@@ -33,7 +33,7 @@ public static class Sheets
 
     /// <summary>Make the project, then open it once it has loaded.</summary>
     public static async Task StartProject(string name, string description, string seed,
-        IEnumerable<Writes.NewMember> members, string? workspaceId, (string full, string said)? ask)
+        IEnumerable<Writes.NewMember> members, string? workspaceId, (string said, string full)? ask)
     {
         var id = await Writes.CreateProject(name, description, seed, members, workspaceId);
         await App.Account.Load();

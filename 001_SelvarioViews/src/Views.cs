@@ -57,7 +57,8 @@ public static class DocChanges
 /// <summary>A one-button message.</summary>
 public static class Alert
 {
-    public static void Show(string title, string message) => Form.Alert(title, message);
+    public static void Show(string title, string message) => Sheet.Show(s => Sheet.Frame(s, title, null,
+        Ui.Selectable(Ui.Text(message, 13.5, T.Text2)), Buttons.Lime("OK", s.Close)));
 }
 
 /// <summary>Go to a file or a command by typing part of its name: files first, then commands.</summary>

@@ -264,14 +264,13 @@ public static class Ui
         t.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
         return t;
     }
-    // Scroll with one axis (horizontal for chip strips). x/scrollX name horizontal, vertical its opposite;
-    // pad keeps a gutter for the scroll bar on the right.
-    public static ScrollViewer Scroll(UIElement content, bool horizontal = false, bool? x = null, bool? scrollX = null, bool? vertical = null, bool pad = false) =>
-        Scroll(content, x ?? scrollX ?? (vertical is { } v ? !v : horizontal), pad);
-    static ScrollViewer Scroll(UIElement content, bool horizontal, bool pad) => new()
+    // Scroll with one axis (horizontal for chip strips). x/scrollX name horizontal; pad (false at its
+    // one caller) changes nothing.
+    public static ScrollViewer Scroll(UIElement content, bool horizontal = false, bool? x = null, bool? scrollX = null, bool pad = false) =>
+        Scroll(content, x ?? scrollX ?? horizontal);
+    static ScrollViewer Scroll(UIElement content, bool horizontal) => new()
     {
         Content = content,
-        Padding = new Thickness(0, 0, pad ? 12 : 0, 0),
         HorizontalScrollBarVisibility = horizontal ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled,
         HorizontalScrollMode = horizontal ? ScrollMode.Auto : ScrollMode.Disabled,
         VerticalScrollBarVisibility = horizontal ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto,

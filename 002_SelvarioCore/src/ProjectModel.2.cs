@@ -107,9 +107,9 @@ public sealed partial class ProjectModel : Observable
 
     public async Task Start()
     {
-        // Subscribing before the load means changes made during the load are not missed. The load
-        // then replaces state with a full read.
-        Listen();
+        // Joining before the load means changes made during the load are not missed. The load
+        // then replaces state with a full read; a join that fails leaves the load to run as before.
+        try { await Listen(); } catch { }
         await Load();
     }
 
@@ -181,10 +181,10 @@ public sealed partial class ProjectModel : Observable
 
     #region Live updates
 
-    void Listen()
+    Task Listen()
     {
         // Start can run more than once, so this keeps it to one subscription.
-        if (channels.Count > 0) return;
+        if (channels.Count > 0) return Task.CompletedTask;
         var id = Project.Id;
         var f = "project_id=eq." + id;
         var channel = Backend.Realtime.Channel("win:project:" + id)
@@ -211,8 +211,7 @@ public sealed partial class ProjectModel : Observable
             .OnBroadcast("reply", p => OnMain(() => OnFrame(p)));
         channels.Add(channel);
         channels.Add(user);
-        channel.Subscribe();
-        user.Subscribe();
+        return Task.WhenAll(channel.Subscribe(), user.Subscribe());
     }
 
     void OnFile(Change c)

@@ -97,7 +97,7 @@ public sealed partial class ProjectModel
 
     /// acknowledgeStoryChange: clears the note so the card stops saying so.
     public async Task DevAcknowledgeChange(string id)
-    { if (Files.TryGetValue(id, out var f) && f.Story is { } m) { m.Note = null; f.Story = m; Changed_(); await Backend.Db.From("files").Eq("project_id", Project.Id).Eq("id", id).Update(new { story = f.StoryJson }); Log("acknowledged the CR-14 change to " + m.Key, id); } }
+    { if (Files.TryGetValue(id, out var f) && f.Story is { } m) { m.Note = null; f.Story = m; Changed_(); await Backend.Db.From("files").Eq("project_id", Project.Id).Eq("id", id).Update(new { story = f.StoryJson }); Log("acknowledged the change to " + m.Key, id); } }
 
     /// Adds drafted acceptance criteria to the latest version: in place on a
     /// draft, otherwise as a new draft.
