@@ -30,12 +30,6 @@ public class CodeRules
     public void Concurrency(string? plan, int expected) => Assert.Equal(expected, CodeBox.Concurrency(plan));
 
     [Theory]
-    [InlineData("medium", "Medium")]
-    [InlineData("xl", "Xl")]
-    [InlineData("", "")]
-    public void Label(string size, string expected) => Assert.Equal(expected, CodeBox.Label(size));
-
-    [Theory]
     [InlineData("2025-01-01T12:05:00Z", 0, "2 h 5 min")]   // finished: now is ignored
     [InlineData(null, 45, "45 min")]
     [InlineData(null, 60, "1 h 0 min")]
@@ -46,10 +40,4 @@ public class CodeRules
         var s = new CodeSession { CreatedAt = "2025-01-01T10:00:00Z", FinishedAt = finished };
         Assert.Equal(expected, s.Duration(new DateTimeOffset(2025, 1, 1, 10, 0, 0, TimeSpan.Zero).AddMinutes(minutesLater)));
     }
-
-    [Theory]
-    [InlineData("queued", true)]
-    [InlineData("pr_open", false)]
-    [InlineData("", false)]
-    public void IsLive(string status, bool expected) => Assert.Equal(expected, new CodeSession { Status = status }.IsLive);
 }

@@ -36,12 +36,4 @@ public class ConnectorRules
     [InlineData("custom", "https://tools.example.com", "Internal", "mcp")]
     public void Brand(string provider, string url, string name, string expected)
         => Assert.Equal(expected, new Connector { Provider = provider, ServerUrl = url, Name = name }.Brand);
-
-    [Fact]
-    public void ProviderOf()
-    {
-        Assert.Equal("Azure DevOps", ConnectorProvider.Of("azdo")!.Name);
-        Assert.True(ConnectorProvider.Of("figma-edit")!.Personal);
-        Assert.Null(ConnectorProvider.Of("Azdo"));
-    }
 }

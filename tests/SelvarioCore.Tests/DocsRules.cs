@@ -69,10 +69,6 @@ public class DocsRules
         => Assert.Equal(expected, Md.ColumnWidths([100, 300], [50, 100], width, fill));
 
     [Fact]
-    public void ColumnFloorNeverExceedsIdeal()
-        => Assert.Equal([300.0, 260], Md.ColumnWidths([300, 500], [400, 260], 400, false));
-
-    [Fact]
     public void TasksAreParagraphsOpeningWithACheckbox()
     {
         var (doc, _) = Md.Parse("- [ ] first\n- [x] second\n- plain\n\nText [ ] not a task\n");

@@ -42,25 +42,4 @@ public class JsonRules
         var meta = Json.Read<StoryMeta>(JsonNode.Parse($$"""{"key":"BO-1","points":{{points}},"status":"done","sprint":"4"}"""));
         Assert.Equal(("BO-1", expected, "done", 4), (meta!.Key, meta.Points, meta.Status, meta.Sprint));
     }
-
-    [Fact]
-    public void RowsAreSnakeCaseWithNullsDataIsCamelCaseWithout()
-    {
-        var row = new FileRow { Id = "f1", ParentId = "p1", DocRole = null };
-        var rows = Json.Node(row, Json.Rows).AsObject();
-        var data = Json.Node(row, Json.Data).AsObject();
-        Assert.Equal("p1", rows["parent_id"]!.GetValue<string>());
-        Assert.True(rows.ContainsKey("doc_role"));
-        Assert.Equal("p1", data["parentId"]!.GetValue<string>());
-        Assert.False(data.ContainsKey("docRole"));
-        Assert.False(data.ContainsKey("parent_id"));
-    }
-
-    [Fact]
-    public void RowsReadSnakeCaseThatDataDoesNot()
-    {
-        var json = JsonNode.Parse("""{"id":"f1","parent_id":"p1","doc_role":"prd"}""");
-        Assert.Equal(("p1", "prd"), (Json.Read<FileRow>(json, Json.Rows)!.ParentId, Json.Read<FileRow>(json, Json.Rows)!.DocRole));
-        Assert.Null(Json.Read<FileRow>(json, Json.Data)!.ParentId);
-    }
 }

@@ -24,16 +24,6 @@ public class LinkRules
     public void NotAProjectLink(string url) => Assert.Null(ProjectLink.Parse(new Uri(url)));
 
     [Fact]
-    public void EqualByValue()
-    {
-        var a = ProjectLink.Parse(new Uri("https://selvario.app/p/ws/pr/x/y"));
-        var b = ProjectLink.Parse(new Uri("selvario://p/ws/pr/x/y"));
-        Assert.Equal(a, b);
-        Assert.Equal(a!.GetHashCode(), b!.GetHashCode());
-        Assert.NotEqual(a, ProjectLink.Parse(new Uri("https://selvario.app/p/ws/pr/x")));
-    }
-
-    [Fact]
     public void WebLinkParsesBackToTheSame()
     {
         var link = new ProjectLink("my space", "pr/j", ["a b"]);

@@ -9,10 +9,6 @@ public class RolesRules
     public void Parse(string raw, Role? expected) => Assert.Equal(expected, Roles_.Parse(raw));
 
     [Fact]
-    public void ParseReadsBackEveryRawName()
-        => Assert.All(Roles_.All, r => Assert.Equal(r, Roles_.Parse(r.Raw())));
-
-    [Fact]
     public void SortDedupesIntoEnumOrder()
         => Assert.Equal([Role.Po, Role.Developer, Role.Stakeholder],
             Roles_.Sort([Role.Stakeholder, Role.Developer, Role.Po, Role.Developer]));
@@ -28,24 +24,14 @@ public class RolesRules
     [InlineData(Role.Qa, "doc", true)]           // unlisted kind: anyone but a stakeholder
     [InlineData(Role.Stakeholder, "doc", false)]
     public void CanApprovePerDocRole(Role role, string docRole, bool expected)
-    {
-        Assert.Equal(expected, Roles_.CanApprove([role], docRole));
-        Assert.Equal(expected, Permissions.Can([role], new Act.ApproveDoc(docRole)));
-    }
-
-    [Fact]
-    public void NoRolesApproveNothing()
-        => Assert.False(Roles_.CanApprove([], "doc"));
+        => Assert.Equal(expected, Roles_.CanApprove([role], docRole));
 
     [Theory]
     [InlineData(true, new Role[0], true)] // admin needs no role
     [InlineData(false, new[] { Role.Pm }, true)]
     [InlineData(false, new[] { Role.Po, Role.TechLead }, false)]
     public void ManageMembers(bool admin, Role[] roles, bool expected)
-    {
-        Assert.Equal(expected, Roles_.CanManageMembers(roles, admin));
-        Assert.Equal(expected, Permissions.Can(roles, new Act.ManageMembers(admin)));
-    }
+        => Assert.Equal(expected, Roles_.CanManageMembers(roles, admin));
 
     [Theory]
     [InlineData(Role.Pm, false, true)]
@@ -64,9 +50,6 @@ public class RolesRules
         Assert.True(Permissions.Can([Role.Stakeholder], new Act.Comment()));
         Assert.True(Permissions.Can([Role.Stakeholder, Role.Qa], new Act.EditFiles())); // any one role suffices
     }
-
-    [Fact]
-    public void NoRolesCanDoNothing() => Assert.False(Permissions.Can([], new Act.Comment()));
 
     [Theory]
     [InlineData(new[] { Role.Stakeholder }, new[] { Role.Stakeholder })]

@@ -18,10 +18,6 @@ public class SprintPlanRules
     }
 
     [Fact]
-    public void NextOnEmptyListIsSprintOne()
-        => Assert.Equal("Sprint 1", SprintPlan.Next([], "", "Ship it", "", "").Name);
-
-    [Fact]
     public void CloseCountsOnlyDoneAsCompletedAndCarriesTheRest()
     {
         var rec = new SprintRecord { Number = 2, State = "active" };

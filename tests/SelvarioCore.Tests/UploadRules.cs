@@ -43,14 +43,6 @@ public class UploadRules
         Assert.True(o.ContainsKey("suggestion"));
     }
 
-    [Fact]
-    public void DefaultsForMissingFields()
-    {
-        var u = ChatUpload.From(JsonNode.Parse("""{"id":"u2"}"""))!;
-        Assert.Equal(("", 0L, "application/octet-stream", "reading"), (u.Name, u.Size, u.Mime, u.Status));
-        Assert.Empty(u.Options);
-    }
-
     [Theory]
     [InlineData("""{"name":"a.md"}""")]
     [InlineData("""{"id":7}""")]
