@@ -262,8 +262,8 @@ public sealed class ProjectView : View
     // ------------------------------------------------------------- launching
 
     /// <summary>The first arrival: a tab per view the person's role can see, and
-    /// the docs folder opened.</summary>
-    void Land()
+    /// the docs folder opened; again for each landing the router brings.</summary>
+    public void Land()
     {
         if (!Model.Loaded) return;
         if (Expanded.Count == 0 && Model.Files.Values.FirstOrDefault(f => f.IsFolder && f.Name == "docs" && f.ParentId == null) is { } docs)

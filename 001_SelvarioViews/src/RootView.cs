@@ -69,6 +69,9 @@ public sealed class RootView : View
                         shown = project;
                         projectView = new ProjectView(project);
                     }
+                    // A new landing on the project already open (a draft from the inbox, a
+                    // notification, a link) lands the kept view again.
+                    else if (App.Router.Landing is not null) projectView.Land();
                     return Keep(projectView);
                 }
                 // With no project open, any project view is closed before the dashboard shows.

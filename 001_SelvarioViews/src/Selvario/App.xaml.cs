@@ -46,11 +46,12 @@ public partial class App : Application
         }
         Shell.Start();
         Shot.Watch(Window, Environment.GetCommandLineArgs());
-        // The app's scheme opens the app; a link it was started with goes to the router.
+        // The app's scheme opens the app; a link it was started with (the app's own or the site's,
+        // not any other argument) goes to the router.
         try { Microsoft.Windows.AppLifecycle.ActivationRegistrationManager.RegisterForProtocolActivation("selvario", "", "Selvario", ""); }
         catch (Exception e) { Log.Error("scheme", e); }
         var link = Microsoft.Windows.AppLifecycle.AppInstance.GetCurrent().GetActivatedEventArgs().Data is Windows.ApplicationModel.Activation.IProtocolActivatedEventArgs p ? p.Uri
-            : Environment.GetCommandLineArgs().Skip(1).Select(a => Uri.TryCreate(a, UriKind.Absolute, out var u) ? u : null).FirstOrDefault(u => u is not null);
+            : Environment.GetCommandLineArgs().Skip(1).Select(a => Uri.TryCreate(a, UriKind.Absolute, out var u) ? u : null).FirstOrDefault(u => u?.Scheme == "selvario" || u?.Host == Core.Backend.Site.Url().Host);
         if (link is not null)
         {
             // Opened once the account is loaded, so a project link finds its project.

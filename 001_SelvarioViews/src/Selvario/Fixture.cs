@@ -7,11 +7,13 @@ namespace Selvario;
 
 /// <summary>The screens the command-line shot modes can render, over a seeded project: the
 /// signed-in person "me" (with Tom beside them) in workspace w1, on project p1 with a brief, a
-/// research folder, a price list and two stories under one epic in a running sprint.</summary>
+/// research folder, a price list and two stories under one epic in a running sprint, with its
+/// board.</summary>
 public static class Fixture
 {
     /// <summary>A screen by name: ToolFixtures' own, the app's screens over the seeded data, or the
-    /// live app ("live…", signed in as the stored session allows).</summary>
+    /// live app ("live…", from a fresh start: a shot run keeps its session in memory, so signed
+    /// out).</summary>
     public static UIElement Screen(string name)
     {
         if (ToolFixtures.Screen(name) is { } tool) return tool;
@@ -25,10 +27,10 @@ public static class Fixture
         return name switch
         {
             "welcome" => new WelcomeView(),
-            "dashboard" => new DashboardView(),
-            "inbox" => new InboxView(),
+            "dashboard" => Dashboard(model),
+            "inbox" => Inbox(model),
             "quickask" => new QuickAskView(),
-            "project" or "home" => new ProjectView(model, false),
+            "project" => new ProjectView(model, false),
             "brief" => new ProjectView(model, false, "brief"),
             _ => Tab(model, name),
         };
@@ -40,6 +42,34 @@ public static class Fixture
         var view = new ProjectView(model, false);
         view.Nav.Show(tab);
         return view;
+    }
+
+    /// <summary>The dashboard over the seeded project: its card and its activity, as the
+    /// overview would load them.</summary>
+    static UIElement Dashboard(ProjectModel model)
+    {
+        var sprint = model.ActiveSprint;
+        var card = new Overview.Card
+        {
+            Phases = [.. model.Phases.Select(p => new Overview.Phase(p.Label, p.State))],
+            Sprint = sprint?.Name,
+            SprintPct = sprint is null ? null : model.SprintStats.Pct,
+            Last = model.Activity.FirstOrDefault(),
+            Loaded = true,
+        };
+        return new DashboardView(new Overview
+        {
+            Cards = { [model.Project.Id] = card },
+            Activity = [.. model.Activity.Select(a => (model.Project, a))],
+            Loaded = true,
+        });
+    }
+
+    /// <summary>The tray inbox holding the seeded drafts the signed-in person may approve.</summary>
+    static UIElement Inbox(ProjectModel model)
+    {
+        Shell.Inbox.Fill([.. model.Drafts(true).Select(d => new Core.Inbox.Draft(model.Project, d.File.Id, d.File.Name, d.Draft.VersionNumber, d.Draft.Author ?? "", d.Draft.Note ?? ""))]);
+        return new InboxView();
     }
 
     static T Row<T>(string json) => Json.Read<T>(JsonNode.Parse(json), Json.Rows)!;
@@ -76,6 +106,8 @@ public static class Fixture
         File("""{"id":"f-planning","name":"planning","type":"folder"}""");
         File("""{"id":"f-epics","parent_id":"f-planning","name":"epics","type":"folder"}""");
         File("""{"id":"f-stories","parent_id":"f-planning","name":"stories","type":"folder"}""");
+        File("""{"id":"f-sprints","parent_id":"f-planning","name":"sprints","type":"folder"}""");
+        File("""{"id":"board","parent_id":"f-sprints","name":"Sprint board.board","type":"file","kind":"board","body":{}}""");
         File("""{"id":"e1","parent_id":"f-epics","name":"BO-1-tier-pricing.epic","type":"file","kind":"markdown","doc_role":"story","story":{"key":"BO-1","status":"in_progress","owner":"me","type":"epic","release":"Beta"}}""");
         Text("e1", 1, "approved", "# BO-1 · Tier pricing\n\n**Status:** In progress · Owner: Alex Morgan · 0 points · Release Beta\n");
         File("""{"id":"s2","parent_id":"f-stories","name":"BO-2-tier-table-at-checkout.story","type":"file","kind":"markdown","doc_role":"story","story":{"key":"BO-2","status":"in_progress","owner":"me","points":5,"sprint":1,"epic":"BO-1","type":"story"}}""");

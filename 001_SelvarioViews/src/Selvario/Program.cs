@@ -23,8 +23,18 @@ public static class Program
     }
 }
 
-public partial class App
+/// <summary>The XAML type information the compiler would write: WinUI's own controls, which
+/// XamlControlsResources and every control template look up through the application.</summary>
+public partial class App : IXamlMetadataProvider
 {
+    // Made on first use, as the compiler's own provider is, once the application is up.
+    Microsoft.UI.Xaml.XamlTypeInfo.XamlControlsXamlMetaDataProvider? controls;
+    Microsoft.UI.Xaml.XamlTypeInfo.XamlControlsXamlMetaDataProvider Controls => controls ??= new();
+
+    public IXamlType GetXamlType(Type type) => Controls.GetXamlType(type);
+    public IXamlType GetXamlType(string fullName) => Controls.GetXamlType(fullName);
+    public XmlnsDefinition[] GetXmlnsDefinitions() => Controls.GetXmlnsDefinitions();
+
     /// <summary>The application resources: the WinUI control styles, and the bare button style
     /// every Press takes (a surface with no chrome of its own).</summary>
     void InitializeComponent()

@@ -42,7 +42,8 @@ public sealed class Router : Observable
     }
 
     /// <summary>The app's own links open their project at the linked path, the site's
-    /// <c>join/&lt;token&gt;</c> links open the invite; anything else goes to the browser.</summary>
+    /// <c>join/&lt;token&gt;</c> links open the invite; anything else goes to the browser, but
+    /// never an app link the account can't open, which would only start the app again.</summary>
     public void Open(Uri uri)
     {
         var ours = uri.Scheme == "selvario" || uri.Host == Backend.Site.Url().Host;
@@ -58,6 +59,7 @@ public sealed class Router : Observable
             SetJoin(Uri.UnescapeDataString(token));
             return;
         }
+        if (uri.Scheme == "selvario") return;
         _ = Windows.System.Launcher.LaunchUriAsync(uri);
     }
 
