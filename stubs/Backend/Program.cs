@@ -14,18 +14,16 @@ namespace Selvario.Stub
 	{
 		/// <summary>Builds the stand-in with fresh in-memory data. Call <c>Run()</c>, or <c>StartAsync()</c>
 		/// in a test; with <c>--urls http://127.0.0.1:0</c> the bound address is in <c>app.Urls</c> once started.
-		/// Options (command line or environment): STUB_TOKEN_SECONDS (access token lifetime, default 3600),
-		/// STUB_SEED (a seed file instead of seed.json beside the program).</summary>
+		/// Option (command line or environment): STUB_TOKEN_SECONDS (access token lifetime, default 3600).</summary>
 		public static WebApplication Build(string[] args)
 		{
 			var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { Args = args });
 			if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://127.0.0.1:54321");
 			builder.Logging.SetMinimumLevel(LogLevel.Warning);
 			var seconds = int.TryParse(builder.Configuration["STUB_TOKEN_SECONDS"], out var n) && n > 0 ? n : 3600;
-			var seedPath = builder.Configuration["STUB_SEED"] is { Length: > 0 } p ? p : Path.Combine(AppContext.BaseDirectory, "seed.json");
 
 			var app = builder.Build();
-			var seed = JsonNode.Parse(File.ReadAllText(seedPath), documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip }) as JsonObject ?? [];
+			var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")), documentOptions: new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip }) as JsonObject ?? [];
 			var db = new Store();
 			var people = new List<User>();
 			foreach (var u in (seed["users"] as JsonArray ?? []).OfType<JsonObject>())
@@ -36,8 +34,6 @@ namespace Selvario.Stub
 				profile["id"] = user.Id;
 				db.Insert("profiles", profile);
 			}
-			foreach (var (table, rows) in seed["tables"] as JsonObject ?? [])
-				foreach (var row in (rows as JsonArray ?? []).OfType<JsonObject>()) db.Insert(table, row);
 
 			var users = new Users(people, seconds);
 			var realtime = new Realtime();

@@ -16,7 +16,6 @@ public sealed class Realtime
 	{
 		public string Topic { get; } = topic;
 		public List<Binding> Bindings { get; } = bindings;
-		public string? Token { get; set; }
 	}
 
 	/// <summary>One client connection. Frames leave through one queue drained by one sender, which is
@@ -102,7 +101,7 @@ public sealed class Realtime
 				foreach (var b in payload["config"]?["postgres_changes"] as JsonArray ?? [])
 					bindings.Add(new(Interlocked.Increment(ref nextBinding), Pg.Text(b?["event"]) ?? "*",
 						Pg.Text(b?["schema"]) ?? "public", Pg.Text(b?["table"]) ?? "*", Pg.Text(b?["filter"])));
-				lock (s.Topics) s.Topics[topic] = new Joined(topic, bindings) { Token = Pg.Text(payload["access_token"]) };
+				lock (s.Topics) s.Topics[topic] = new Joined(topic, bindings);
 				var described = new JsonArray();
 				foreach (var b in bindings)
 				{
@@ -115,13 +114,6 @@ public sealed class Realtime
 			case "phx_leave":
 				lock (s.Topics) s.Topics.Remove(topic);
 				s.Send(Reply(msg, []));
-				break;
-			case "access_token":
-				lock (s.Topics) if (s.Topics.TryGetValue(topic, out var j)) j.Token = Pg.Text(payload["access_token"]);
-				break;
-			case "broadcast": // a client's broadcast goes to every other socket on the topic
-				foreach (var other in sockets.Keys.Where(o => o != s))
-					lock (other.Topics) if (other.Topics.ContainsKey(topic)) other.Send(new JsonObject { ["topic"] = topic, ["event"] = "broadcast", ["payload"] = payload.DeepClone(), ["ref"] = null });
 				break;
 		}
 	}

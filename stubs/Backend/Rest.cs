@@ -6,7 +6,7 @@ namespace Selvario.Stub;
 
 public sealed class Rest(Store db, Users users)
 {
-	static readonly HashSet<string> Reserved = ["select", "order", "limit", "offset", "on_conflict", "columns"];
+	static readonly HashSet<string> Reserved = ["select", "order", "limit", "offset", "on_conflict"];
 
 	public void Map(WebApplication app)
 	{
@@ -127,8 +127,8 @@ public sealed class Rest(Store db, Users users)
 			db.Update("project_members", match, new JsonObject { ["roles"] = roles.DeepClone() });
 	}
 
-	/// <summary>Known people are added at once; anyone else gets an invite row with a token (an open
-	/// invite to the same address is reused).</summary>
+	/// <summary>Known people are added at once (to the workspace alone, one already in it is a
+	/// member); anyone else gets an invite row with a token (an open invite to the same address is reused).</summary>
 	JsonArray Invite(User me, JsonObject a)
 	{
 		var ws = a.S("ws");
@@ -146,9 +146,10 @@ public sealed class Rest(Store db, Users users)
 			if (!Http.IsEmail(email)) continue;
 			if (users.ByEmail(email) is { } known)
 			{
+				var member = project is null && InWorkspace(ws, known.Id);
 				AddToWorkspace(ws!, known.Id, role);
 				if (project is not null) AddToProject(project, known.Id, roles, true);
-				outp.Add(new JsonObject { ["email"] = email, ["status"] = "added" });
+				outp.Add(new JsonObject { ["email"] = email, ["status"] = member ? "member" : "added" });
 				continue;
 			}
 			var fields = new JsonObject { ["role"] = role, ["project_id"] = project, ["roles"] = roles?.DeepClone(), ["invited_by"] = me.Id };

@@ -8,8 +8,6 @@ namespace Selvario.Stub;
 
 public sealed class Site(Store db, Users users, Realtime realtime, Storage storage)
 {
-	readonly List<JsonObject> outbox = [];
-
 	static string Host(HttpContext ctx) => $"{ctx.Request.Scheme}://{ctx.Request.Host}";
 
 	JsonObject? Member(string? project, string uid) => db.Find("project_members", Is("project_id", project, "user_id", uid));
@@ -46,7 +44,6 @@ public sealed class Site(Store db, Users users, Realtime realtime, Storage stora
 		Route(app, "DELETE", "/api/connectors/{id}", (c, me, b) => RemoveConnector(me, Id(c)));
 		app.MapPost("/api/transcribe", Transcribe);
 		app.MapGet("/stub/authorize", Authorize);
-		app.MapGet("/stub/outbox", () => { lock (outbox) return Http.Json(new JsonArray([.. outbox.Select(o => o.DeepClone())])); });
 	}
 
 	// ── projects ────────────────────────────────────────────────────────
@@ -88,27 +85,28 @@ public sealed class Site(Store db, Users users, Realtime realtime, Storage stora
 		if (Member(id, me.Id) is null)
 			db.Insert("project_members", new JsonObject { ["project_id"] = id, ["user_id"] = me.Id, ["roles"] = new JsonArray("po"), ["is_admin"] = true });
 
-		var seed = b.S("seed") ?? "";
-		if (seed.Length > 0 && seed != "blank")
+		// The seeds the new-project sheet offers, with the ids the app reads the docs and design/ by.
+		void Add(string fid, string? parent, string fname, string? role = null, string content = "", string status = "draft")
 		{
-			var today = DateTime.Now.ToString("yyyy-MM-dd");
-			JsonObject File(string fid, string? parent, string fname, string type, string? kind, string? role) => new()
+			db.Insert("files", new JsonObject
 			{
-				["project_id"] = id, ["id"] = fid, ["parent_id"] = parent, ["name"] = fname, ["type"] = type, ["kind"] = kind,
-				["doc_role"] = role, ["feeds"] = new JsonArray(), ["story"] = null, ["body"] = null, ["source"] = null,
-			};
-			db.Insert("files", File("f-specs", null, "specs", "folder", null, null));
-			db.Insert("files", File("f-planning", null, "planning", "folder", null, null));
-			foreach (var (role, fname) in new[] { ("brief", "brief.md"), ("prd", "prd.md"), ("ux", "ux.md"), ("architecture", "architecture.md") })
+				["project_id"] = id, ["id"] = fid, ["parent_id"] = parent, ["name"] = fname, ["type"] = role is null ? "folder" : "file",
+				["kind"] = role is null ? null : "markdown", ["doc_role"] = role, ["feeds"] = new JsonArray(), ["story"] = null, ["body"] = null, ["source"] = null,
+			});
+			if (role is not null) db.Insert("file_versions", new JsonObject
 			{
-				db.Insert("files", File("d-" + role, "f-specs", fname, "file", "markdown", role));
-				db.Insert("file_versions", new JsonObject
-				{
-					["project_id"] = id, ["file_id"] = "d-" + role, ["v"] = 1, ["status"] = "draft", ["content"] = "",
-					["note"] = "Created.", ["author"] = "Selvario", ["date"] = today, ["built_from"] = new JsonArray(),
-				});
-			}
+				["project_id"] = id, ["file_id"] = fid, ["v"] = 1, ["status"] = status, ["content"] = content,
+				["note"] = "Created.", ["author"] = "Selvario", ["date"] = DateTime.Now.ToString("yyyy-MM-dd"), ["built_from"] = new JsonArray(),
+			});
 		}
+		var seed = b.S("seed");
+		if (seed == "starter")
+		{
+			Add("f-docs", null, "docs");
+			foreach (var (fid, role) in new[] { ("brief", "brief"), ("prd", "prd"), ("arch", "architecture") }) Add(fid, "f-docs", role + ".md", role);
+			foreach (var folder in new[] { "research", "design", "stories" }) Add("f-" + folder, null, folder);
+		}
+		else if (seed == "blank") Add("readme", null, "README.md", "doc", ("# " + name + "\n\n" + b.S("description")).Trim() + "\n", "approved");
 		return new JsonObject { ["dbId"] = id };
 	}
 
@@ -129,7 +127,6 @@ public sealed class Site(Store db, Users users, Realtime realtime, Storage stora
 		foreach (var inv in (b["invites"] as JsonArray ?? []).OfType<JsonObject>())
 		{
 			if (inv.S("email") is not { } email || !Http.IsEmail(email.Trim())) continue;
-			lock (outbox) outbox.Add(new JsonObject { ["email"] = email.Trim(), ["token"] = inv.S("token"), ["project"] = b.S("project"), ["at"] = Now() });
 			sent.Add(email.Trim());
 		}
 		return new JsonObject { ["emailed"] = sent };
@@ -266,7 +263,8 @@ public sealed class Site(Store db, Users users, Realtime realtime, Storage stora
 	{
 		var c = db.Find("project_connectors", Is("id", connector)) ?? throw new StubError(404, "No such connector.");
 		RequireMember(c.S("project_id"), me);
-		return new JsonObject { ["repos"] = (c["settings"]?["repos"] as JsonArray)?.DeepClone() ?? new JsonArray() };
+		var repos = (c["settings"].S("repos") ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+		return new JsonObject { ["repos"] = new JsonArray([.. repos.Select(r => (JsonNode)r)]) };
 	}
 
 	// ── connectors ───────────────────────────────────────────────────────
@@ -277,26 +275,56 @@ public sealed class Site(Store db, Users users, Realtime realtime, Storage stora
 		["notion"] = "Notion", ["sentry"] = "Sentry", ["github"] = "GitHub", ["azdo"] = "Azure DevOps", ["gitlab"] = "GitLab",
 	};
 
-	static string AuthorizeUrl(string host, string id, string? returnTo) =>
-		$"{host}/stub/authorize?connector={Uri.EscapeDataString(id)}&returnTo={Uri.EscapeDataString(returnTo ?? "")}";
+	static readonly HashSet<string> CodeHosts = ["github", "gitlab", "azdo"];
+
+	static string AuthorizeUrl(string host, string id) => $"{host}/stub/authorize?connector={Uri.EscapeDataString(id)}";
+
+	/// <summary>What signing a connector in sets: its tools, and for a code host the account and the
+	/// repositories the sign-in grants (the GitLab or Azure DevOps place given, else the signer's own
+	/// account with a repository named after the project).</summary>
+	JsonObject SignedIn(JsonObject c)
+	{
+		var patch = new JsonObject
+		{
+			["status"] = "connected", ["error"] = null,
+			["tools"] = new JsonArray(
+				new JsonObject { ["name"] = "search_items", ["annotations"] = new JsonObject { ["readOnlyHint"] = true } },
+				new JsonObject { ["name"] = "create_item" }),
+		};
+		if (!CodeHosts.Contains(c.S("provider") ?? "")) return patch;
+		var settings = c["settings"]?.DeepClone() as JsonObject ?? [];
+		var place = settings.S("gitlabPlace") ?? settings.S("azdoProject");
+		var path = (Uri.TryCreate(place, UriKind.Absolute, out var u) ? u.AbsolutePath : place ?? "").Trim('/');
+		var account = path.Length > 0 ? path.Split('/')[0] : users.ById(c.S("created_by"))?.Email.Split('@')[0];
+		settings["account"] = account;
+		settings["repos"] = path.Contains('/') ? path : account + "/" + db.Find("projects", Is("id", c.S("project_id"))).S("slug");
+		patch["settings"] = settings;
+		return patch;
+	}
 
 	JsonObject AddConnector(User me, JsonObject b, string host)
 	{
 		var project = b.S("projectId");
 		RequireMember(project, me);
 		var provider = b.S("provider") is { Length: > 0 } p ? p : throw new StubError(400, "Say which provider to connect.");
+		// The token is used to connect and never kept in the row; the rest of the form is the provider's settings.
 		var settings = new JsonObject();
 		foreach (var (k, v) in b)
-			if (k is not ("projectId" or "provider" or "returnTo")) settings[k] = v?.DeepClone();
-		var row = db.Insert("project_connectors", new JsonObject
+			if (k is not ("projectId" or "provider" or "returnTo" or "token" or "auth" or "name" or "serverUrl")) settings[k] = v?.DeepClone();
+		var token = b.S("token") is { Length: > 0 };
+		var auth = b.S("auth") ?? (CodeHosts.Contains(provider) ? "app" : token ? "token" : "oauth");
+		// Figma editing is the one personal provider: it belongs to whoever adds it, every other one to the team.
+		var row = new JsonObject
 		{
-			["project_id"] = project, ["provider"] = provider, ["name"] = Names.GetValueOrDefault(provider, provider),
-			["server_url"] = $"https://mcp.{provider}.example/", ["auth"] = "oauth", ["status"] = "needs_auth", ["error"] = null,
-			["settings"] = settings, ["tools"] = new JsonArray(), ["created_by"] = me.Id, ["owner_id"] = me.Id,
+			["project_id"] = project, ["provider"] = provider, ["name"] = b.S("name") ?? Names.GetValueOrDefault(provider, provider),
+			["server_url"] = b.S("serverUrl") ?? $"https://mcp.{provider}.example/", ["auth"] = auth, ["status"] = "needs_auth", ["error"] = null,
+			["settings"] = settings, ["tools"] = new JsonArray(), ["created_by"] = me.Id, ["owner_id"] = provider == "figma-edit" ? me.Id : null,
 			["sync_enabled"] = false, ["sync_status"] = "idle", ["sync_error"] = null, ["synced_at"] = null,
-		})!;
-		var id = row.S("id")!;
-		return new JsonObject { ["id"] = id, ["authorizeUrl"] = AuthorizeUrl(host, id, b.S("returnTo")), ["tools"] = 0 };
+		};
+		var now = token || auth == "none";
+		if (now) foreach (var (k, v) in SignedIn(row)) row[k] = v?.DeepClone();
+		var id = db.Insert("project_connectors", row)!.S("id")!;
+		return new JsonObject { ["id"] = id, ["authorizeUrl"] = now ? null : AuthorizeUrl(host, id), ["tools"] = (row["tools"] as JsonArray)!.Count };
 	}
 
 	JsonObject Connector(User me, string id, JsonObject b, string host)
@@ -307,7 +335,7 @@ public sealed class Site(Store db, Users users, Realtime realtime, Storage stora
 		return b.S("action") switch
 		{
 			"check" => new JsonObject { ["ok"] = ok, ["tools"] = (c["tools"] as JsonArray)?.Count ?? 0, ["error"] = ok ? null : "Not signed in yet." },
-			"reconnect" => new JsonObject { ["authorizeUrl"] = AuthorizeUrl(host, id, b.S("returnTo")) },
+			"reconnect" => new JsonObject { ["authorizeUrl"] = AuthorizeUrl(host, id) },
 			_ => throw new StubError(400, "action must be check or reconnect."),
 		};
 	}
@@ -320,17 +348,11 @@ public sealed class Site(Store db, Users users, Realtime realtime, Storage stora
 		return new JsonObject { ["ok"] = true };
 	}
 
-	/// <summary>Stands in for the provider's sign-in page: it signs the connector in and goes back.</summary>
-	IResult Authorize(string? connector, string? returnTo)
+	/// <summary>Stands in for the provider's sign-in page: it signs the connector in and says so.</summary>
+	IResult Authorize(string? connector)
 	{
-		var done = db.Update("project_connectors", Is("id", connector), new JsonObject
-		{
-			["status"] = "connected", ["error"] = null,
-			["tools"] = new JsonArray(
-				new JsonObject { ["name"] = "search_items", ["annotations"] = new JsonObject { ["readOnlyHint"] = true } },
-				new JsonObject { ["name"] = "create_item" }),
-		});
-		if (done.Count == 0) throw new StubError(404, "No such connector.");
-		return string.IsNullOrEmpty(returnTo) ? Results.Text("Connected. You can close this page.") : Results.Redirect(returnTo);
+		var c = db.Find("project_connectors", Is("id", connector)) ?? throw new StubError(404, "No such connector.");
+		db.Update("project_connectors", Is("id", connector), SignedIn(c));
+		return Results.Text("Connected. You can close this page.");
 	}
 }

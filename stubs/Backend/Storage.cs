@@ -17,11 +17,11 @@ public sealed class Storage(Users users)
 
 	public void Map(WebApplication app)
 	{
-		app.MapMethods("/storage/v1/object/{bucket}/{**path}", ["POST", "PUT"], async (HttpContext ctx, string bucket, string path) =>
+		app.MapPost("/storage/v1/object/{bucket}/{**path}", async (HttpContext ctx, string bucket, string path) =>
 		{
 			users.Require(ctx);
 			var key = bucket + "/" + path;
-			var upsert = ctx.Request.Method == "PUT" || ctx.Request.Headers["x-upsert"].ToString() == "true";
+			var upsert = ctx.Request.Headers["x-upsert"].ToString() == "true";
 			using var ms = new MemoryStream();
 			await ctx.Request.Body.CopyToAsync(ms);
 			var type = ctx.Request.ContentType ?? "application/octet-stream";

@@ -190,14 +190,7 @@ public static partial class Pg
 		switch (op)
 		{
 			case "is":
-				return arg.ToLowerInvariant() switch
-				{
-					"null" => v is null,
-					"true" => v == "true",
-					"false" => v == "false",
-					"unknown" => v is null,
-					_ => throw new StubError(400, "failed to parse filter (" + expr + ")"),
-				};
+				return arg.ToLowerInvariant() == "null" ? v is null : throw new StubError(400, "failed to parse filter (" + expr + ")");
 			case "in":
 				return v is not null && List(arg).Any(x => Compare(v, x) == 0);
 		}
@@ -206,24 +199,11 @@ public static partial class Pg
 		{
 			"eq" => Compare(v, arg) == 0,
 			"neq" => Compare(v, arg) != 0,
-			"gt" => Compare(v, arg) > 0,
-			"gte" => Compare(v, arg) >= 0,
-			"lt" => Compare(v, arg) < 0,
-			"lte" => Compare(v, arg) <= 0,
-			"like" => Like(arg, false).IsMatch(v),
-			_ => Like(arg, true).IsMatch(v), // ilike
+			_ => Compare(v, arg) >= 0, // gte
 		};
 	}
 
-	static readonly HashSet<string> Ops = ["eq", "neq", "gt", "gte", "lt", "lte", "like", "ilike", "in", "is"];
-
-	static Regex Like(string pattern, bool ignoreCase)
-	{
-		var sb = new StringBuilder("^");
-		foreach (var c in pattern)
-			sb.Append(c switch { '*' or '%' => ".*", '_' => ".", _ => Regex.Escape(c.ToString()) });
-		return new Regex(sb.Append('$').ToString(), (ignoreCase ? RegexOptions.IgnoreCase : 0) | RegexOptions.Singleline);
-	}
+	static readonly HashSet<string> Ops = ["eq", "neq", "gte", "in", "is"];
 
 	/// <summary><c>(a,"b, c",d)</c> as its items; quoted items may escape with a backslash.</summary>
 	public static List<string> List(string arg)
@@ -258,7 +238,7 @@ public static partial class Pg
 		return row => list.All(f => Test(Get(row, f.Key), f.Value));
 	}
 
-	/// <summary>Sorts by <c>a.asc,b.desc.nullsfirst</c>; nulls go last ascending and first descending.</summary>
+	/// <summary>Sorts by <c>a.asc,b.desc</c>; nulls go last ascending and first descending.</summary>
 	public static List<JsonObject> Order(List<JsonObject> rows, string? order)
 	{
 		if (string.IsNullOrWhiteSpace(order)) return rows;
@@ -266,8 +246,7 @@ public static partial class Pg
 		{
 			var p = o.Trim().Split('.');
 			var desc = p.Contains("desc");
-			var nullsFirst = p.Contains("nullsfirst") || (desc && !p.Contains("nullslast"));
-			return (Col: p[0], Desc: desc, NullsFirst: nullsFirst);
+			return (Col: p[0], Desc: desc, NullsFirst: desc);
 		}).ToList();
 		var sorted = rows.ToList();
 		sorted.Sort((a, b) =>

@@ -109,6 +109,7 @@ public sealed class AccountJobs(Stand s)
         var fresh = invited.Single(i => i.Email == "newcomer@acme.test");
         Assert.Equal(("invited", true), (fresh.Status, fresh.Emailed));
         Assert.Equal("added", invited.Single(i => i.Email == "grace@acme.test").Status);
+        Assert.Equal("member", Assert.Single(await Writes.Invite(s.Workspace, ["grace@acme.test"], admin: false)).Status);   // "Already in Acme."
         var token = fresh.Link!.Segments.Last();
         Assert.Contains(await People.PendingInvites(s.Workspace), p => p.Token == token);
 

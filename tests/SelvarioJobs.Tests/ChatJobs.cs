@@ -23,16 +23,16 @@ public sealed class ChatJobs(Stand s)
     public Task ChatUpload_NamingAFolderIsFiledThere_AndAnotherWaitsForTheChoice() => s.Run(async () =>
     {
         var p = await s.Open();
-        await p.SendFromChat([TempFile("specs-outline.txt", "Pages and flows."u8.ToArray()), TempFile("numbers.csv", "a,b\n1,2\n"u8.ToArray())]);
+        await p.SendFromChat([TempFile("research-outline.txt", "Pages and flows."u8.ToArray()), TempFile("numbers.csv", "a,b\n1,2\n"u8.ToArray())]);
         await s.Settle(p);
-        var outline = p.Uploads.Values.Single(u => u.Name == "specs-outline.txt");
+        var outline = p.Uploads.Values.Single(u => u.Name == "research-outline.txt");
         var numbers = p.Uploads.Values.Single(u => u.Name == "numbers.csv");
         Assert.Equal(("filed", true), (outline.Status, outline.Auto));
         Assert.Equal(("ask", "data"), (numbers.Status, numbers.Suggestion?.NewFolder));
 
         await p.FileUpload(numbers.Id);
         await p.Load();
-        Assert.Equal("specs/specs-outline.txt", p.Path(p.UploadOf(outline.Id)!.NodeId!));
+        Assert.Equal("research/research-outline.txt", p.Path(p.UploadOf(outline.Id)!.NodeId!));
         var filed = p.UploadOf(numbers.Id)!;
         Assert.Equal(("filed", "data/numbers.csv"), (filed.Status, p.Path(filed.NodeId!)));
         Assert.Equal("a,b\n1,2\n", p.Files[filed.NodeId!].BodyString("text"));
@@ -55,11 +55,41 @@ public sealed class ChatJobs(Stand s)
     });
 
     [Fact]
+    public Task CodingSetup_ListsTheReposOfASignedInCodeHost_AndItsSettingsAreSaved() => s.Run(async () =>
+    {
+        var p = await s.Open("blank");
+        var added = await p.Connectors.Add("github", "/p/acme/walking-group-app");
+        using (var browser = new HttpClient())   // the code host's sign-in page
+            (await browser.GetAsync(added.AuthorizeUrl)).EnsureSuccessStatusCode();
+        await p.Connectors.Load();
+        var github = p.Connectors.List!.Single(c => CodeBox.RepoProviders.Contains(c.Provider) && c.Status == "connected");
+        var repo = Assert.Single(await ProjectCoding.Repos(github.Id));
+        Assert.Equal(github.Setting("repos"), repo);   // as the Implement button reads it
+        Assert.Matches(@"^[\w.-]+/[\w.-]+$", repo);
+
+        await p.Coding.SaveSettings(true, github.Id, repo, "main", "medium");
+        await p.Coding.Load();
+        var saved = p.Coding.Settings!;
+        Assert.Equal((true, github.Id, repo, "main", "medium"), (saved.Enabled, saved.ConnectorId, saved.Repo, saved.BaseBranch, saved.BoxSize));
+    });
+
+    [Fact]
+    public Task TokenConnector_IsConnectedAtOnce_ForTheTeam() => s.Run(async () =>
+    {
+        var p = await s.Open("blank");
+        var added = await p.Connectors.Add("figma", "/p/acme/walking-group-app", new Dictionary<string, string> { ["token"] = "figd_secret" });
+        Assert.Null(added.AuthorizeUrl);
+        var figma = Assert.Single(p.Connectors.List!);
+        Assert.Equal(("connected", true, (string?)null), (figma.Status, figma.Tools.Count > 0, figma.OwnerId));
+        Assert.Null(figma.Setting("token"));
+    });
+
+    [Fact]
     public Task Connector_IsAddedCheckedAndRemoved() => s.Run(async () =>
     {
         var p = await s.Open("blank");
         var tools = p.Connectors;
-        var added = await tools.Add("linear", "");
+        var added = await tools.Add("linear", "/p/acme/walking-group-app");
         var connector = Assert.Single(tools.List!);
         Assert.Equal((added.Id, "Linear", "needs_auth"), (connector.Id, connector.Name, connector.Status));
         var before = await tools.Check(connector);

@@ -18,19 +18,21 @@ public sealed class ProjectJobs(Stand s)
     {
         var p = await s.Open();
         Assert.True(p.Loaded);
-        Assert.Equal(new[] { "architecture.md", "brief.md", "prd.md", "ux.md" }, Tree.Children(p.Files, "f-specs").Select(f => f.Name));
-        Assert.Equal(DocState.Empty, p.DocState("d-brief"));
+        var docs = p.Files.Values.Single(f => f.IsFolder && f.Name == "docs" && f.ParentId == null).Id;   // opened on arrival
+        Assert.Equal(new[] { "architecture.md", "brief.md", "prd.md" }, Tree.Children(p.Files, docs).Select(f => f.Name));
+        Assert.Equal(new[] { "brief", "prd", "arch" }, new[] { "brief", "prd", "architecture" }.Select(r => p.Doc(r)?.Id));
+        Assert.Equal(DocState.Empty, p.DocState("brief"));
 
         var changed = 0;
         p.Changed += () => changed++;
         using var grace = await s.Client("grace@acme.test", "grace-password");
         (await grace.PostAsJsonAsync("rest/v1/files", new
         {
-            project_id = p.Project.Id, id = "g-notes", parent_id = "f-specs", name = "notes.md", type = "file",
+            project_id = p.Project.Id, id = "g-notes", parent_id = docs, name = "notes.md", type = "file",
             kind = "markdown", doc_role = "doc",
         })).EnsureSuccessStatusCode();
         await Until(() => p.Files.ContainsKey("g-notes") && changed > 0);
-        Assert.Equal("specs/notes.md", p.Path("g-notes"));
+        Assert.Equal("docs/notes.md", p.Path("g-notes"));
     });
 
     [Fact]
@@ -50,11 +52,11 @@ public sealed class ProjectJobs(Stand s)
         var gone = p.Snapshot(docs);
         await p.Delete(docs);
         await p.Load();
-        Assert.Empty(p.Files);
+        Assert.Equal("README.md", Assert.Single(p.Files).Value.Name);   // all an empty project starts with
 
         await p.Undo(gone);
         await p.Load();
-        Assert.Equal(new[] { "docs", "docs/old", "docs/plan.md" }, p.Files.Keys.Select(p.Path).Order());
+        Assert.Equal(new[] { "README.md", "docs", "docs/old", "docs/plan.md" }, p.Files.Keys.Select(p.Path).Order(StringComparer.Ordinal));
         Assert.Equal(1, p.Latest(file)!.VersionNumber);
         Assert.Equal(docs, p.Files[old].ParentId);
     });
@@ -94,23 +96,23 @@ public sealed class ProjectJobs(Stand s)
     public Task Draft_IsSavedApprovedRevisedAndRestored() => s.Run(async () =>
     {
         var p = await s.Open();
-        await p.SaveDraft("d-brief", "# Brief\nWalks nearby.");
-        Assert.Equal(DocState.Draft, p.DocState("d-brief"));
-        await p.Approve("d-brief");
-        await p.SaveDraft("d-brief", "# Brief\nWalks anywhere.");
-        await p.Restore("d-brief", 1);
+        await p.SaveDraft("brief", "# Brief\nWalks nearby.");
+        Assert.Equal(DocState.Draft, p.DocState("brief"));
+        await p.Approve("brief");
+        await p.SaveDraft("brief", "# Brief\nWalks anywhere.");
+        await p.Restore("brief", 1);
 
         await p.Load();
-        Assert.Equal(new[] { (1, "approved", "# Brief\nWalks nearby."), (2, "draft", "# Brief\nWalks nearby.") }, Chain(p, "d-brief"));
-        Assert.Equal("Restored from v1.", p.Latest("d-brief")!.Note);
-        Assert.Equal(DocState.Revising, p.DocState("d-brief"));
+        Assert.Equal(new[] { (1, "approved", "# Brief\nWalks nearby."), (2, "draft", "# Brief\nWalks nearby.") }, Chain(p, "brief"));
+        Assert.Equal("Restored from v1.", p.Latest("brief")!.Note);
+        Assert.Equal(DocState.Revising, p.DocState("brief"));
     });
 
     [Fact]
     public Task SaveDraft_OntoADraftApprovedInTheInbox_StartsTheNextVersion_AndANewerDraftRefusesTheEdit() => s.Run(async () =>
     {
         var p = await s.Open();
-        await p.SaveDraft("d-brief", "# Brief\nWalks nearby.");
+        await p.SaveDraft("brief", "# Brief\nWalks nearby.");
         // A second window on the project that has not heard of the approval.
         var stale = new ProjectModel(p.Project, p.MeId, p.MeShort, p.MeName);
         await stale.Load();
@@ -121,23 +123,23 @@ public sealed class ProjectJobs(Stand s)
         {
             await Until(() => inbox.Drafts.Any(d => d.Project.Id == p.Project.Id));
             var draft = inbox.Drafts.Single(d => d.Project.Id == p.Project.Id);
-            Assert.Equal(("d-brief", "brief.md", 1), (draft.FileId, draft.Name, draft.V));
+            Assert.Equal(("brief", "brief.md", 1), (draft.FileId, draft.Name, draft.V));
             await inbox.Approve(draft);
         }
         finally { inbox.Stop(); }
 
-        await stale.SaveDraft("d-brief", "# Brief\nWalks anywhere.");
+        await stale.SaveDraft("brief", "# Brief\nWalks anywhere.");
         await p.Load();
-        Assert.Equal(new[] { (1, "approved", "# Brief\nWalks nearby."), (2, "draft", "# Brief\nWalks anywhere.") }, Chain(p, "d-brief"));
+        Assert.Equal(new[] { (1, "approved", "# Brief\nWalks nearby."), (2, "draft", "# Brief\nWalks anywhere.") }, Chain(p, "brief"));
 
         // v2 approved and v3 drafted elsewhere: the stale window's v2 can't take the edit.
-        await p.Approve("d-brief");
+        await p.Approve("brief");
         await p.Load();
-        await p.SaveDraft("d-brief", "# Brief\nWalks everywhere.");
-        var refused = await Assert.ThrowsAsync<BackendException>(() => stale.SaveDraft("d-brief", "# Brief\nLate edit."));
+        await p.SaveDraft("brief", "# Brief\nWalks everywhere.");
+        var refused = await Assert.ThrowsAsync<BackendException>(() => stale.SaveDraft("brief", "# Brief\nLate edit."));
         Assert.StartsWith("The draft changed while you were editing.", refused.Message);
         await p.Load();
-        Assert.Equal((3, "draft", "# Brief\nWalks everywhere."), Chain(p, "d-brief").Last());
+        Assert.Equal((3, "draft", "# Brief\nWalks everywhere."), Chain(p, "brief").Last());
     });
 
     [Fact]
@@ -219,7 +221,7 @@ public sealed class ProjectJobs(Stand s)
     public Task Comments_Checklist_AndRisks_AreKept() => s.Run(async () =>
     {
         var p = await s.Open();
-        await p.AddComment("The brief needs a budget.", "d-brief");
+        await p.AddComment("The brief needs a budget.", "brief");
         await p.AddChecklistItem("Smoke test on staging", null);
         await p.ToggleChecklist(p.Checklist.Single());
         await p.AddRisk("Park permits may be late", "high", "Ask the council early");
@@ -227,7 +229,7 @@ public sealed class ProjectJobs(Stand s)
 
         await p.Load();
         var comment = Assert.Single(p.Comments);
-        Assert.Equal(("The brief needs a budget.", "d-brief", "Ada Lovelace"), (comment.Text, comment.FileId, comment.Author));
+        Assert.Equal(("The brief needs a budget.", "brief", "Ada Lovelace"), (comment.Text, comment.FileId, comment.Author));
         var check = Assert.Single(p.Checklist);
         Assert.Equal(("Smoke test on staging", true), (check.Text, check.Done));
         var risk = Assert.Single(p.Risks);
