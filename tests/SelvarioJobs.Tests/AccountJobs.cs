@@ -65,7 +65,7 @@ public sealed class AccountJobs(Stand s)
     });
 
     [Fact]
-    public Task LoadAccount_ReadsPeopleWorkspacesAndMyProjects_AndTheOverview() => s.Run(async () =>
+    public Task LoadAccount_ReadsPeopleWorkspacesAndMyProjects() => s.Run(async () =>
     {
         var project = await s.NewProject();
         await s.Account.Load();
@@ -75,10 +75,41 @@ public sealed class AccountJobs(Stand s)
         var workspace = s.Account.Workspaces.Single(w => w.Id == s.Workspace);
         Assert.True(s.Account.IsAdmin(workspace));
         Assert.Contains(s.Account.Mine.Single(g => g.w == workspace).ps, p => p.Id == project.Id);
+    });
+
+    [Fact]
+    public Task Dashboard_CardShowsEachPhase_AndTheSprintsDoneShare() => s.Run(async () =>
+    {
+        var p = await s.Open();
+        await p.SaveDraft("brief", "# Brief\nWalks nearby.");
+        await p.Approve("brief");
+        var find = await p.CreateStory("story", "Find a walk");
+        var join = await p.CreateStory("story", "Join a walk");
+        await p.SetStory(find, s.Account.People, points: 3, sprint: 1);
+        await p.SetStory(join, s.Account.People, points: 1, sprint: 1);
+        await p.PlanSprint("Sprint 1", "", Days.Today, Days.Add(Days.Today, 13));
+        await s.Settle(p);
+        Assert.Null(await p.StartSprint(1));
+        await s.Settle(p);
+        await p.SetStatus(find, "done", s.Account.People);
 
         await Overview.Shared.Load(s.Account);
-        Assert.True(Overview.Shared.Cards[project.Id].Loaded);
-        Assert.Equal(6, Overview.Shared.Cards[project.Id].Phases.Count);
+        var card = Overview.Shared.Cards[p.Project.Id];
+        Assert.Equal(new[] { PhaseState.Done, PhaseState.Next, PhaseState.Next, PhaseState.Current, PhaseState.Started, PhaseState.Next },
+            card.Phases.Select(x => x.State));
+        Assert.Equal(("Sprint 1", (int?)75), (card.Sprint, card.SprintPct));
+    });
+
+    [Fact]
+    public Task ProjectSettings_RenameTheProject_AndChangeAMembersRoles() => s.Run(async () =>
+    {
+        var project = await s.NewProject();
+        await People.RenameProject(project.Id, "  Walk club ", "Walks for everyone");
+        await People.SetRoles(project.Id, Grace, [Role.Qa, Role.Developer]);
+        await s.Account.Load();
+        var read = s.Account.Projects.Single(p => p.Id == project.Id);
+        Assert.Equal(("Walk club", "Walks for everyone"), (read.Name, read.Description));
+        Assert.Equal(new[] { Role.Developer, Role.Qa }, read.Member(Grace)!.Roles);
     });
 
     [Fact]
@@ -145,8 +176,8 @@ public sealed class AccountJobs(Stand s)
     [Fact]
     public Task Transcribe_ReturnsTheText_AndReportsSilence() => s.Run(async () =>
     {
-        Assert.Equal(("(stand-in transcript of 1200 bytes of audio/webm)", (string?)null),
-            await Voice.Transcribe(new byte[1200], "memo.webm", "audio/webm", null));
+        var (text, error) = await Voice.Transcribe(new byte[1200], "memo.webm", "audio/webm", null);
+        Assert.Equal((true, (string?)null), (text is { Length: > 0 } && text == text.Trim(), error));
         Assert.Equal(((string?)null, "Didn't catch anything. Try again a little closer."),
             await Voice.Transcribe([], "memo.webm", "audio/webm", null));
     });

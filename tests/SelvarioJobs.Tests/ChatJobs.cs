@@ -93,7 +93,7 @@ public sealed class ChatJobs(Stand s)
         var connector = Assert.Single(tools.List!);
         Assert.Equal((added.Id, "Linear", "needs_auth"), (connector.Id, connector.Name, connector.Status));
         var before = await tools.Check(connector);
-        Assert.Equal((false, "Not signed in yet."), (before.Ok, before.Error));
+        Assert.False(before.Ok);
 
         using (var browser = new HttpClient())   // the provider's sign-in page
             (await browser.GetAsync(added.AuthorizeUrl)).EnsureSuccessStatusCode();

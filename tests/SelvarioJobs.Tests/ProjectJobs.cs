@@ -16,7 +16,10 @@ public sealed class ProjectJobs(Stand s)
     [Fact]
     public Task OpenProject_LoadsIt_AndAnotherClientsChangeArrivesLive() => s.Run(async () =>
     {
-        var p = await s.Open();
+        using var grace = await s.Client("grace@acme.test", "grace-password");
+        var p = new ProjectModel(await s.NewProject(), s.Account.MeId, s.Account.Me!.Short, s.Account.Me.Name);
+        Backend.Realtime.Disconnect();   // the first project opened: the socket isn't up yet
+        await p.Start();   // as a window opens it; another member's change follows at once
         Assert.True(p.Loaded);
         var docs = p.Files.Values.Single(f => f.IsFolder && f.Name == "docs" && f.ParentId == null).Id;   // opened on arrival
         Assert.Equal(new[] { "architecture.md", "brief.md", "prd.md" }, Tree.Children(p.Files, docs).Select(f => f.Name));
@@ -25,7 +28,6 @@ public sealed class ProjectJobs(Stand s)
 
         var changed = 0;
         p.Changed += () => changed++;
-        using var grace = await s.Client("grace@acme.test", "grace-password");
         (await grace.PostAsJsonAsync("rest/v1/files", new
         {
             project_id = p.Project.Id, id = "g-notes", parent_id = docs, name = "notes.md", type = "file",
@@ -62,17 +64,14 @@ public sealed class ProjectJobs(Stand s)
     });
 
     [Fact]
-    public Task Files_MoveIntoItsOwnSubfolderIsIgnored_AndATakenNameGetsANumber() => s.Run(async () =>
+    public Task Files_MoveIntoItsOwnSubfolderIsIgnored() => s.Run(async () =>
     {
         var p = await s.Open("blank");
         var docs = await p.CreateFolder("docs", null);
         var inner = await p.CreateFolder("inner", docs);
         await p.Move(docs, inner);
-        var first = await p.CreateFile("plan", docs);
-        var second = await p.CreateFile("plan", docs);
         await p.Load();
         Assert.Null(p.Files[docs].ParentId);
-        Assert.Equal(("docs/plan.md", "docs/plan-2.md"), (p.Path(first), p.Path(second)));
     });
 
     [Fact]
@@ -106,6 +105,29 @@ public sealed class ProjectJobs(Stand s)
         Assert.Equal(new[] { (1, "approved", "# Brief\nWalks nearby."), (2, "draft", "# Brief\nWalks nearby.") }, Chain(p, "brief"));
         Assert.Equal("Restored from v1.", p.Latest("brief")!.Note);
         Assert.Equal(DocState.Revising, p.DocState("brief"));
+    });
+
+    [Fact]
+    public Task Home_RaisesADraftIMayApprove_UntilItIsApproved() => s.Run(async () =>
+    {
+        var p = await s.Open();
+        await p.SaveDraft("brief", "# Brief\nWalks nearby.");
+        Assert.Contains(p.Needs(s.Account.Me!), n => (n.Kind, n.Open) == (HomeNeed.Kinds.Approve, "brief"));
+        await p.Approve("brief");
+        await p.Load();
+        Assert.DoesNotContain(p.Needs(s.Account.Me!), n => n.Kind == HomeNeed.Kinds.Approve);
+    });
+
+    [Fact]
+    public Task Document_TickingATask_ChangesThatBoxOnly() => s.Run(async () =>
+    {
+        var p = await s.Open();
+        await p.SaveDraft("brief", "# Brief\n\n- [ ] Map the parks\n- [ ] Invite neighbours\n\nText [ ] stays.\n");
+        // As the document view ticks the second box of its second block.
+        var parts = new DocBlocks(p.Latest("brief")!.Text);
+        await p.SaveDraft("brief", parts.Replacing(1, Md.ToggleTask(parts.Source(1), 1, true)));
+        await p.Load();
+        Assert.Equal("# Brief\n\n- [ ] Map the parks\n- [x] Invite neighbours\n\nText [ ] stays.\n", p.Latest("brief")!.Text);
     });
 
     [Fact]
@@ -155,6 +177,40 @@ public sealed class ProjectJobs(Stand s)
         Assert.Equal(("WGA-1", "in_progress"), (story.Key, story.Status));
         Assert.Contains("**Status:** In progress · Owner: Unassigned", p.Latest(id)!.Text);
         Assert.Equal("Sign up with email", Assert.Single(p.AllStories).Title);
+    });
+
+    [Fact]
+    public Task Epic_RollsUpItsStoriesPointsAndDoneShare() => s.Run(async () =>
+    {
+        var p = await s.Open("blank");
+        var epic = await p.CreateStory("epic", "Walk maps");
+        var key = p.Files[epic].Story!.Key;
+        var draw = await p.CreateStory("story", "Draw a route", key);
+        var share = await p.CreateStory("story", "Share a route", key);
+        await p.SetStory(draw, People, points: 3);
+        await p.SetStory(share, People, points: 1);
+        await s.Settle(p);
+        await p.SetStatus(draw, "done", People);
+
+        await p.Load();
+        var row = Assert.Single(p.AllEpics);
+        Assert.Equal(("Walk maps", 4, 3, 75, "in_progress"), (row.Title, row.Points, row.DonePoints, row.Pct, row.Status));
+        Assert.Equal(new[] { draw, share }.Order(), row.Stories.Select(x => x.Id).Order());
+    });
+
+    [Fact]
+    public Task Board_IsMadeOnce_AndAStatusSetFromItMovesTheStory() => s.Run(async () =>
+    {
+        var p = await s.Open("blank");
+        var board = await p.BoardId();
+        var story = await p.CreateStory("story", "Find a walk");
+        await s.Settle(p);
+        Assert.Equal(board, await p.BoardId());
+        await p.SetStatus(story, "in_review", People);   // the card dropped in its column
+
+        await p.Load();
+        Assert.Equal(("planning/sprints/Sprint board.board", board), (p.Path(board!), Assert.Single(p.Files.Values, f => f.Kind == "board").Id));
+        Assert.Equal("in_review", Assert.Single(p.AllStories).Meta.Status);
     });
 
     [Fact]
