@@ -156,9 +156,9 @@ public static class Kit
             // takes effect.
             if (busy) return;
             busy = true; button.IsEnabled = false;
-            // If the retry throws, the lines after it do not run, so the button stays disabled and
-            // busy stays true.
-            await retry();
+            // A retry that throws is shown and caught, so the button is enabled again either way.
+            try { await retry(); }
+            catch (Exception e) { Alert.Show(title, e.Message); }
             busy = false; button.IsEnabled = true;
         }, true, null, true, false);
         return Ui.Pad(Ui.CenterV(Ui.CenterH(Ui.VStack(12,

@@ -184,7 +184,7 @@ public sealed partial class RoleHome : View
         if (!M.Versions.TryGetValue(row.Id, out var reviews) || reviews is null || reviews.Count == 0) return null;
         // The set makes sure this runs once per story for the life of this view. It is skipped
         // while offline and stays unmarked, so a later render can still try.
-        if (qaEnsured.Add(row.Id) && !Offline)
+        if (!Offline && qaEnsured.Add(row.Id))
             Run("qa-" + row.Id, () => M.EnsureTestCases(row.Id), "Couldn't save it");
 
         var key = "qa-" + row.Id;

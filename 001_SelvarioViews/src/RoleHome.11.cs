@@ -232,10 +232,10 @@ public sealed partial class RoleHome : View
         FrameworkElement Column(string title, IEnumerable<UIElement> rows) =>
             VStack(4, Text(title, 11.5, T.Muted), VStack(2, rows.ToArray()));
         // A draft counts only when it is the newest entry and there is an older one to compare
-        // with. A lone draft is shown as the base version itself.
+        // with. A lone draft is shown as the base version itself, noted as not approved.
         var draft1 = list.Count > 1 && list[^1].IsDraft ? list[^1] : null;
         var changed = draft1 == null ? new List<string>() : HomeData.AddedBullets(version.Text, draft1.Text);
-        var note = Text(draft1 == null ? "Approved " + HomeData.Day(version.Date) : draft1.Note ?? "", 12, T.Muted, wrap: true);
+        var note = Text(draft1 == null ? version.IsDraft ? "First draft · not approved yet" : "Approved " + HomeData.Day(version.Date) : draft1.Note ?? "", 12, T.Muted, wrap: true);
         note.TextAlignment = TextAlignment.Right;
         var items = new List<UIElement>
         {

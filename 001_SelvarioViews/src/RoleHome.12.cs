@@ -23,7 +23,7 @@ public sealed partial class RoleHome : View
     var pend = M.Files.Values
       .Where(f => f.Kind == "markdown"
         && f.DocRole is "architecture" or "readiness"
-        && M.Versions.GetValueOrDefault(f.Id) is { Count: > 1 } vs && vs[^1].IsDraft
+        && M.Versions.GetValueOrDefault(f.Id) is { Count: > 0 } vs && vs[^1].IsDraft
         && Permissions.Can(M.Roles, new Act.ApproveDoc(f.DocRole!)))
       .OrderBy(f => f.Name, StringComparer.Ordinal)
       .Select(f => (f.Id, $"{f.Name} v{M.Versions[f.Id][^1].VersionNumber}", M.Versions[f.Id][^1].Note ?? "", true));

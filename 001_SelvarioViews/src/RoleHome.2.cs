@@ -202,10 +202,11 @@ public sealed partial class RoleHome : View
         // so without this line it never shows.
         var unsized = incomplete.Where(s => s.Meta.Points == 0).ToList();
         var done = next.Stories.Count(s => s.Meta.Status == "done");
-        // Allowed to be done only when there are stories and no points remain. For example, 20 of
-        // 20 points with stories gives zero, but an empty release never counts as done.
+        // Allowed to be done only when there are stories, no points remain and none is unfinished.
+        // For example, 20 of 20 points with stories gives zero, but an empty release or one whose
+        // unfinished stories are all unestimated never counts as done.
         var remaining = next.Points - next.DonePoints;
-        var allDone = next.Stories.Count > 0 && remaining == 0;
+        var allDone = next.Stories.Count > 0 && remaining == 0 && incomplete.Count == 0;
         // Once live, finished epics drop out; five at most.
         var epics = next.Epics.Where(e => e.Pct < 100 || !isLive).Take(5).ToList();
 

@@ -333,7 +333,7 @@ public sealed partial class RoleHome
         var note = Ui.LineHeight(
             Ui.Text(
                 !hasDraft
-                    ? $"Approved {HomeData.Day(current.Date)}. {current.Note}"
+                    ? current.IsDraft ? $"First draft · not approved yet. {current.Note}" : $"Approved {HomeData.Day(current.Date)}. {current.Note}"
                     : crState == "pending"
                         ? "CR-14 adds the customer tag picker. You approved the UX part; Mai makes the final call for all 4 docs."
                         : $"{draft!.Note} You and Mai can approve it.",

@@ -49,11 +49,12 @@ public sealed class Auth(Config config, HttpClient http, ISessionStore store)
 		var json = store.Load();
 		Session = json is null ? null : JsonSerializer.Deserialize<Session>(json);
 		// An expired stored session is refreshed before InitialSession, so listeners get a usable
-		// session or null.
+		// session or null. A refresh that fails for a passing reason keeps the stored session for a
+		// later start; a refused one is cleared by Refresh.
 		if (Session is { Expired: true })
 		{
 			try { await Refresh(); }
-			catch { Session = null; store.Save(null); }
+			catch { Session = null; }
 		}
 		Changed?.Invoke(AuthEvent.InitialSession, Session);
 	}
@@ -127,7 +128,10 @@ public sealed class Auth(Config config, HttpClient http, ISessionStore store)
 		req.Headers.Add("apikey", cfg.SupabaseKey);
 		req.Headers.Authorization = new("Bearer", token);
 		var res = await http.SendAsync(req);
-		return res.IsSuccessStatusCode ? await res.Content.ReadFromJsonAsync<SessionUser>() : null;
+		if (res.IsSuccessStatusCode) return await res.Content.ReadFromJsonAsync<SessionUser>();
+		// Only a refused token means the server no longer knows the user; other failures throw.
+		if (res.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden or System.Net.HttpStatusCode.NotFound) return null;
+		throw new BackendException(ErrorText(await res.Content.ReadAsStringAsync(), (int)res.StatusCode));
 	}
 
 	void Clear()

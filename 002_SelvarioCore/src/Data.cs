@@ -159,6 +159,8 @@ public sealed class ChatMessage
 
     [JsonIgnore] public DateTimeOffset Date => When.Parse(Timestamp);
     [JsonIgnore] public bool IsUser => Role == "user";
+    /// A shallow copy.
+    public ChatMessage Copy() => (ChatMessage)MemberwiseClone();
     /// <summary>
     /// A line still marked streaming is treated as finished once it is 15 minutes old, so a reply
     /// that never completed does not spin forever.

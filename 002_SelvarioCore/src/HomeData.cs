@@ -136,9 +136,9 @@ public static partial class HomeData
         md.Split('\n').Select(l => RequirementRx().Match(l))
           .Where(m => m.Success).Select(m => new Requirement(m.Groups[1].Value, m.Groups[2].Value)).ToList();
     /// <summary>
-    /// The id takes digits and dots only, so "FR-1" does not match; "**FR1.2** text" does.
+    /// The id takes digits, dots and dashes, so "**FR-1** text" and "**FR1.2** text" both match.
     /// </summary>
-    [GeneratedRegex("^- \\*\\*(FR[\\d.]+)\\*\\*\\s*(.*)$")]
+    [GeneratedRegex("^- \\*\\*(FR[-\\d.]+)\\*\\*\\s*(.*)$")]
     private static partial Regex RequirementRx();
 
     /// One functional requirement: its id and the text that follows it.

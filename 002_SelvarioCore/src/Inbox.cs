@@ -75,6 +75,7 @@ public sealed class Inbox : Observable
     private async Task Load()
     {
         var a = account;
+        var ch = channel;
         if (a is null || a.Phase != Account.Phases.SignedIn) return;
         try
         {
@@ -86,6 +87,8 @@ public sealed class Inbox : Observable
             var files = ids.Count == 0 ? [] : await Backend.Db.From("files")
                 .Select("project_id, id, name, doc_role")
                 .In("project_id", ids).Eq("kind", "markdown").Get();
+            // A Stop, or a new Start, while the rows were read leaves them unused.
+            if (channel != ch) return;
             var byFile = new Dictionary<string, JsonNode>();
             foreach (var f in files)
             {

@@ -17,6 +17,8 @@ public sealed class ProjectCoding : Observable
     /// </summary>
     Dictionary<string, JsonObject> raw = new();
     Channel? channel;
+    /// Realtime rows that arrived while a load was reading the sessions.
+    List<JsonObject>? arrived;
 
     public ProjectCoding(string projectId) => this.projectId = projectId;
     public string ProjectId => projectId;
@@ -40,6 +42,7 @@ public sealed class ProjectCoding : Observable
         if (Offline) return;
         var db = Backend.Db;
         var since = When.Iso(DateTimeOffset.UtcNow.AddDays(-30));
+        var during = arrived = new();
         // Both queries start before either is awaited, so they run together; each failure is
         // caught separately and sets Error, so one does not block the other.
         var settingsCall = db.From("project_code")
@@ -54,11 +57,13 @@ public sealed class ProjectCoding : Observable
         try
         {
             // The cache is cleared only after rows arrive, so a failed read keeps the sessions
-            // already shown.
+            // already shown. Changes that came during the read are newer, so they are merged again.
             var loaded = await rows;
             raw.Clear();
             foreach (var o in loaded.OfType<JsonObject>())
                 if (Json.Str(o, "id") is { } id) raw[id] = (JsonObject)o.DeepClone();
+            if (arrived == during) arrived = null;
+            foreach (var o in during) Patch(o);
             Rebuild();
         }
         catch (Exception e) { Error = e.Message; }
@@ -104,6 +109,7 @@ public sealed class ProjectCoding : Observable
     void Patch(JsonObject row)
     {
         if (Json.Str(row, "id") is not { } id) return;
+        arrived?.Add(row);
         // An unknown id starts from an empty object, so a partial update can make a session with
         // defaults for the missing fields.
         if (!raw.TryGetValue(id, out var merged)) raw[id] = merged = new JsonObject();
@@ -152,6 +158,7 @@ public sealed class ProjectCoding : Observable
 
     JsonObject? Reply(JsonDocument doc)
     {
+        using var reply = doc;
         // A reply without a session object gives null and changes nothing; otherwise it is merged
         // as if it came through realtime.
         if (!doc.RootElement.TryGetProperty("session", out var s) ||
@@ -162,7 +169,7 @@ public sealed class ProjectCoding : Observable
 
     public async Task SaveSettings(bool enabled, string? connectorId, string? repo, string? baseBranch, string size)
     {
-        var doc = await Backend.Site.Call(HttpMethod.Post, "api/code/settings", new
+        using var doc = await Backend.Site.Call(HttpMethod.Post, "api/code/settings", new
         {
             projectId,
             enabled,
@@ -181,7 +188,7 @@ public sealed class ProjectCoding : Observable
     public static async Task<List<string>> Repos(string connectorId)
     {
         // The connector id is escaped because it goes into the query string.
-        var doc = await Backend.Site.Call(HttpMethod.Get, "api/code/repos?connector=" + Uri.EscapeDataString(connectorId));
+        using var doc = await Backend.Site.Call(HttpMethod.Get, "api/code/repos?connector=" + Uri.EscapeDataString(connectorId));
         return doc.RootElement.TryGetProperty("repos", out var repos) && repos.ValueKind == JsonValueKind.Array
             ? repos.EnumerateArray().Select(x => x.GetString()).OfType<string>().ToList()
             : new();

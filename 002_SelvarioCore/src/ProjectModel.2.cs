@@ -20,9 +20,9 @@ public sealed partial class ProjectModel : Observable
         Project = project; MeId = meId; MeShort = meShort; MeName = meName;
         if (ProjectCache.Get(meId, project.Id) is { } warm)
         {
-            Files = new Dictionary<string, FileRow>(warm.Files);
+            Files = warm.Files.ToDictionary(k => k.Key, k => k.Value.Copy());
             Versions = warm.Versions.ToDictionary(k => k.Key, k => k.Value.ToList());
-            Chat = warm.Chat.ToList();
+            Chat = warm.Chat.Select(m => m.Copy()).ToList();
             Activity = warm.Activity.ToList();
             Facts = (JsonObject)warm.Facts.DeepClone();
             Records = warm.Records.ToDictionary(k => k.Key, k => new Dictionary<string, JsonNode?>(k.Value));

@@ -278,14 +278,14 @@ public sealed partial class ProjectModel
 
     /// <summary>
     /// When removing is false the file stays where it is and only the card reopens. When true the
-    /// file is deleted too and the link is cleared.
+    /// file is deleted too and the link is cleared; a delete that fails throws and leaves both.
     /// </summary>
     public async Task UnfileUpload(string uploadId, bool removing)
     {
         var u = UploadOf(uploadId);
         if (u is null) return;
         if (removing && u.NodeId is { } id && Files.ContainsKey(id))
-            try { await Delete(id); } catch { }
+            await Delete(id);
         await PatchUpload(uploadId, x => { if (removing) x.NodeId = null; x.Status = removing ? "removed" : "ask"; x.Auto = false; });
     }
 

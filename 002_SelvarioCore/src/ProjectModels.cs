@@ -83,9 +83,15 @@ public sealed partial class ProjectModel
         {
             list[^1] = d; Changed_();
             // Only a row still in draft is overwritten, so an approval made elsewhere is not
-            // touched.
-            await Backend.Db.From("file_versions").Eq("project_id", Project.Id).Eq("file_id", id).Eq("v", last.VersionNumber).Eq("status", "draft")
-                .Update(new { content = d.Text, note = d.Note, author = d.Author, date = d.Date });
+            // touched; the draft then comes back as the server holds it and the restore follows it.
+            if (await Backend.Db.From("file_versions").Eq("project_id", Project.Id).Eq("file_id", id).Eq("v", last.VersionNumber).Eq("status", "draft")
+                .Update(new { content = d.Text, note = d.Note, author = d.Author, date = d.Date }, true) is not JsonArray { Count: > 0 })
+            {
+                var row = (await Backend.Db.From("file_versions").Select("status, content").Eq("project_id", Project.Id).Eq("file_id", id).Eq("v", last.VersionNumber).Get()).FirstOrDefault();
+                last.Status = Json.Str(row, "status") ?? "approved"; last.Content = Json.Str(row, "content") ?? last.Content;
+                d.VersionNumber++; list[^1] = last; list.Add(d); Changed_();
+                await Backend.Db.From("file_versions").Insert(VersionWrite(Project.Id, d));
+            }
         }
         else
         {
@@ -235,7 +241,7 @@ public sealed partial class ProjectModel
         next.Review ??= Days.Short(Days.Add(Days.Today, 7));
         await PutRecord("risk", risk.Id, next);
         // The log names only the owner's first word, or the whole owner when there is no word.
-        Log("assigned the risk “" + risk.Title + "” to " + (owner.Split(' ', StringSplitOptions.None).FirstOrDefault(w => w.Length > 0) ?? owner));
+        Log("assigned the risk “" + risk.Title + "” to " + (owner?.Split(' ', StringSplitOptions.None).FirstOrDefault(w => w.Length > 0) ?? owner));
     }
 
     public async Task AddRisk(string title, string? severity, string? mitigation)

@@ -145,7 +145,14 @@ public sealed class Realtime
 
     private async Task Connect()
     {
-        life = new();
+        // A reconnect keeps the lifetime and its one heartbeat, so Disconnect still stops every
+        // loop; only the first connect, or one after Disconnect, starts a new lifetime.
+        if (life is null || life.IsCancellationRequested)
+        {
+            life = new();
+            var beat = life.Token;
+            _ = Task.Run(() => Heartbeat(beat), beat);
+        }
         var token = life.Token;
         var ws = new ClientWebSocket();
         // The http and https schemes are mapped to ws and wss. The API key goes in the query
@@ -153,10 +160,10 @@ public sealed class Realtime
         // vsn=1.0.0 selects the JSON object frame format.
         var url = config.SupabaseUrl.Replace("https://", "wss://").Replace("http://", "ws://")
             + "/realtime/v1/websocket?apikey=" + config.SupabaseKey + "&vsn=1.0.0";
-        await ws.ConnectAsync(new(url), token);
+        try { await ws.ConnectAsync(new(url), token); }
+        catch { ws.Dispose(); throw; }
         socket = ws;
         _ = Task.Run(() => Receive(ws, token), token);
-        _ = Task.Run(() => Heartbeat(token), token);
     }
 
     private async Task Heartbeat(CancellationToken token)
@@ -200,6 +207,7 @@ public sealed class Realtime
             }
         }
         catch (Exception) when (!token.IsCancellationRequested) { }
+        ws.Dispose();
 
         // Cancellation means Disconnect was called on purpose, so there is no reconnect.
         if (token.IsCancellationRequested) return;

@@ -34,11 +34,14 @@ public sealed class Site(Config config, HttpClient http, Auth auth)
     }
 
     /// <summary>
-    /// The intermediate JsonDocument is not disposed here; a "{}" body yields a default-constructed
+    /// The intermediate JsonDocument is disposed here; a "{}" body yields a default-constructed
     /// or empty T.
     /// </summary>
-    public async Task<T?> Call<T>(HttpMethod method, string path, object? body = null) =>
-        (await Call(method, path, body)).RootElement.Deserialize<T>(Json.Data);
+    public async Task<T?> Call<T>(HttpMethod method, string path, object? body = null)
+    {
+        using var doc = await Call(method, path, body);
+        return doc.RootElement.Deserialize<T>(Json.Data);
+    }
 
     public async Task<JsonDocument> Post(string path, HttpContent content)
     {

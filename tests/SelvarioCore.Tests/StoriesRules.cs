@@ -28,4 +28,11 @@ public class StoriesRules
         Assert.Equal("# X\n\nText\n\n## Acceptance criteria\n- First\n", added);
         Assert.Equal(["First"], Stories.Criteria(added));
     }
+
+    [Fact]
+    public void RequirementsReadTheWorkPlansBullets()
+    {
+        var reqs = HomeData.Requirements("## Requirements\n- **FR-1** Sign in\n- **FR1.2** Sign out\n- FR-3 plain\n");
+        Assert.Equal([("FR-1", "Sign in"), ("FR1.2", "Sign out")], reqs.Select(r => (r.Id, r.Text)));
+    }
 }

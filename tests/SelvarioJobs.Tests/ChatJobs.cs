@@ -52,6 +52,12 @@ public sealed class ChatJobs(Stand s)
         var session = Assert.Single(p.Coding.Sessions);
         Assert.Equal((story, "working", 50), (session.FileId, session.Status, session.CapCredits));
         Assert.Equal("instruction", Assert.Single(session.Steps).Kind);
+
+        // A change that arrives while a reload reads the rows outlives the reload.
+        var reload = p.Coding.Load();
+        p.Coding.Show([new System.Text.Json.Nodes.JsonObject { ["id"] = session.Id, ["status"] = "done" }]);
+        await reload;
+        Assert.Equal("done", p.Coding.SessionFor(story)?.Status);
     });
 
     [Fact]

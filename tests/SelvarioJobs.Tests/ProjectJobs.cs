@@ -105,6 +105,17 @@ public sealed class ProjectJobs(Stand s)
         Assert.Equal(new[] { (1, "approved", "# Brief\nWalks nearby."), (2, "draft", "# Brief\nWalks nearby.") }, Chain(p, "brief"));
         Assert.Equal("Restored from v1.", p.Latest("brief")!.Note);
         Assert.Equal(DocState.Revising, p.DocState("brief"));
+
+        // v2 approved in another window: the stale window's restore keeps it and becomes v3.
+        await p.SaveDraft("brief", "# Brief\nWalks anywhere.");
+        var stale = new ProjectModel(p.Project, p.MeId, p.MeShort, p.MeName);
+        await stale.Load();
+        await p.Approve("brief");
+        await stale.Restore("brief", 1);
+        await p.Load();
+        var chain = new[] { (1, "approved", "# Brief\nWalks nearby."), (2, "approved", "# Brief\nWalks anywhere."), (3, "draft", "# Brief\nWalks nearby.") };
+        Assert.Equal(chain, Chain(p, "brief"));
+        Assert.Equal(chain, Chain(stale, "brief"));
     });
 
     [Fact]
@@ -292,5 +303,9 @@ public sealed class ProjectJobs(Stand s)
         Assert.Equal(("high", "Grace Hopper", "Ask the council early"), (risk.Severity, risk.Owner, risk.Mitigation));
         Assert.NotNull(risk.Review);
         Assert.Contains(p.Activity, a => a.Text.StartsWith("commented on brief.md"));
+
+        await p.AssignRisk(risk, null);   // unassigned
+        await p.Load();
+        Assert.Null(Assert.Single(p.Risks).Owner);
     });
 }
