@@ -42,6 +42,7 @@ public abstract class Dialog : View
     protected virtual IEnumerable<UIElement> Leading() => [];
 
     private string? copied;
+    private int copies;
     private bool busy;
 
     // Lock the dialog while an action is in flight: the state is pushed into the sheet,
@@ -114,15 +115,16 @@ public abstract class Dialog : View
     {
         Clips.Copy(text);
         copied = key;
+        var copy = ++copies;
         Changed();
         var queue = DispatcherQueue;
         // The dispatcher queue is captured here because the continuation runs off the UI thread;
         // the reset must be marshalled back before touching state.
         Task.Delay(1600).ContinueWith(_ => queue.TryEnqueue(() =>
         {
-            // Only clear when no later copy replaced the key, so a second copy within 1.6 s keeps
-            // its own full display time.
-            if (copied == key) { copied = null; Changed(); }
+            // Only clear when no later copy came, so a second copy within 1.6 s (same key or not)
+            // keeps its own full display time.
+            if (copies == copy) { copied = null; Changed(); }
         }));
     }
 

@@ -92,8 +92,11 @@ sealed class EditorView : View
         // Home is part of the row it belongs to — pinned, but as much a tab as the rest.
         row.Children.Add(Tab("Home", "\uE80F", host.Active == Pick.Home, false, pinned: true,
             () => host.Select(Pick.Home), () => { }));
+        // The active tab's child index, taken as it is added; 0 when it adds none.
+        var at = 0;
         foreach (var t in host.Tabs)
         {
+            var n = row.Children.Count;
             if (t.FileId is { } fid)
             {
                 if (Model.Files.TryGetValue(fid, out var f))
@@ -103,6 +106,7 @@ sealed class EditorView : View
             else if (t.Kind == "view")
                 row.Children.Add(Tab(ProjectView.ViewTitle(t.Id), ProjectView.ViewGlyph(t.Id), host.Active == t, false, false,
                     () => host.Select(t), () => host.CloseTab(t)));
+            if (host.Active == t && row.Children.Count > n) at = n;
         }
         // Every view in one menu, instead of a controller bar that eats scroll width.
         Press plus = new(Ui.H(Ui.W(Ui.CenterV(Ui.CenterH(Ui.Icon("\uE710", 11, T.Muted))), 34), 40), () => { }, null, T.Hover);
@@ -123,12 +127,9 @@ sealed class EditorView : View
             VerticalScrollMode = ScrollMode.Disabled };
         scroll.Loaded += (_, __) =>
         {
-            // The home tab is child 0 and each host tab sits one place after its index. An
-            // inactive tab that isn't in the list gives 0 from IndexOf(-1)+1, and nothing is
-            // scrolled.
-            var at = host.Active == Pick.Home ? 0 : host.Tabs.IndexOf(host.Active) + 1;
-            // A file tab whose file is gone adds no child, so indexes after it are off by one. The
-            // bounds check only keeps the lookup in range.
+            // The home tab is child 0, and an active tab that isn't in the row leaves 0, so nothing
+            // is scrolled. A file tab whose file is gone adds no child, so the index was counted
+            // from the children added. The bounds check only keeps the lookup in range.
             if (at > 0 && at < row.Children.Count && row.Children[at] is FrameworkElement tab)
                 tab.StartBringIntoView(new BringIntoViewOptions { AnimationDesired = false });
         };

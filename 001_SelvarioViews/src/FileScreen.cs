@@ -211,9 +211,9 @@ public sealed partial class FileScreen : View
         FrameworkElement Wired(WebView2 w)
         {
             // The core must be created after the control is in the tree, so navigation waits for
-            // Loaded when needed.
+            // Loaded when needed. The handler removes itself, so a later load never shows this html.
             if (w.IsLoaded) Show(w);
-            else w.Loaded += (_, _) => Show(w);
+            else { RoutedEventHandler? once = null; once = (_, _) => { w.Loaded -= once; Show(w); }; w.Loaded += once; }
             return Keep(w);
         }
         return Ui.VStack(0,

@@ -16,6 +16,7 @@ public static class Form
 {
     // Restyled live when the theme changes, so an open dialog keeps up with the switch.
     static readonly List<(WeakReference<Control> t, bool bare)> fields = [];
+    static bool themed;
 
     public static FrameworkElement Labeled(string label, string? hint = null, UIElement? content = null, UIElement? field = null) =>
         Ui.VStack(8,
@@ -46,10 +47,9 @@ public static class Form
         // Styles the control straight away, so it shows theme colours even before it loads or the
         // theme next changes.
         Colour(t, bare);
-        // Subscribes the theme handler only when the list is empty. After a theme change prunes
-        // every dead entry, the next field subscribes another handler, and each live handler
-        // restyles the whole list again.
-        if (fields.Count == 0)
+        // Subscribes the theme handler once, for the first field; a theme change that prunes
+        // every dead entry leaves it subscribed, so no later field adds another.
+        if (!themed)
             View.ThemeChanged += () =>
             {
                 // Prunes entries whose control has been collected, so a long session does not keep
@@ -57,6 +57,7 @@ public static class Form
                 fields.RemoveAll(w => !w.t.TryGetTarget(out _));                // drop dead entries
                 foreach (var (wt, b) in fields) if (wt.TryGetTarget(out var c)) Colour(c, b);
             };
+        themed = true;
         // A weak reference lets a closed dialog's fields be collected even though this static list
         // still holds an entry for them.
         fields.Add((new WeakReference<Control>(t), bare));

@@ -184,7 +184,7 @@ public sealed class WorkspaceSettingsSheet : Dialog
         // Members see no invites, so nothing is fetched for them.
         if (!Admin) return;
         try { invites = await People.PendingInvites(workspace.Id); }
-        catch { }
+        catch (Exception ex) { failure = ex.Message; }
         Changed();
     }
 

@@ -34,9 +34,10 @@ public sealed class RootView : View
 
         if (account.Phase != Account.Phases.SignedIn)
         {
-            // Views that need a ready account are dropped, so stale ones are never shown again
-            // after a sign-out.
+            // Views that need a ready account are dropped, and an open project view is closed,
+            // so stale ones are never shown again after a sign-out.
             dashboard = null; welcome = null; join = null;
+            projectView?.Close(); shown = null; projectView = null;
         }
 
         switch (account.Phase)

@@ -129,9 +129,12 @@ public sealed class MembersSheet : Dialog
         foreach (var person in familiar)
             menu.Items.Add(Menus.Item(person.Title.Length == 0 ? person.Name : person.Name + " · " + person.Title, () =>
             {
-                // The note is set before the add runs and stays until another note replaces it.
-                note = person.First + " joined " + p.Name + " as Developer. Change their roles in the list.";
-                Writing.Run(Fail, () => People.Add(p.Id, person.Id, new Role[] { Role.Developer }));
+                // The note is set once the add has landed and stays until another note replaces it.
+                Writing.Run(Fail, async () =>
+                {
+                    await People.Add(p.Id, person.Id, new Role[] { Role.Developer });
+                    note = person.First + " joined " + p.Name + " as Developer. Change their roles in the list.";
+                });
             }, enabled: true));
         if (familiar.Count == 0) menu.Items.Add((MenuFlyoutItemBase)Menus.Label("Everyone is already here"));
         menu.Items.Add((MenuFlyoutItemBase)Menus.Line());
@@ -298,11 +301,11 @@ public sealed class ProjectSettingsSheet : Dialog
             // Navigate away before the reload, so the window is not left showing a project the
             // reload no longer contains.
             App.Router.Home();          // The project is gone; move the window off it.
-            await App.Account.Load();
-            // The sheet closes only after the deletion and reload both succeed. A failure keeps it
-            // open with the message and re-enables the button.
+            // The sheet closes once the deletion succeeds, so a failed reload is not taken for a
+            // failed delete. A failed delete keeps it open with the message and re-enables the button.
             deleting = Busy = false;
             Close();
+            await App.Account.Load();
         }
         catch (Exception e) { failure = "Couldn't delete the project: " + e.Message; deleting = Busy = false; Changed(); }
     }

@@ -69,6 +69,7 @@ public sealed class WelcomeView : View
 	private double height;
 	private bool deciding;
 	private string? copied;
+	private int copies;
 
 	/// <summary>
 	/// Runs once, on load, and only from Loading; the deciding flag stops a second Loaded event
@@ -259,16 +260,17 @@ public sealed class WelcomeView : View
 	{
 		Clips.Copy(text);
 		copied = key;
+		var copy = ++copies;
 		Invalidate();
 		// The clipboard names the destination now; a TeachingTip in the pane's corner would
 		// only ever say "Copied to clipboard", which is not news.
 		var queue = DispatcherQueue;
-		// The label goes back after 1.6 s, and only if no later copy has replaced the key. Without
-		// the check, copying a second link within that time would reset its "Copied" label early.
+		// The label goes back after 1.6 s, and only if no later copy came. Without the check,
+		// copying again within that time, the same link or another, would reset its label early.
 		// The reset runs on the captured UI queue because the delay continues on a pool thread.
 		Task.Delay(1600).ContinueWith(_ => queue.TryEnqueue(() =>
 		{
-			if (copied == key) { copied = null; Invalidate(); }
+			if (copies == copy) { copied = null; Invalidate(); }
 		}));
 	}
 

@@ -64,9 +64,9 @@ public static class Ui
                 g.ColumnDefinitions.Add(new ColumnDefinition { Width = zone, MinWidth = (c as SpacerElement)?.Min ?? 0 });
                 Grid.SetColumn((FrameworkElement)c, i);
                 // Only children left at the default Stretch are re-anchored, so an explicit
-                // Top/Bottom/Center set before stacking wins. Spacers keep Stretch so they span
-                // the row, and Panes leaves every child stretched.
-                if (c is FrameworkElement fe && fe.VerticalAlignment == VerticalAlignment.Stretch && c is not SpacerElement && crossH is not VerticalAlignment.Stretch)
+                // alignment set before stacking wins, Stretch included (a vertical Line). Spacers
+                // keep Stretch so they span the row, and Panes leaves every child stretched.
+                if (c is FrameworkElement fe && fe.VerticalAlignment == VerticalAlignment.Stretch && fe.ReadLocalValue(FrameworkElement.VerticalAlignmentProperty) == DependencyProperty.UnsetValue && c is not SpacerElement && crossH is not VerticalAlignment.Stretch)
                     fe.VerticalAlignment = crossH;
             }
             else
